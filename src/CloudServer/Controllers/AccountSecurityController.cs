@@ -1,0 +1,93 @@
+using CloudServer.Data;
+using CloudServer.Helpers;
+using CloudServer.Models.Common;
+using CloudServer.Models.Entities;
+using CloudServer.Services;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.RateLimiting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using System.ComponentModel.DataAnnotations;
+
+namespace CloudServer.Controllers;
+
+// Self-service account security. Every mutating action requires
+// re-authentication (the caller's current password) and is audited.
+[ApiController]
+[Route("cloud-api/auth/security")]
+[Authorize]
+[ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
+public sealed class AccountSecurityController : ControllerBase
+{
+    private readonly CloudDb _db;
+    private readonly UserManager<CloudUser> _users;
+    private readonly IAuditService _audit;
+    private readonly IConfiguration _cfg;
+    private readonly IWebHostEnvironment _env;
+
+    public AccountSecurityController(
+        CloudDb db, UserManager<CloudUser> users, IAuditService audit,
+        IConfiguration cfg, IWebHostEnvironment env)
+    {
+        _db = db; _users = users; _audit = audit; _cfg = cfg; _env = env;
+    }
+
+    [HttpGet]
+    public async Task<IActionResult> Status()
+    {
+        var user = await _users.FindByIdAsync(CurrentUser.GetUserId()!.Value.ToString());
+        if (user is null) return Unauthorized();
+        var remaining = await _users.CountRecoveryCodesAsync(user);
+        return Ok(new { TwoFactorEnabled = user.TwoFactorEnabled, RecoveryCodesRemaining = remaining });
+    }
+
+    private async Task<CloudUser?> Confirm(string password)
+    {
+        var user = await _users.FindByIdAsync(CurrentUser.GetUserId()!.Value.ToString());
+        return user is { IsActive: true } && !await _users.IsLockedOutAsync(user) &&
+               await _users.CheckPasswordAsync(user, password)
+            ? user : null;
+    }
+
+    // Per-user serialisation of every MFA transition: two concurrent confirms
+    // (two tabs / double-submit) must resolve to exactly one winner. Postgres
+    // advisory LOCK (not try_) per user id, held until the surrounding
+    // transaction commits/rolls back.
+    private Task Lock(Guid actor) => _db.Database.ExecuteSqlInterpolatedAsync(
+        $"SELECT pg_advisory_xact_lock(hashtext({"mfa:" + actor}))");
+
+    // Renewing recovery codes requires the password AND the current
+    // authenticator code; an account without 2FA enabled is rejected.
+    [HttpPost("recovery-codes")]
+    [EnableRateLimiting("login")]
+    public async Task<IActionResult> RecoveryCodes(FactorConfirmDto dto)
+    {
+        var user = await Confirm(dto.Password);
+        if (user is null) return BadRequest(new { Message = "تحقق من كلمة المرور" });
+        var tx = await _db.Database.BeginTransactionAsync();
+        try
+        {
+            await Lock(user.Id);
+            await _db.Entry(user).ReloadAsync();
+            if (!user.TwoFactorEnabled ||
+                !await _users.VerifyTwoFactorTokenAsync(user,
+                    TokenOptions.DefaultAuthenticatorProvider,
+                    dto.Code.Replace(" ", "").Replace("-", "")))
+                return BadRequest(new { Message = "أدخل رمز تطبيق التحقق الحالي" });
+            var codes = await _users.GenerateNewTwoFactorRecoveryCodesAsync(user, 10);
+            await _audit.Log("security.mfa-recovery-renew", "user", user.Id);
+            await tx.CommitAsync();
+            return Ok(new { RecoveryCodes = codes, SessionsRevoked = false });
+        }
+        finally { if (tx is not null) await tx.DisposeAsync(); }
+    }
+}
+
+// Password confirmation body.
+public record PasswordConfirmDto([Required][MaxLength(256)] string Password);
+
+// Password plus the account's current authenticator code.
+public record FactorConfirmDto([Required][MaxLength(256)] string Password, [Required][MaxLength(32)] string Code);

@@ -1,0 +1,6 @@
+namespace CloudServer.Controllers;
+
+public class MarkPaidDto
+{
+    public string? Notes { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace CloudServer.Controllers;
+
+public class UpdateGymTypeDto
+{
+    public string GymType { get; set; } = string.Empty;
+}

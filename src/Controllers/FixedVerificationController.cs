@@ -1,0 +1,4 @@
+namespace CloudServer.Controllers
+{
+    public record DailyCloseDto(string Day, string Fingerprint, string? Notes);
+}

@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace CloudServer.Desktop;
+
+public sealed record ReplicaRow(string Table, JsonElement Key, JsonElement? Data, string BeforeHash, string Hash);

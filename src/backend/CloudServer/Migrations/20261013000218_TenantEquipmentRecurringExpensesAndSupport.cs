@@ -1,0 +1,18 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using CloudServer.Data;
+
+#nullable disable
+
+namespace CloudServer.Migrations
+{
+    [DbContext(typeof(CloudDb))]
+    [Migration("20261013000218_TenantEquipmentRecurringExpensesAndSupport")]
+    public partial class TenantEquipmentRecurringExpensesAndSupport : Migration
+    {
+
+
+    }
+}

@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+namespace CloudServer.Migrations;
+
+internal partial class CloudDbModelSnapshot : ModelSnapshot
+{
+}
