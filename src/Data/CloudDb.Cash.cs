@@ -1,4 +1,5 @@
 using CloudServer.Helpers;
+using CloudServer.Models.Common;
 using CloudServer.Models.Entities;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;

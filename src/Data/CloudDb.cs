@@ -19,42 +19,16 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
     public DbSet<TenantSupportMessage> TenantSupportMessages => Set<TenantSupportMessage>();
 
     private void ConfigureAdministration(ModelBuilder b) {
-        b.Entity<TenantEquipment>(e =>
-        {
-            e.HasIndex(x => new { x.GymId, x.BranchId });
-            e.HasCheckConstraint("CK_TenantEquipment_Status", "\"Status\" IN ('Active','UnderMaintenance','Retired')");
-        });
+        b.Entity<TenantEquipment>(ConfigureEquipment);
         b.Entity<TenantMaintenanceEvent>(e =>
         {
-            e.HasIndex(x => new { x.GymId, x.OccurredAt });
-            e.HasOne<TenantEquipment>().WithMany().HasForeignKey(x => x.EquipmentId);
+            ConfigureMaintenanceEvent(e);
             e.HasCheckConstraint("CK_TenantMaintenanceEvent_Cost", "\"Cost\" >= 0");
         });
-        b.Entity<TenantRecurringExpense>(e =>
-        {
-            e.HasIndex(x => new { x.GymId, x.NextDueOn });
-            e.HasIndex(x => x.ExpenseId).IsUnique();
-            e.HasCheckConstraint("CK_TenantRecurringExpense_Frequency", "\"Frequency\" IN ('Weekly','Monthly','Yearly')");
-            e.HasCheckConstraint("CK_TenantRecurringExpense_Interval", "\"IntervalCount\" > 0");
-            e.HasCheckConstraint("CK_TenantRecurringExpense_Dates", "\"EndsOn\" IS NULL OR \"EndsOn\" >= \"StartsOn\"");
-        });
-        b.Entity<TenantRecurringExpenseOccurrence>(e =>
-        {
-            e.HasIndex(x => new { x.RecurringExpenseId, x.DueDate }).IsUnique();
-            e.HasOne<TenantRecurringExpense>().WithMany().HasForeignKey(x => x.RecurringExpenseId);
-            e.HasOne<TenantExpense>().WithMany().HasForeignKey(x => x.ExpenseId);
-        });
-        b.Entity<TenantSupportTicket>(e =>
-        {
-            e.HasIndex(x => new { x.GymId, x.Status, x.LastActivityAt });
-            e.HasCheckConstraint("CK_TenantSupportTicket_Priority", "\"Priority\" IN ('Low','Normal','High','Urgent')");
-            e.HasCheckConstraint("CK_TenantSupportTicket_Status", "\"Status\" IN ('Open','Waiting','Resolved','Closed')");
-        });
-        b.Entity<TenantSupportMessage>(e =>
-        {
-            e.HasIndex(x => new { x.GymId, x.SupportTicketId, x.CreatedAt });
-            e.HasOne<TenantSupportTicket>().WithMany().HasForeignKey(x => x.SupportTicketId);
-        });
+        b.Entity<TenantRecurringExpense>(ConfigureRecurringExpense);
+        b.Entity<TenantRecurringExpenseOccurrence>(ConfigureRecurringExpenseOccurrence);
+        b.Entity<TenantSupportTicket>(ConfigureSupportTicket);
+        b.Entity<TenantSupportMessage>(ConfigureSupportMessage);
     }
 
     public DbSet<TenantMembershipAccessBranch> TenantMembershipAccessBranches => Set<TenantMembershipAccessBranch>();
@@ -83,7 +57,7 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
     }
 
     public override Task<int> SaveChangesAsync(
-        CancellationToken cancellationToken = default) => SavePostingAsync(cancellationToken);
+        CancellationToken cancellationToken = default) => SaveChangesWithCashControlAsync(cancellationToken);
 
     public DbSet<TenantCommissionPolicy> TenantCommissionPolicies => Set<TenantCommissionPolicy>();
     public DbSet<TenantCommissionEntry> TenantCommissionEntries => Set<TenantCommissionEntry>();
@@ -100,7 +74,7 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
         });
         b.Entity<TenantCommissionEntry>(e => ConfigureCommissionEntry(e));
         b.Entity<TenantCommissionSettlement>(e => ConfigureCommissionSettlement(e));
-        b.Entity<TenantCommissionClaim>(e => e.HasIndex(c => new { c.GymId, c.CreatedAt }));
+        b.Entity<TenantCommissionClaim>(e => { ConfigureCommissionClaim(e); e.HasIndex(c => new { c.GymId, c.CreatedAt }); });
     }
 
     public Guid? OperatorBranch => CurrentUser.OperatorBranch();

@@ -18,8 +18,8 @@ namespace CloudServer.Data
             // Maps PhoneNumbers.Normalize to the database function so SQL can compare normalized numbers.
             b.HasDbFunction(typeof(PhoneNumbers).GetMethod(nameof(PhoneNumbers.Normalize))!).HasName("cgym_canonical_phone").HasSchema("cloud");
 
-            b.Entity<TenantMemberFollowUp>(hha);
-            b.Entity<TenantCommunicationConsent>(hhb);
+            b.Entity<TenantMemberFollowUp>(ConfigureTenantMemberFollowUp);
+            b.Entity<TenantCommunicationConsent>(ConfigureTenantCommunicationConsent);
         }
 
         // Inventory/stock management (per branch): opening-branch config, on-hand stock per
@@ -159,7 +159,7 @@ namespace CloudServer.Data
                 e.Property(x => x.Body).HasMaxLength(6000);
             });
 
-            b.Entity<TenantOutboundMessage>(hhc);
+            b.Entity<TenantOutboundMessage>(ConfigureOutboundMessage);
 
             b.Entity<WhatsAppStatusEvent>(e =>
             {
@@ -194,8 +194,8 @@ namespace CloudServer.Data
                     .OnDelete(DeleteBehavior.Restrict);
             });
 
-            b.Entity<TenantPurchase>(hhd);
-            b.Entity<TenantSupplierPayment>(hhe);
+            b.Entity<TenantPurchase>(ConfigurePurchase);
+            b.Entity<TenantSupplierPayment>(ConfigureSupplierPayment);
 
             // Expense currency (default IQD) and source kind columns.
             b.Entity<TenantExpense>().Property(x => x.Currency).HasMaxLength(8).HasDefaultValue("IQD");

@@ -386,9 +386,9 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
             e.Property(p => p.Currency).HasMaxLength(8);
             e.Property(p => p.Price).HasColumnType("numeric(18,2)");
         });
-        b.Entity<TenantMembership>(ConfigureTenantMembership);
-        b.Entity<TenantPayment>(ConfigureTenantPayment);
-        b.Entity<TenantAttendanceLog>(ConfigureTenantAttendanceLog);
+        b.Entity<TenantMembership>(ConfigureMembership);
+        b.Entity<TenantPayment>(ConfigurePayment);
+        b.Entity<TenantAttendanceLog>(ConfigureAttendanceLog);
         b.Entity<TenantGateEvent>(e =>
         {
             e.ToTable("TenantGateEvents", _schema);
@@ -419,7 +419,7 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
             e.Property(s => s.TrainerName).HasMaxLength(256);
             e.Property(s => s.Location).HasMaxLength(256);
         });
-        b.Entity<TenantClassBooking>(ConfigureTenantClassBooking);
+        b.Entity<TenantClassBooking>(ConfigureClassBooking);
         b.Entity<TenantSettings>(e =>
         {
             e.ToTable("TenantSettings", _schema);

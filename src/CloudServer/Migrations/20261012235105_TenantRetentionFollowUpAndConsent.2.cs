@@ -7,6 +7,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace CloudServer.Migrations
 {
     /// <inheritdoc />
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(CloudServer.Data.CloudDb))]
+    [Migration("20261012235105_TenantRetentionFollowUpAndConsent")]
     public partial class TenantRetentionFollowUpAndConsent : Migration
     {
     }

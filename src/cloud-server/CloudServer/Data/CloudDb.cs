@@ -1,7 +1,6 @@
 using System;
 using CloudServer.Models.Entities;
 using CloudServer.Models.Enums;
-using CloudServer.Services.Abstractions;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;

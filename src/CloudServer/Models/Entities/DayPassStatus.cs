@@ -1,0 +1,6 @@
+namespace CloudServer.Models.Entities;
+
+public enum DayPassStatus
+{
+    Active = 0
+}

@@ -1,0 +1,7 @@
+namespace CloudServer.Models.Entities;
+
+public enum InvoiceStatus
+{
+    Unpaid = 0,
+    Paid = 1,
+}

@@ -1,0 +1,6 @@
+namespace CloudServer.Models.Enums;
+
+public enum AccountStatus
+{
+    Active = 0,
+}

@@ -1,0 +1,105 @@
+using System.Security.Claims;
+using CloudServer.Helpers;
+using CloudServer.Models.Entities;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Npgsql;
+using Xunit;
+
+namespace CloudServer.Tests;
+
+public class DataModelTests : IClassFixture<Database>
+{
+    private readonly Database _database;
+
+    public DataModelTests(Database database)
+    {
+        _database = database;
+        using var db = database.Context();
+        db.Database.Migrate();
+    }
+
+    [Fact]
+    public void EveryMigrationGivesExactlyTheModel()
+    {
+        using var db = _database.Context();
+        Assert.Empty(db.Database.GetPendingMigrations());
+        Assert.False(db.Database.HasPendingModelChanges());
+
+        // Every table and column of the model stands in the database with the model's nullability, and no other.
+        // (Tables the model does not map, such as the desktop receipt ranges kept by raw SQL, are not compared.)
+        var expected = new SortedSet<string>();
+        var tables = new HashSet<string>();
+        foreach (var entity in db.Model.GetEntityTypes())
+        {
+            var table = entity.GetTableName();
+            if (table is null) continue;
+            tables.Add(table);
+            var store = Microsoft.EntityFrameworkCore.Metadata.StoreObjectIdentifier.Table(table, entity.GetSchema());
+            foreach (var property in entity.GetProperties())
+                if (property.GetColumnName(store) is { } column)
+                    expected.Add($"{table}.{column} {(property.IsColumnNullable(store) ? "null" : "not null")}");
+        }
+        var actual = new SortedSet<string>();
+        using var conn = new NpgsqlConnection(_database.ConnectionString);
+        conn.Open();
+        using var cmd = new NpgsqlCommand(
+            "SELECT table_name, column_name, is_nullable FROM information_schema.columns WHERE table_schema = 'cloud' " +
+            "AND table_name <> '__EFMigrationsHistory'", conn);
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
+            if (tables.Contains(reader.GetString(0)))
+                actual.Add($"{reader.GetString(0)}.{reader.GetString(1)} {(reader.GetString(2) == "YES" ? "null" : "not null")}");
+        Assert.Equal(expected, actual);
+    }
+
+    [Fact]
+    public async Task OperatorBranchSeesOnlyItsBranchMembers()
+    {
+        Guid gymId, branchA, branchB;
+        await using (var db = _database.Context())
+        {
+            var gym = new Gym { Name = "Filter Gym" };
+            var a = new GymBranch { Gym = gym, Name = "A" };
+            var b = new GymBranch { Gym = gym, Name = "B" };
+            db.AddRange(gym, a, b);
+            db.TenantMembers.AddRange(
+                new TenantGymMember { GymId = gym.Id, BranchId = a.Id, FullName = "In A" },
+                new TenantGymMember { GymId = gym.Id, BranchId = b.Id, FullName = "In B" });
+            await db.SaveChangesAsync();
+            (gymId, branchA, branchB) = (gym.Id, a.Id, b.Id);
+        }
+
+        try
+        {
+            SignIn("BranchManager", branchA);
+            await using (var db = _database.Context())
+            {
+                var names = await db.TenantMembers.Where(m => m.GymId == gymId).Select(m => m.FullName).ToListAsync();
+                Assert.Equal(["In A"], names);
+            }
+
+            SignIn("GymOwner", branchB);
+            await using (var db = _database.Context())
+                Assert.Equal(2, await db.TenantMembers.CountAsync(m => m.GymId == gymId));
+        }
+        finally
+        {
+            CurrentUser.Configure(new HttpContextAccessor());
+        }
+    }
+
+    private static void SignIn(string role, Guid branch) =>
+        CurrentUser.Configure(new HttpContextAccessor
+        {
+            HttpContext = new DefaultHttpContext
+            {
+                User = new ClaimsPrincipal(new ClaimsIdentity(
+                [
+                    new Claim(ClaimTypes.NameIdentifier, Guid.NewGuid().ToString()),
+                    new Claim(ClaimTypes.Role, role),
+                    new Claim("branch_id", branch.ToString()),
+                ], "test")),
+            },
+        });
+}

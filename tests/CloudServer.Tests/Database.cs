@@ -1,0 +1,45 @@
+using CloudServer.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Npgsql;
+
+namespace CloudServer.Tests;
+
+/// <summary>
+/// A fresh, empty PostgreSQL database for one test class, dropped afterwards. The server comes from
+/// CGYM_TEST_PG (an admin connection string; default: role cgym on localhost, as .ci/run creates it).
+/// </summary>
+public sealed class Database : IDisposable
+{
+    public static readonly string Admin = Environment.GetEnvironmentVariable("CGYM_TEST_PG")
+        ?? "Host=localhost;Username=cgym;Password=cgym;Database=postgres";
+
+    public string Name { get; } = "cgym_test_" + Guid.NewGuid().ToString("N")[..12];
+    public string ConnectionString { get; }
+
+    public Database()
+    {
+        using (var conn = new NpgsqlConnection(Admin))
+        {
+            conn.Open();
+            using var cmd = new NpgsqlCommand($"CREATE DATABASE \"{Name}\"", conn);
+            cmd.ExecuteNonQuery();
+        }
+        ConnectionString = new NpgsqlConnectionStringBuilder(Admin) { Database = Name, Pooling = false }.ConnectionString;
+    }
+
+    public CloudDb Context()
+    {
+        var cfg = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["DbSchema"] = "cloud" }).Build();
+        var options = new DbContextOptionsBuilder<CloudDb>().UseNpgsql(ConnectionString).Options;
+        return new CloudDb(options, cfg);
+    }
+
+    public void Dispose()
+    {
+        using var conn = new NpgsqlConnection(Admin);
+        conn.Open();
+        using var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Name}\" WITH (FORCE)", conn);
+        cmd.ExecuteNonQuery();
+    }
+}
