@@ -5,9 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using AutoMapper;
-using CloudServer.Attributes;
 using CloudServer.Data;
-using CloudServer.DTOs;
 using CloudServer.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
@@ -19,7 +17,7 @@ public sealed class DesktopBatchReview(CloudDb db,OfflineReplication replica)
 {
  public async Task<DesktopBatchPreview> Preview(Guid gym,long id,Func<List<ReplicaRowReference>,CancellationToken,Task<List<ReplicaRow>>> cloud,CancellationToken ct)
  {
-  await using var connection=await replica.Connection(ct);var rows=new List<DesktopReviewRow>();ReplicaBatch batch;string direction;var intersect=0;
+  var connection=await replica.Connection(ct);var rows=new List<DesktopReviewRow>();ReplicaBatch batch;string direction;var intersect=0;
   await using(var tx=await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead,ct)){
    await using(var q=new NpgsqlCommand("SELECT \"Detail\"::text FROM cloud.\"DesktopConflicts\" WHERE \"GymId\"=@gym AND \"Id\"=@id AND \"ResolvedAt\" IS NULL",connection)){
     q.Parameters.AddWithValue("gym",gym);q.Parameters.AddWithValue("id",id);
@@ -46,7 +44,7 @@ public sealed class DesktopBatchReview(CloudDb db,OfflineReplication replica)
  public async Task<Guid> Save(Guid gym,Guid actor,long id,DesktopReviewNote note,Func<List<ReplicaRowReference>,CancellationToken,Task<List<ReplicaRow>>> cloud,CancellationToken ct)
  {
   if(note.RequestId==Guid.Empty||string.IsNullOrWhiteSpace(note.Revision)||string.IsNullOrWhiteSpace(note.Note)||note.Note.Trim().Length<10||note.Note.Trim().Length>1000)throw new OfflineRequestException(400,"اكتب نتيجة المراجعة من 10 إلى 1000 حرف","offline_request_rejected");
-  await using var _=await TenantReplicaLock.Acquire(db,gym,ct,false);await using var connection=await replica.Connection(ct);
+  await using var _=await TenantReplicaLock.Acquire(db,gym,ct,false);var connection=await replica.Connection(ct);
   await using(var q=new NpgsqlCommand("SELECT \"GymId\"=@gym AND \"ConflictId\"=@conflict AND \"ActorId\"=@actor AND \"Revision\"=@revision AND \"Note\"=@note FROM cloud.\"DesktopConflictReviews\" WHERE \"Id\"=@id",connection)){Attach(q,note,gym,id,actor);var mark=await q.ExecuteScalarAsync(ct);if(mark is true)return note.RequestId;if(mark is false)throw new OfflineRequestException(409,"مرجع المراجعة مستخدم لقرار آخر","offline_request_rejected");}
   var snapshot=await Preview(gym,id,cloud,ct);
   if(snapshot.Revision!=note.Revision)throw new OfflineRequestException(409,"تغيرت الدفعة أو بيانات الجهاز أو المنصة منذ فتح المقارنة. حدّث المراجعة قبل حفظ نتيجتها.","offline_request_rejected");

@@ -20,7 +20,7 @@ public sealed class DesktopReconciliation
         (this.db, this.state, this.replica, this.sync) = (db, state, replica, sync);
     }
 
-    static Guid BatchId(Guid installation, string transaction)
+    internal static Guid BatchId(Guid installation, string transaction)
         => new(SHA256.HashData(Encoding.UTF8.GetBytes(installation + ":" + transaction)).AsSpan(0, 16));
 
     async Task<ReconciliationSource> Source(Guid gym, Guid installation, Guid id, CancellationToken ct)

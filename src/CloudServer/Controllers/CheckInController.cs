@@ -1,6 +1,6 @@
 using CloudServer.Data;
-using CloudServer.Dtos;
-using CloudServer.Entities;
+using CloudServer.Models.Dtos;
+using CloudServer.Models.Entities;
 using CloudServer.Filters;
 using CloudServer.Helpers;
 using Microsoft.AspNetCore.Mvc;

@@ -81,5 +81,3 @@ public static class DesktopDeviceProof
   {context.Response.StatusCode=error.Status;await context.Response.WriteAsJsonAsync(new{error=error.Message,code=error.Code});}
  }
 }
-public sealed record DesktopReconciliationRequest(Guid Id,string Revision,string Reason,bool IndependentOperations);
-public sealed record DesktopReconciliationPlan(Guid Id,ReconciliationPreview Plan);

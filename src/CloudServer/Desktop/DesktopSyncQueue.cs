@@ -22,7 +22,7 @@ public sealed class DesktopSyncQueue(OfflineReplication replica)
 
     public async Task<long> FetchCursor(Guid gym, CancellationToken ct)
     {
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         await using var command = new NpgsqlCommand("SELECT GREATEST(\"CloudCursor\",COALESCE(\"CloudFetchedCursor\",\"CloudCursor\")) FROM cloud.\"DesktopReplicaConfig\" WHERE \"GymId\"=@gym", c);
         command.Parameters.AddWithValue("gym", gym);
         return (long)(await command.ExecuteScalarAsync(ct))!;
@@ -31,7 +31,7 @@ public sealed class DesktopSyncQueue(OfflineReplication replica)
     public async Task StoreIncoming(Guid gym, Guid installation, List<ReplicaChange> changes, CancellationToken ct)
     {
         if (changes.Count == 0) return;
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         await using var tx = await c.BeginTransactionAsync(ct);
         await JournalLock(c, gym, ct);
         foreach (var g in changes.GroupBy(x => x.Transaction))
@@ -69,7 +69,7 @@ RETURNING "Id"
 
     public async Task<List<Incoming>> IncomingBatches(Guid gym, CancellationToken ct)
     {
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         await using var query = new NpgsqlCommand("""
 SELECT b."Id",b."Origin",b."FirstCursor",b."LastCursor",b."Batch"::text,EXISTS(SELECT 1 FROM cloud."DesktopConflicts" d WHERE d."GymId"=b."GymId" AND d."BatchId"=b."Id" AND d."ResolvedAt" IS NULL)
 FROM cloud."DesktopIncomingBatches" b WHERE b."GymId"=@gym AND b."AppliedAt" IS NULL ORDER BY b."FirstCursor"
@@ -85,7 +85,7 @@ FROM cloud."DesktopIncomingBatches" b WHERE b."GymId"=@gym AND b."AppliedAt" IS 
 
     public async Task StoreTransferIncoming(Guid gym, ReplicaTransferIncoming entry, ReplicaBatch batch, CancellationToken ct)
     {
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         await using var tx = await c.BeginTransactionAsync(ct);
         await JournalLock(c, gym, ct);
         await using (var q = new NpgsqlCommand("""
@@ -107,7 +107,7 @@ RETURNING "Id"
 
     public async Task<List<ReplicaChange>> Pending(Guid gym, CancellationToken ct)
     {
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         await using var query = new NpgsqlCommand("SELECT \"Sequence\",\"Transaction\"::text,\"Table\",\"Key\"::text,\"Data\"::text,\"BeforeHash\",\"Hash\" FROM cloud.\"DesktopJournal\" WHERE \"GymId\"=@gym AND \"Origin\"='local' AND \"PushedAt\" IS NULL AND \"DiscardedAt\" IS NULL ORDER BY \"Sequence\"", c);
         query.Parameters.AddWithValue("gym", gym);
         var result = new List<ReplicaChange>();
@@ -122,7 +122,7 @@ RETURNING "Id"
 
     public async Task<ReplicaDependencies> Dependencies(Guid gym, ReplicaBatch batch, CancellationToken ct)
     {
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         var result = new ReplicaDependencies();
         var within = batch.Rows.Where(r => r.Hash != null && r.Data.HasValue).GroupBy(r => r.Hash!).ToDictionary(g => g.Key, g => g.First().Data!.Value);
         foreach (var row in batch.Rows)
@@ -148,7 +148,7 @@ RETURNING "Id"
         if (!origin.StartsWith(installation + ":", StringComparison.Ordinal) ||
             !Guid.TryParse(origin[(origin.IndexOf(':') + 1)..], out var id))
             return false;
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         await using var query = new NpgsqlCommand("SELECT EXISTS(SELECT 1 FROM cloud.\"DesktopAcknowledgedBatches\" WHERE \"GymId\"=@gym AND \"Id\"=@id)", c);
         query.Parameters.AddWithValue("gym", gym); query.Parameters.AddWithValue("id", id);
         return (bool)(await query.ExecuteScalarAsync(ct))!;
@@ -156,7 +156,7 @@ RETURNING "Id"
 
     public async Task SaveConflict(Guid gym, Guid id, object detail, CancellationToken ct)
     {
-        await using var c = await replica.Connection(ct);
+        var c = await replica.Connection(ct);
         await using var save = new NpgsqlCommand("INSERT INTO cloud.\"DesktopConflicts\"(\"GymId\",\"BatchId\",\"Detail\") VALUES (@gym,@id,@detail::jsonb) ON CONFLICT(\"BatchId\") DO UPDATE SET \"ResolvedAt\"=NULL", c);
         save.Parameters.AddWithValue("gym", gym); save.Parameters.AddWithValue("id", id);
         save.Parameters.AddWithValue("detail", JsonSerializer.Serialize(detail, DesktopSyncService.Json));

@@ -103,7 +103,7 @@ public sealed partial class OfflineReplication
             await db.Database.ExecuteSqlRawAsync(
                 $"DO $trigger$ BEGIN IF NOT EXISTS(SELECT 1 FROM pg_trigger WHERE tgrelid='cloud.{Q(spec.Name)}'::regclass AND tgname='cgym_desktop_capture') THEN CREATE TRIGGER cgym_desktop_capture AFTER INSERT OR UPDATE OR DELETE ON cloud.{Q(spec.Name)} FOR EACH ROW EXECUTE FUNCTION cloud.cgym_desktop_capture({string.Join(',', spec.Keys.Select(k => "'" + k + "'"))}); END IF; END $trigger$;", ct);
     }
-    public async Task<NpgsqlConnection> Connection(CancellationToken ct)
+    public async Task<NpgsqlConnection> Connection(CancellationToken ct = default)
     {
         var conn = (NpgsqlConnection)db.Database.GetDbConnection();
         if (conn.State != ConnectionState.Open) await conn.OpenAsync(ct);

@@ -16,6 +16,8 @@ public sealed class TenantMemberAuthentication(
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
     public const string SchemeName = "TenantMember";
+    public new const string Scheme = SchemeName;
+    public const string SessionClaim = "member_session";
     public static string CookieName(IWebHostEnvironment env) => env.IsDevelopment()
         ? "cgym_dev_member_session" : "__Host-cgym_member_session";
     public static string Hash(string value) => Convert.ToHexString(
@@ -37,26 +39,20 @@ public sealed class TenantMemberAuthentication(
         if (!Request.Cookies.TryGetValue(CookieName(env), out var value) || value is not { Length: > 0 and <= 160 })
             return AuthenticateResult.NoResult();
         var hash = Hash(value);
-        var row = await db.MemberPortalSessions.IgnoreQueryFilters().AsNoTracking().Where(s =>
-                s.TokenHash == hash && s.RevokedAt == null && s.ExpiresAt > DateTime.UtcNow)
-            .Join(db.TenantMembers.IgnoreQueryFilters().AsNoTracking(), s => s.MemberId, m => m.Id,
-                (s, m) => new { s, m })
-            .Join(db.TenantAccounts.IgnoreQueryFilters().AsNoTracking(), x => x.s.AccountId, a => a.Id,
-                (x, a) => new { x.s, x.m, a })
-            .Join(db.Gyms.IgnoreQueryFilters().AsNoTracking(), x => x.m.GymId, g => g.Id,
-                (x, g) => new { x.s, x.m, x.a, g })
-            .Join(db.GymBranches.IgnoreQueryFilters().AsNoTracking(), x => x.m.BranchId, b => b.Id,
-                (x, b) => new { x.s, x.m, x.a, x.g, b })
-            .Where(x => x.a.GymId == x.m.GymId && x.g.IsActive && !x.g.IsDeleted && x.g.OwnerEmail == x.a.Email &&
-                x.b.GymId == x.m.GymId && x.b.IsActive && !x.b.IsDeleted &&
-                x.a.Status == TenantAccountStatuses.Active && !x.a.IsDeleted && x.a.MembershipCount == 1 &&
-                x.m.Status == TenantMemberStatuses.Linked && !x.m.IsDeleted && x.m.LinkedAccountId == x.a.Id &&
-                x.a.CredentialsChangedAt == null && x.s.CredentialsChangedAt == null && x.m.CredentialsChangedAt == null &&
-                x.a.TokenVersion == x.s.AccountTokenVersion && x.m.TokenVersion == x.s.MemberTokenVersion)
-            .Select(x => new { x.s, x.m, x.a, x.g })
+        var row = await db.TenantMemberSessions.IgnoreQueryFilters().AsNoTracking().Where(s =>
+                s.TokenHash == hash && s.RevokedAt == null && s.ExpiresAt > DateTime.UtcNow && !s.IsDeleted)
+            .Join(db.TenantMemberAccounts.IgnoreQueryFilters().AsNoTracking(), s => s.AccountId, a => a.Id,
+                (s, a) => new { s, a })
+            .Join(db.TenantMembers.IgnoreQueryFilters().AsNoTracking(), x => x.a.MemberId, m => m.Id,
+                (x, m) => new { x.s, x.a, m })
+            .Join(db.Gyms.IgnoreQueryFilters().AsNoTracking(), x => x.a.GymId, g => g.Id,
+                (x, g) => new { x.s, x.a, x.m, g })
+            .Where(x => x.m.GymId == x.a.GymId && !x.m.IsDeleted && x.g.IsActive && !x.g.IsDeleted &&
+                x.a.Enabled && !x.a.IsDeleted && x.a.SecurityVersion == x.s.SecurityVersion)
+            .Select(x => new { x.s, x.a })
             .SingleOrDefaultAsync(Context.RequestAborted);
         if (row == null) return AuthenticateResult.Fail("Invalid member session.");
         return AuthenticateResult.Success(new(
-            Principal(row.a.Id, row.m.GymId, row.m.Id, row.s.Id, row.g.PublicCode), SchemeName));
+            Principal(row.a.Id, row.a.GymId, row.a.MemberId, row.s.Id, cfg["Jwt:Issuer"] ?? SchemeName), SchemeName));
     }
 }

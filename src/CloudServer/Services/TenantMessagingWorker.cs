@@ -31,8 +31,8 @@ namespace CloudServer.Services
                 var db = scope.ServiceProvider.GetRequiredService<Data.CloudDb>();
                 try
                 {
-                    var ids = (await db.Tenant_messages.IgnoreQueryFilters()
-                        .Where(m => m.Status == TenantMessageStatus.Scheduled && m.ScheduledAt <= DateTime.UtcNow)
+                    var ids = (await db.TenantOutboundMessages.IgnoreQueryFilters()
+                        .Where(m => m.Status == "Queued")
                         .Take(100).Select(m => new { m.GymId, m.Id })
                         .ToListAsync(token))
                         .Select(m => (m.GymId, m.Id)).ToList();
@@ -42,8 +42,8 @@ namespace CloudServer.Services
                     {
                         try
                         {
-                            await scope.ServiceProvider.GetRequiredService<ITenantMessagingService>()
-                                .DispatchAsync(gymId, id);
+                            await scope.ServiceProvider.GetRequiredService<TenantMessagingService>()
+                                .Dispatch(gymId, id, token);
                         }
                         catch
                         {
@@ -58,7 +58,7 @@ namespace CloudServer.Services
                 }
                 await PresenceService.Touch(scope.ServiceProvider);
             }, log, "TenantMessagingWorker",
-                warning: TimeSpan.FromSeconds(30), restartDelay: TimeSpan.FromSeconds(30), stabilityWindow: TimeSpan.FromSeconds(30), ct: ct);
+                initialDelay: TimeSpan.FromSeconds(30), interval: TimeSpan.FromSeconds(30), failureDelay: TimeSpan.FromSeconds(30), stoppingToken: ct);
         }
     }
 }

@@ -10,3 +10,6 @@ public sealed class CAccessEnrollmentRequiredException : InvalidOperationExcepti
     public CAccessEnrollmentRequiredException()
         : base("cAccess has no enrolled person; register the member's VALVOVIO identity before synchronization") { }
 }
+
+/// <summary>What a synchronisation did: sent the entitlement, or verified the gate holds no access for it.</summary>
+public enum CAccessSyncDisposition { Sent, VerifiedWithoutRemoteAccess }

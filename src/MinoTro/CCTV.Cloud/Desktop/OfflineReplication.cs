@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CloudServer.Rgnet;
 using CloudServer.Services;
 using Npgsql;
 using NpgsqlTypes;
@@ -10,7 +9,7 @@ namespace CloudServer.Desktop;
 
 public sealed partial class OfflineReplication
 {
-    async Task ApplyWhole(ReplicaBatch batch, Guid gym, Guid installation, string origin, CancellationToken ct, NpgsqlTransaction? transaction = null)
+    public async Task ApplyWhole(Guid gym, Guid installation, ReplicaBatch batch, string origin, CancellationToken ct, NpgsqlTransaction? transaction = null)
     {
         if (batch.Id == Guid.Empty || batch.Rows.Count == 0) throw new OfflineRequestException(400, "Invalid whole transaction", "offline_request_rejected");
         if (batch.Rows.Count <= 256) { await Apply(gym, installation, batch, origin, ct, transaction, transferComplete: true); return; }

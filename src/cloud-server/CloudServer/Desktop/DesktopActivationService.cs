@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using CloudServer.Data.Entities;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

@@ -1,0 +1,8 @@
+namespace CloudServer.Services;
+
+public interface IAuditService
+{
+    Task Log(string action, string? target = null, Guid? targetId = null,
+        object? before = null, object? after = null,
+        Guid? gymIdOverride = null, Guid? branchIdOverride = null);
+}
