@@ -1,0 +1,85 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace CloudServer.Tests;
+
+/// <summary>Staff sign-in, the browser cookie session with its anti-forgery token, and account security.</summary>
+public class AuthTests : IClassFixture<ProgramFixture>
+{
+    private readonly ProgramFixture _program;
+    public AuthTests(ProgramFixture program) => _program = program;
+
+    private static async Task<JsonElement> Data(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        return JsonDocument.Parse(body).RootElement.GetProperty("data");
+    }
+
+    [Fact]
+    public async Task SignInGivesATokenThatMeAndWhoamiAnswer()
+    {
+        var wrong = await _program.Client.PostAsJsonAsync("/cloud-api/auth/login", new { email = ProgramFixture.SuperAdminEmail, password = "not-the-password" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _program.Client.GetAsync("/cloud-api/auth/me")).StatusCode);
+
+        var token = await _program.Client.SignInAsSuperAdmin();
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/cloud-api/auth/me");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var me = await Data(await _program.Client.SendAsync(request));
+        Assert.Equal(ProgramFixture.SuperAdminEmail, me.GetProperty("email").GetString());
+        Assert.Equal("SuperAdmin", me.GetProperty("role").GetString());
+
+        using var whoami = new HttpRequestMessage(HttpMethod.Get, "/cloud-api/auth/whoami");
+        whoami.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        Assert.Equal("super_admin", (await Data(await _program.Client.SendAsync(whoami))).GetProperty("scope").GetString());
+    }
+
+    [Fact]
+    public async Task BrowserSessionUsesTheCookieAndEnforcesAntiForgery()
+    {
+        using var browser = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = _program.BaseAddress };
+        browser.DefaultRequestHeaders.Add("X-CGYM-Browser", "1");
+        browser.DefaultRequestHeaders.Add("Origin", _program.BaseAddress.GetLeftPart(UriPartial.Authority));
+        var login = await Data(await browser.PostAsJsonAsync("/cloud-api/auth/browser/login",
+            new { email = ProgramFixture.SuperAdminEmail, password = ProgramFixture.SuperAdminPassword }));
+        Assert.StartsWith("ui.", login.GetProperty("token").GetString());
+        var csrf = login.GetProperty("csrfToken").GetString();
+
+        Assert.Equal(ProgramFixture.SuperAdminEmail, (await Data(await browser.GetAsync("/cloud-api/auth/browser/session"))).GetProperty("email").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await browser.PostAsync("/cloud-api/auth/browser/check", null)).StatusCode);
+        using var check = new HttpRequestMessage(HttpMethod.Post, "/cloud-api/auth/browser/check");
+        check.Headers.Add("X-CGYM-CSRF", csrf);
+        Assert.Equal("SuperAdmin", (await Data(await browser.SendAsync(check))).GetProperty("role").GetString());
+        var sessions = JsonDocument.Parse(await browser.GetStringAsync("/cloud-api/auth/browser/sessions")).RootElement;
+        Assert.Contains(sessions.EnumerateArray(), s => s.GetProperty("current").GetBoolean());
+
+        // A bearer session turned into a cookie one.
+        using var migrated = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = _program.BaseAddress };
+        migrated.DefaultRequestHeaders.Add("X-CGYM-Browser", "1");
+        migrated.DefaultRequestHeaders.Add("Origin", _program.BaseAddress.GetLeftPart(UriPartial.Authority));
+        using var migrate = new HttpRequestMessage(HttpMethod.Post, "/cloud-api/auth/browser/migrate");
+        migrate.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _program.Client.SignInAsSuperAdmin());
+        await Data(await migrated.SendAsync(migrate));
+        Assert.True((await migrated.GetAsync("/cloud-api/auth/browser/session")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task AccountSecurityAnswersForTheSignedInUser()
+    {
+        using var client = new HttpClient { BaseAddress = _program.BaseAddress };
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await _program.Client.SignInAsSuperAdmin());
+        var security = JsonDocument.Parse(await client.GetStringAsync("/cloud-api/auth/security")).RootElement;
+        Assert.False(security.GetProperty("twoFactorEnabled").GetBoolean());
+        // New recovery codes need the password and a current authenticator code; without 2FA none is current.
+        var wrongPassword = await client.PostAsJsonAsync("/cloud-api/auth/security/recovery-codes", new { password = "wrong", code = "123456" });
+        Assert.Equal(HttpStatusCode.BadRequest, wrongPassword.StatusCode);
+        Assert.Contains("كلمة المرور", await wrongPassword.Content.ReadAsStringAsync());
+        var noFactor = await client.PostAsJsonAsync("/cloud-api/auth/security/recovery-codes", new { password = ProgramFixture.SuperAdminPassword, code = "123456" });
+        Assert.Equal(HttpStatusCode.BadRequest, noFactor.StatusCode);
+        Assert.Contains("رمز تطبيق التحقق", await noFactor.Content.ReadAsStringAsync());
+    }
+}
