@@ -1,4 +1,6 @@
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace CloudServer.Tests;
@@ -16,4 +18,46 @@ public static class Api
 
     public static Task<string> SignInAsSuperAdmin(this HttpClient client) =>
         client.SignIn(ProgramFixture.SuperAdminEmail, ProgramFixture.SuperAdminPassword);
+
+    /// <summary>A client of the same program that sends the token as its bearer.</summary>
+    public static HttpClient WithToken(this HttpClient client, string token)
+    {
+        var signedIn = new HttpClient { BaseAddress = client.BaseAddress };
+        signedIn.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return signedIn;
+    }
+
+    private static readonly ConditionalWeakTable<ProgramFixture, Task<HttpClient>> SuperAdmins = new();
+
+    /// <summary>A client signed in as the seeded super admin, one per started program (sign-in allows 10 a minute).</summary>
+    public static Task<HttpClient> SuperAdmin(this ProgramFixture program) =>
+        SuperAdmins.GetValue(program, async p => p.Client.WithToken(await p.Client.SignInAsSuperAdmin()));
+
+    /// <summary>The <c>data</c> of an ApiResponse answer; fails with the body when the call did not succeed.</summary>
+    public static async Task<JsonElement> ReadData(this HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode) throw new InvalidOperationException($"{(int)response.StatusCode}: {body}");
+        return JsonDocument.Parse(body).RootElement.GetProperty("data").Clone();
+    }
+
+    /// <summary>
+    /// A gym the super admin provisions in one call: the gym, its main branch, its owner (role GymOwner) and an
+    /// active subscription on the plan with that code, ending a year on.
+    /// </summary>
+    public static async Task<(Guid GymId, Guid OwnerId, Guid SubscriptionId)> ProvisionGym(this HttpClient superAdmin,
+        string name, string ownerEmail, string ownerPassword, string planCode = "professional")
+    {
+        var plans = await (await superAdmin.GetAsync("/cloud-api/super-admin/plans")).ReadData();
+        var planId = plans.EnumerateArray().First(p => p.GetProperty("code").GetString() == planCode).GetProperty("id").GetGuid();
+        var result = await (await superAdmin.PostAsJsonAsync("/cloud-api/super-admin/gyms/provision", new
+        {
+            gym = new { name },
+            owner = new { email = ownerEmail, password = ownerPassword, fullName = name + " owner", role = "GymOwner" },
+            planId,
+            endsAt = DateTime.UtcNow.AddYears(1),
+        })).ReadData();
+        return (result.GetProperty("gym").GetProperty("id").GetGuid(), result.GetProperty("owner").GetProperty("id").GetGuid(),
+            result.GetProperty("subscription").GetProperty("id").GetGuid());
+    }
 }

@@ -61,8 +61,8 @@ public sealed class PlatformSupportController(CloudDb db, SupportWorkflow workfl
             .Where(t => t.Id == id && !t.IsDeleted).Select(t => (Guid?)t.GymId).SingleOrDefaultAsync();
         if (gymId == null) return NotFound();
 
-        var result = await workflow.Reply(gymId.Value, id, CurrentUser.GetUserId()!.Value, fromPlatform: true,
-            announceWhatsApp: true, dto);
+        var result = await workflow.Reply(gymId.Value, id, CurrentUser.GetUserId()!.Value, platform: true,
+            manager: true, dto);
         return StatusCode(result.Status, new { messageId = result.MessageId, version = result.Version, error = result.Error });
     }
 }

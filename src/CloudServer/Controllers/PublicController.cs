@@ -79,6 +79,7 @@ public class PublicController : ControllerBase
             Phone = req.Phone,
             Email = req.Email,
             IsActive = true,
+            RegistrationSource = "self",
         };
         _db.Gyms.Add(gym);
 
@@ -94,7 +95,7 @@ public class PublicController : ControllerBase
             NormalizedEmail = (req.Email ?? string.Empty).ToUpperInvariant(),
             EmailConfirmed = false,
             FullName = req.OwnerName,
-            Role = UserRoles.OwnerUser,
+            Role = CloudRoles.GymOwner,
             GymId = gym.Id,
             BranchId = null,
             IsActive = true,
@@ -110,9 +111,9 @@ public class PublicController : ControllerBase
             return BadRequest(ApiResponse<object>.Fail($"Failed to create owner user: {errors}", 400));
         }
 
-        if (!await _roles.RoleExistsAsync(UserRoles.OwnerUser))
-            await _roles.CreateAsync(new CloudRole { Name = UserRoles.OwnerUser, NormalizedName = "OWNERUSER" });
-        await _users.AddToRoleAsync(owner, UserRoles.OwnerUser);
+        if (!await _roles.RoleExistsAsync(CloudRoles.GymOwner))
+            await _roles.CreateAsync(new CloudRole { Name = CloudRoles.GymOwner, NormalizedName = "GYMOWNER" });
+        await _users.AddToRoleAsync(owner, CloudRoles.GymOwner);
 
         var sub = new Subscription
         {
@@ -121,7 +122,7 @@ public class PublicController : ControllerBase
             PlanId = plan.Id,
             StartDate = now,
             EndDate = periodEnd,
-            Status = "PendingPayment",
+            Status = SubscriptionStatus.PendingPayment,
             SubscriptionStatus = SubscriptionStatus.PendingPayment,
             BillingCycle = req.BillingCycle,
             IsActive = false,

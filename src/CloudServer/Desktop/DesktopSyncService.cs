@@ -77,7 +77,7 @@ public sealed class DesktopSyncService(CloudDb db, OfflineReplication replica, D
         finally { await RunLock(run, "pg_advisory_unlock", CancellationToken.None); }
     }
 
-    /// <summary>Fetches the cloud's journal into the incoming queue, then applies the queue in order until a conflict.</summary>
+    /// <summary>Fetches the cloud's journal into the incoming queue, then applies the queue in order up to the first batch that cannot apply.</summary>
     async Task<(bool Complete, ReplicaConflict? Conflict)> Pull(Guid gym, Guid installation, CancellationToken ct)
     {
         var queue = new DesktopSyncQueue(replica);
@@ -90,7 +90,6 @@ public sealed class DesktopSyncService(CloudDb db, OfflineReplication replica, D
         }
         foreach (var incoming in await queue.IncomingBatches(gym, ct))
         {
-            if (incoming.Conflicted) return (false, null);
             var conn = await replica.Connection(ct);
             await using var tx = await conn.BeginTransactionAsync(ct);
             try
@@ -98,13 +97,16 @@ public sealed class DesktopSyncService(CloudDb db, OfflineReplication replica, D
                 // Our own pushed transactions come back acknowledged; everything else is applied as the cloud's.
                 if (!await queue.IsAcknowledged(gym, installation, incoming.Origin, ct))
                     await replica.Apply(gym, installation, incoming.Batch, "cloud", ct, tx, skipUnchanged: true);
-                await using var done = new NpgsqlCommand("UPDATE cloud.\"DesktopIncomingBatches\" SET \"AppliedAt\"=now() WHERE \"GymId\"=@gym AND \"Id\"=@id;UPDATE cloud.\"DesktopReplicaConfig\" SET \"CloudCursor\"=GREATEST(\"CloudCursor\",@cursor) WHERE \"GymId\"=@gym", conn);
+                // A batch held for review applies once the review restored its base; its conflict is then closed.
+                await using var done = new NpgsqlCommand("UPDATE cloud.\"DesktopIncomingBatches\" SET \"AppliedAt\"=now() WHERE \"GymId\"=@gym AND \"Id\"=@id;UPDATE cloud.\"DesktopReplicaConfig\" SET \"CloudCursor\"=GREATEST(\"CloudCursor\",@cursor) WHERE \"GymId\"=@gym;" +
+                    "UPDATE cloud.\"DesktopConflicts\" SET \"ResolvedAt\"=now(),\"Detail\"=\"Detail\"||jsonb_build_object('resolution','applied-after-review') WHERE \"GymId\"=@gym AND \"BatchId\"=@id AND \"ResolvedAt\" IS NULL", conn);
                 done.Parameters.AddWithValue("gym", gym); done.Parameters.AddWithValue("id", incoming.Id); done.Parameters.AddWithValue("cursor", incoming.LastCursor);
                 await done.ExecuteNonQueryAsync(ct);
                 await tx.CommitAsync(ct);
             }
-            catch (Exception e) when (e is ReplicaConflictException || e is OfflineRequestException { Status: 403 or 409 })
+            catch (Exception e) when (e is ReplicaConflictException || e is OfflineRequestException { Status: 403 or 409 } || e is PostgresException { SqlState: "23503" or "23505" or "23514" })
             {
+                // The batch waits for the owner's review (or a reconciliation) instead of failing every round unseen.
                 await tx.RollbackAsync(ct);
                 var conflict = (e as ReplicaConflictException)?.Conflict;
                 await queue.SaveConflict(gym, incoming.Id, new { direction = "pull", batch = incoming.Batch, conflict, error = e.Message }, ct);

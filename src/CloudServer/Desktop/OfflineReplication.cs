@@ -160,7 +160,7 @@ public sealed partial class OfflineReplication
             var result = new List<ReplicaChange>();
             await using var r = await cmd.ExecuteReaderAsync(ct);
             while (await r.ReadAsync(ct)) result.Add(new(r.GetInt64(0),r.GetString(1),r.GetString(2),new(r.GetString(3),Json(r.GetString(4)),r.IsDBNull(5)?null:Json(r.GetString(5)),r.IsDBNull(6)?null:r.GetString(6),r.IsDBNull(7)?null:r.GetString(7))));
-            await tx.CommitAsync(ct); return result;
+            await r.DisposeAsync(); await tx.CommitAsync(ct); return result;
         }
         finally { await tx.DisposeAsync(); }
     }

@@ -142,6 +142,11 @@ public static class CloudServiceExtensions
         services.AddSingleton(LicenseSigner.Load);
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<ISuperAdminService, SuperAdminService>();
+        services.AddScoped<ISuperAdminExtras, SuperAdminExtras>();
+        services.AddScoped<IDiscoveryService, DiscoveryService>();
+        // Payouts are the platform's: a desktop replica of one gym computes none.
+        if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<PayoutSchedulerService>();
         return services;
     }
 

@@ -812,6 +812,44 @@ public partial class SuperAdminService : ISuperAdminService
         return ApiResponse<ActivationCodeDto>.Success(MapCode(c));
     }
 
+    // A fresh rebind code tied to the installation: activating with it moves the same installation row to a new
+    // machine (DeviceService.Activate's rebind case). The installation's current licence tokens stop validating.
+    public async Task<ApiResponse<ActivationCodeDto>> ResetForRebind(Guid installationId)
+    {
+        var inst = await _db.Installations.FirstOrDefaultAsync(i => i.Id == installationId);
+        if (inst == null) return ApiResponse<ActivationCodeDto>.Fail("Installation not found", 404);
+        if (inst.Status == InstallationStatus.Revoked)
+            return ApiResponse<ActivationCodeDto>.Fail("Installation is revoked", 409);
+
+        var code = new ActivationCode
+        {
+            GymId = inst.GymId,
+            BranchId = inst.BranchId,
+            Code = HashHelper.NewActivationCode(),
+            ExpiresAt = DateTime.UtcNow.AddDays(7),
+            AllowRebind = true,
+            UsedByInstallationId = inst.Id,
+            CreatedByUserId = CurrentUser.GetUserId() ?? Guid.Empty
+        };
+        _db.ActivationCodes.Add(code);
+        foreach (var token in await _db.LicenseTokens.Where(t => t.InstallationId == inst.Id && !t.Revoked).ToListAsync())
+        {
+            token.Revoked = true;
+            token.RevokedReason = "Reset for rebind";
+        }
+        _db.LicenseEvents.Add(new LicenseEvent
+        {
+            InstallationId = inst.Id,
+            GymId = inst.GymId,
+            EventType = "rebind.reset",
+            Detail = "code=" + code.Code,
+            ActorUserId = CurrentUser.GetUserId()
+        });
+        await _db.SaveChangesAsync();
+        await _audit.Log("installation.reset_rebind", "installation", inst.Id, null, new { code.Code, code.ExpiresAt }, inst.GymId);
+        return ApiResponse<ActivationCodeDto>.Success(MapCode(code), "Created", 201);
+    }
+
     private static ActivationCodeDto MapCode(ActivationCode c) => new()
     {
         Id = c.Id,

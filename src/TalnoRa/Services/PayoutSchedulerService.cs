@@ -82,8 +82,8 @@ public sealed class PayoutSchedulerService : BackgroundService
             .AsNoTracking()
             .Where(t =>
                 t.GymId != null &&
-                (int)t.Type == (int)CloudWalletTransactionType.Charge &&
-                (int)t.Direction == (int)CloudWalletTransactionDirection.Debit &&
+                (t.Type == WalletTxnType.NetworkAccess || t.Type == WalletTxnType.DayPass) &&
+                t.Direction == WalletTxnDirection.Debit &&
                 t.CreatedAt >= prevMonthStart &&
                 t.CreatedAt < prevMonthEnd)
             .GroupBy(t => t.GymId!.Value)

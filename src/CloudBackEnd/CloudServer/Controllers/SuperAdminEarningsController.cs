@@ -47,8 +47,8 @@ public class SuperAdminEarningsController : ControllerBase
                 .AsNoTracking()
                 .Where(t =>
                     t.GymId != null &&
-                    t.Type == TransactionType.Session &&
-                    t.Direction == TransactionDirection.Debit &&
+                    (t.Type == WalletTxnType.NetworkAccess || t.Type == WalletTxnType.DayPass) &&
+                    t.Direction == WalletTxnDirection.Debit &&
                     t.CreatedAt >= since);
                 
             var agg = await query
@@ -97,8 +97,8 @@ public class SuperAdminEarningsController : ControllerBase
             .AsNoTracking()
             .Where(t =>
                 t.GymId != null &&
-                t.Type == TransactionType.Session &&
-                t.Direction == TransactionDirection.Debit &&
+                (t.Type == WalletTxnType.NetworkAccess || t.Type == WalletTxnType.DayPass) &&
+                t.Direction == WalletTxnDirection.Debit &&
                 t.CreatedAt >= monthStart);
 
         var topGymsAgg = await topGymsQuery
@@ -250,8 +250,8 @@ public class SuperAdminEarningsController : ControllerBase
         var rows = await _db.WalletTransactions.AsNoTracking()
             .Where(t =>
                 t.GymId != null &&
-                t.Type == TransactionType.Session &&
-                t.Direction == TransactionDirection.Debit &&
+                (t.Type == WalletTxnType.NetworkAccess || t.Type == WalletTxnType.DayPass) &&
+                t.Direction == WalletTxnDirection.Debit &&
                 t.CreatedAt >= prevMonthStart && t.CreatedAt < prevMonthEnd)
             .GroupBy(t => t.GymId!.Value)
             .Select(g => new { GymId = g.Key, Credits = g.Sum(t => t.Credits), Entries = g.Count() })
@@ -315,8 +315,8 @@ public class SuperAdminEarningsController : ControllerBase
             .AsNoTracking()
             .Where(t =>
                 t.GymId == gymId &&
-                t.Type == TransactionType.Session &&
-                t.Direction == TransactionDirection.Debit &&
+                (t.Type == WalletTxnType.NetworkAccess || t.Type == WalletTxnType.DayPass) &&
+                t.Direction == WalletTxnDirection.Debit &&
                 t.CreatedAt >= monthStart)
             .GroupBy(_ => 1)
             .Select(g => new { Credits = g.Sum(t => t.Credits), Entries = g.Count() })
