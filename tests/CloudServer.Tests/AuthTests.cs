@@ -82,4 +82,19 @@ public class AuthTests : IClassFixture<ProgramFixture>
         Assert.Equal(HttpStatusCode.BadRequest, noFactor.StatusCode);
         Assert.Contains("رمز تطبيق التحقق", await noFactor.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task TenantRoutesAdmitOnlyTheGymScope()
+    {
+        var admin = await _program.SuperAdmin();
+        await admin.ProvisionGym("Scope Gym", "scope-owner@gym.test", "Owner!2026pass");
+        var owner = _program.Client.WithToken(await _program.Client.SignIn("scope-owner@gym.test", "Owner!2026pass"));
+        var route = $"/cloud-api/tenant/objects/member-photo/{Guid.NewGuid()}";
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _program.Client.GetAsync(route)).StatusCode);
+        var wrongScope = await admin.GetAsync(route);
+        Assert.Equal(HttpStatusCode.Forbidden, wrongScope.StatusCode);
+        Assert.Contains("wrong scope", await wrongScope.Content.ReadAsStringAsync());
+        Assert.DoesNotContain((await owner.GetAsync(route)).StatusCode, new[] { HttpStatusCode.Unauthorized, HttpStatusCode.Forbidden });
+    }
 }
