@@ -9,7 +9,7 @@ namespace CloudServer.Desktop;
 public sealed partial class OfflineReplication
 {
     /// <summary>The gym-scoped tables a desktop replica keeps; each one is captured into the journal on every instance.</summary>
-    public static readonly string[] Tables =
+    private static readonly string[] Tables =
     [
         "GymBranches", "TenantSettings", "TenantInventoryConfigs", "TenantPlans", "TenantGymMembers", "TenantMemberships",
         "TenantMembershipAccessBranches", "TenantTrainers", "TenantTrainingPackages", "TenantTrainingSessions", "TenantWorkoutPrograms",

@@ -3,8 +3,8 @@ namespace CloudServer.Desktop;
 /// <summary>The bounds every replica payload keeps, and the identity hash of a whole transaction.</summary>
 public sealed class ReplicaTransfers
 {
-    public const int MaxRows = 1_000_000;
-    public const int MaxRowBytes = 1 << 20;
+    const int MaxRows = 1_000_000;
+    const int MaxRowBytes = 1 << 20;
 
     public static void CheckBounds(IReadOnlyCollection<ReplicaRow> rows)
     {
