@@ -98,6 +98,6 @@ public sealed class TenantAcceptanceController : TenantBaseController
     }
 }
 
-public record AcceptanceDto(Guid RequestId, [property: Required] string Scenario,
-    [property: Required] string Outcome, [property: Range(1, 86400)] int DurationSeconds,
-    [property: MaxLength(2000)] string? Notes);
+public record AcceptanceDto(Guid RequestId, [Required] string Scenario,
+    [Required] string Outcome, [Range(1, 86400)] int DurationSeconds,
+    [MaxLength(2000)] string? Notes);

@@ -1,5 +1,4 @@
 using CloudServer.Data;
-using CloudServer.DTOs;
 using CloudServer.Filters;
 using CloudServer.Models.Entities;
 using CloudServer.Services;
