@@ -3,6 +3,7 @@ using CloudServer.Models.Entities;
 using Microsoft.EntityFrameworkCore;
 using Stripe;
 using Stripe.Checkout;
+using Invoice = CloudServer.Models.Entities.Invoice;
 
 namespace CloudServer.Services
 {
@@ -12,6 +13,7 @@ namespace CloudServer.Services
         private readonly IAuditService _audit;
         private readonly string _secretKey;
         private readonly string? _webhookSecret;
+        private readonly string? _apiBase;
         private readonly ILogger<StripeService> _log;
 
         public StripeService(
@@ -30,6 +32,8 @@ namespace CloudServer.Services
                         ?? string.Empty;
             _webhookSecret = Environment.GetEnvironmentVariable("STRIPE_WEBHOOK_SECRET")
                         ?? cfg["Stripe:WebhookSecret"];
+            // Where Stripe.net sends its calls when not api.stripe.com (the stand-in in stubs/).
+            _apiBase = cfg["Stripe:ApiBase"];
         }
 
         /// <summary>
@@ -92,7 +96,7 @@ namespace CloudServer.Services
 
             var options = new SessionCreateOptions
             {
-                PaymentMethodTypes = new List<string> { "card" },
+                AllowedPaymentMethodTypes = new List<string> { "card" },
                 LineItems = new List<SessionLineItemOptions>
                 {
                     new()
@@ -122,7 +126,7 @@ namespace CloudServer.Services
                 },
             };
 
-            var svc     = new SessionService();
+            var svc     = new SessionService(string.IsNullOrWhiteSpace(_apiBase) ? null : new StripeClient(_secretKey, apiBase: _apiBase));
             var session = await svc.CreateAsync(options);
 
             invoice.StripeSessionId = session.Id;

@@ -145,6 +145,9 @@ public static class CloudServiceExtensions
         services.AddScoped<ISuperAdminService, SuperAdminService>();
         services.AddScoped<ISuperAdminExtras, SuperAdminExtras>();
         services.AddScoped<IDiscoveryService, DiscoveryService>();
+        services.AddScoped<IGymOwnerService, GymOwnerService>();
+        services.AddScoped<IGymOwnerExtras, GymOwnerExtras>();
+        services.AddScoped<IStripeService, StripeService>();
         // Payouts are the platform's: a desktop replica of one gym computes none.
         if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<PayoutSchedulerService>();
         return services;

@@ -150,7 +150,11 @@ public class DiscoveryService : IDiscoveryService
         return ApiResponse<List<GymReviewDto>>.Success(reviews);
     }
 
-    public async Task<ApiResponse<GymProfileDto>> UpdateProfile(Guid gymId, GymProfileWriteDto dto, CancellationToken ct)
+    public Task<ApiResponse<GymProfileDto>> UpdateProfile(Guid gymId, GymProfileWriteDto dto, CancellationToken ct) =>
+        UpdateOwnerProfile(gymId, dto, ct);
+
+    /// <summary>The owner's write leaves the listing as it is: that stays the super admin's call.</summary>
+    public async Task<ApiResponse<GymProfileDto>> UpdateOwnerProfile(Guid gymId, GymOwnerProfileWriteDto dto, CancellationToken ct)
     {
         if (dto.Latitude.HasValue != dto.Longitude.HasValue)
             return ApiResponse<GymProfileDto>.Fail("Latitude and Longitude go together");
@@ -166,7 +170,7 @@ public class DiscoveryService : IDiscoveryService
         gym.CoverPhotoUrl = dto.CoverPhotoUrl;
         gym.ShortDescriptionAr = dto.ShortDescriptionAr;
         gym.ShortDescriptionEn = dto.ShortDescriptionEn;
-        gym.IsPubliclyListed = dto.IsPubliclyListed;
+        if (dto is GymProfileWriteDto full) gym.IsPubliclyListed = full.IsPubliclyListed;
         gym.UpdatedAt = DateTime.UtcNow;
         await _db.SaveChangesAsync(ct);
         await _audit.Log("gym.profile.update", "gym", gymId, null, dto, gymId);

@@ -15,6 +15,7 @@ public interface IDiscoveryService
 
     Task<ApiResponse<GymProfileDto>> GetProfileForAdmin(Guid gymId, CancellationToken ct);
     Task<ApiResponse<GymProfileDto>> UpdateProfile(Guid gymId, GymProfileWriteDto dto, CancellationToken ct);
+    Task<ApiResponse<GymProfileDto>> UpdateOwnerProfile(Guid gymId, GymOwnerProfileWriteDto dto, CancellationToken ct);
     Task<ApiResponse<GymPhotoDto>> AddPhoto(Guid gymId, GymPhotoWriteDto dto, CancellationToken ct);
     Task<ApiResponse<bool>> DeletePhoto(Guid gymId, Guid photoId, CancellationToken ct);
     Task<ApiResponse<List<GymHoursWriteDto>>> ReplaceHours(Guid gymId, List<GymHoursWriteDto> hours, CancellationToken ct);

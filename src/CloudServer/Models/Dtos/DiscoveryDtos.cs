@@ -3,8 +3,8 @@ using CloudServer.Models.Entities;
 
 namespace CloudServer.Models.Dtos;
 
-/// <summary>A gym's public discovery profile as the super admin writes it (the whole profile each time).</summary>
-public class GymProfileWriteDto
+/// <summary>A gym's public discovery profile as its owner writes it (the whole profile each time).</summary>
+public class GymOwnerProfileWriteDto
 {
     [Range(-90, 90)] public double? Latitude { get; set; }
     [Range(-180, 180)] public double? Longitude { get; set; }
@@ -15,6 +15,11 @@ public class GymProfileWriteDto
     [MaxLength(1024), Url] public string? CoverPhotoUrl { get; set; }
     public string? ShortDescriptionAr { get; set; }
     public string? ShortDescriptionEn { get; set; }
+}
+
+/// <summary>The profile as the super admin writes it: the owner's fields and whether the gym is listed.</summary>
+public class GymProfileWriteDto : GymOwnerProfileWriteDto
+{
     public bool IsPubliclyListed { get; set; } = true;
 }
 
