@@ -6,10 +6,10 @@ public record RecordPaymentDto(
     Guid MemberId,
     Guid? MembershipId,
     decimal Amount,
-    [property: RegularExpression("^[A-Za-z]{3}$")] string Currency,
-    [property: MaxLength(32)] string Method,
-    [property: MaxLength(200)] string? Reference,
-    [property: MaxLength(4000)] string? Notes,
+    [param: RegularExpression("^[A-Za-z]{3}$")] string? Currency,
+    [param: MaxLength(32)] string? Method,
+    [param: MaxLength(200)] string? Reference,
+    [param: MaxLength(4000)] string? Notes,
     DateTime? PaidAt,
-    [property: MinLength(8), MaxLength(96)] string? IdempotencyKey = null
+    [param: MinLength(8), MaxLength(96)] string? IdempotencyKey = null
 );

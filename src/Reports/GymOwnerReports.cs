@@ -4,7 +4,6 @@ using CloudServer.Data;
 using CloudServer.Filters;
 using CloudServer.Helpers;
 using CloudServer.Models.Entities;
-using CloudServer.Models.Requests;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -42,7 +41,7 @@ public class TenantReportsController(CloudDb db):TenantBaseController(db)
        .SumAsync(x=>x.Amount);
       refunds=refundsTotal;
       revenue=receipts+sales-refunds;
-      expenses=await Db.TenantExpenses.Where(x=>x.GymId==gym&&!x.IsDeleted&&x.Currency=="IQD"&&x.ApprovalStatus==ExpenseApprovalStatus.Approved&&x.Date>=DateTime.SpecifyKind(new DateTime(todayLocal.Year,todayLocal.Month,1),DateTimeKind.Utc)&&x.Date<DateTime.SpecifyKind(new DateTime(todayLocal.Year,todayLocal.Month,1).AddMonths(1),DateTimeKind.Utc)).SumAsync(x=>x.Amount);
+      expenses=await Db.TenantExpenses.Where(x=>x.GymId==gym&&!x.IsDeleted&&x.Currency=="IQD"&&x.ApprovalStatus==1&&x.Date>=DateTime.SpecifyKind(new DateTime(todayLocal.Year,todayLocal.Month,1),DateTimeKind.Utc)&&x.Date<DateTime.SpecifyKind(new DateTime(todayLocal.Year,todayLocal.Month,1).AddMonths(1),DateTimeKind.Utc)).SumAsync(x=>x.Amount);
      }
      var totalMembers=await members.CountAsync();var activeMembers=await memberships.CountAsync(m=>m.Status=="Active"&&m.StartDate<=now&&m.EndDate>=now);var expiredCount=await expired.CountAsync();var expiring=await expired.CountAsync(m=>m.EndDate>=now.AddDays(-7));var todayAttendance=await Db.TenantAttendanceLogs.CountAsync(a=>a.GymId==gym&&!a.IsDeleted&&a.CheckedInAt>=dayStart&&a.CheckedInAt<dayEnd);
      decimal? net=revenue is null||expenses is null?null:revenue-expenses; var newMembers=await members.CountAsync(m=>m.CreatedAt>=monthStart);var newSubs=await memberships.CountAsync(m=>m.CreatedAt>=monthStart);
@@ -56,16 +55,16 @@ public class TenantReportsController(CloudDb db):TenantBaseController(db)
     [HttpGet("attendance")][HttpGet("peak-hours")]public async Task<IActionResult> Attendance([FromQuery]DateTime? from,[FromQuery]DateTime? to)
     {var zone=await Zone();var today=TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow,zone).Date;var f=(from ?? today.AddDays(-7)).Date;var t=(to ?? today).Date;if(!ValidRange(f,t))return InvalidRange();var start=Boundary(f,zone);var end=Boundary(t.AddDays(1),zone);var zoneId=zone.Id;var q=Db.TenantAttendanceLogs.AsNoTracking().Where(a=>a.GymId==GymId&&!a.IsDeleted&&a.CheckedInAt>=start&&a.CheckedInAt<end);if(Request.Path.Value!.EndsWith("peak-hours"))return Ok(await q.GroupBy(a=>TimeZoneInfo.ConvertTimeBySystemTimeZoneId(a.CheckedInAt,zoneId).Hour).OrderBy(g=>g.Key).Select(g=>new{Hour=g.Key,Count=g.Count()}).ToListAsync());var daily=await q.GroupBy(a=>TimeZoneInfo.ConvertTimeBySystemTimeZoneId(a.CheckedInAt,zoneId).Date).OrderBy(g=>g.Key).Select(g=>new{Day=g.Key,CheckIns=g.Count(),UniqueMembers=g.Select(a=>a.MemberId).Distinct().Count()}).ToListAsync();return Ok(daily.Select(g=>new{date=g.Day.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),checkIns=g.CheckIns,unknown=(int?)null,schedulePresenceVerified=false,uniqueMembers=g.UniqueMembers}));}
     [HttpGet("expiring-memberships")][HttpGet("expired-memberships")][HttpGet("expiring-memberships/search")][HttpGet("expired-memberships/search")]public async Task<IActionResult> Expiring([FromQuery]int withinDays=7,[FromQuery]string? search=null,[FromQuery]int take=30,[FromQuery]int skip=0)
-    {var gym=GymId;var now=DateTime.UtcNow;var limit=now.AddDays(Math.Clamp(withinDays,0,365));var term=search?.Trim();var expiredOnly=Request.Path.Value?.Contains("expired",StringComparison.OrdinalIgnoreCase)==true && Request.Path.Value?.Contains("expiring",StringComparison.OrdinalIgnoreCase)==false;var financialDetails=TenantAccessPolicy.CanViewFinance(User);var rows=Db.TenantMemberships.AsNoTracking().Join(Db.TenantMembers.AsNoTracking(),a=>a.MemberId,c=>c.Id,(a,c)=>new{a,c});rows=rows.Where(x=>x.a.GymId==gym&&!x.a.IsDeleted&&!x.a.IsCancelled&&!x.c.IsDeleted);
+    {var gym=GymId;var now=DateTime.UtcNow;var limit=now.AddDays(Math.Clamp(withinDays,0,365));var term=search?.Trim();var expiredOnly=Request.Path.Value?.Contains("expired",StringComparison.OrdinalIgnoreCase)==true && Request.Path.Value?.Contains("expiring",StringComparison.OrdinalIgnoreCase)==false;var financialDetails=TenantAccessPolicy.CanViewFinance(User);var rows=Db.TenantMemberships.AsNoTracking().Join(Db.TenantMembers.AsNoTracking(),a=>a.MemberId,c=>c.Id,(a,c)=>new{a,c});rows=rows.Where(x=>x.a.GymId==gym&&!x.a.IsDeleted&&!x.c.IsDeleted);
      rows=rows.Where(x=>(x.a.Status=="Active"||x.a.Status=="Expired")&&x.a.Status!="Cancelled"&&x.a.Status!="Suspended"&&x.a.StartDate<=now&&x.a.StartDate.Date>=now.AddDays(-30).Date);
      if(expiredOnly)rows=rows.Where(x=>x.a.EndDate<now);else rows=rows.Where(x=>x.a.EndDate<=limit&&x.a.EndDate>=now.AddDays(-30));
-     if(!string.IsNullOrEmpty(term))rows=rows.Where(x=>EF.Functions.ILike(Db.Users.Where(u=>u.Id==x.a.UserId).Select(u=>u.FullName).FirstOrDefault()??"","%"+term+"%")||(x.c.Phone!=null&&x.c.Phone.Contains(term)));
-     if(financialDetails)rows=rows.Where(x=>Db.TenantPayments.Any(p=>p.MembershipId==x.a.Id&&!p.IsDeleted&&p.Currency=="IQD")||Db.TenantPaymentPlans.Any(p=>p.MembershipId==x.a.Id&&!p.IsDeleted&&p.Currency=="IQD"));
+     if(!string.IsNullOrEmpty(term))rows=rows.Where(x=>EF.Functions.ILike(x.c.FullName,"%"+term+"%")||(x.c.PhoneNumber!=null&&x.c.PhoneNumber.Contains(term)));
+     if(financialDetails)rows=rows.Where(x=>Db.TenantPayments.Any(p=>p.MembershipId==x.a.Id&&!p.IsDeleted&&p.Currency=="IQD")||x.a.Currency=="IQD");
      var query=rows.Distinct().Select(x=>new{
-       MembershipId=x.a.Id,MemberId=x.a.MemberId,UserId=x.a.UserId,
-       UserFullName=Db.Users.Where(u=>u.Id==x.a.UserId).Select(u=>u.FullName).FirstOrDefault(),
-       MemberFullName=x.c.FullName,x.c.Phone,PlanName=x.a.PlanName,x.a.EndDate,
-       AmountDue=financialDetails?(decimal?)(Db.TenantPaymentPlans.Where(p=>p.MembershipId==x.a.Id&&!p.IsDeleted&&p.Currency=="IQD").Sum(p=>(decimal?)p.AmountDue)??0)-(decimal?)(Db.TenantPayments.Where(p=>p.MembershipId==x.a.Id&&!p.IsDeleted&&p.Currency=="IQD").Sum(p=>(decimal?)p.Amount)??0):(decimal?)null,
+       MembershipId=x.a.Id,MemberId=x.a.MemberId,UserId=(Guid?)null,
+       UserFullName=x.c.FullName,
+       MemberFullName=x.c.FullName,Phone=x.c.PhoneNumber,PlanName=Db.TenantPlans.Where(p=>p.Id==x.a.PlanId).Select(p=>p.Name).FirstOrDefault(),x.a.EndDate,
+       AmountDue=financialDetails?(decimal?)(x.a.Currency=="IQD"?x.a.TotalAmount:0)-(decimal?)(Db.TenantPayments.Where(p=>p.MembershipId==x.a.Id&&!p.IsDeleted&&p.Currency=="IQD").Sum(p=>(decimal?)p.Amount)??0):(decimal?)null,
        PriorityTier=expiredOnly?3:(x.a.EndDate<=now.AddDays(3))?1:(x.a.EndDate<=now.AddDays(7))?2:3
      }).OrderBy(x=>x.PriorityTier).ThenBy(x=>x.EndDate).Select(x=>new{x.MembershipId,x.MemberId,x.UserId,x.UserFullName,x.MemberFullName,x.Phone,x.PlanName,x.EndDate,x.AmountDue});
      var total=await query.CountAsync();

@@ -1,4 +1,4 @@
-using CloudServer.Data.Entities;
+using CloudServer.Models.Entities;
 using CloudServer.Filters;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

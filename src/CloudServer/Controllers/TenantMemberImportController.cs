@@ -56,7 +56,7 @@ public sealed class TenantMemberImportController : TenantBaseController
 		var branch = Branch(req);
 		if (branch.HasValue && !await Db.GymBranches.AnyAsync(b => b.Id == branch && b.GymId == GymId && b.IsActive && !b.IsDeleted))
 			return (new(), "اختر فرعًا نشطًا تابعًا للصالة");
-		var limit = await Db.Gyms.Where(g => g.Id == GymId && !g.IsDeleted).Select(g => g.ActivePlan == null ? 0 : g.ActivePlan.MaxMembers).SingleOrDefaultAsync();
+		var limit = await Db.Gyms.Where(g => g.Id == GymId && !g.IsDeleted).Select(g => (int?)(g.ActivePlan == null ? 0 : g.ActivePlan.MaxMembers)).SingleOrDefaultAsync();
 		if (!limit.HasValue) return (new(), "الصالة غير موجودة");
 		var q = Db.TenantMembers.IgnoreQueryFilters().Where(m => m.GymId == GymId && !m.IsDeleted);
 		if (limit > 0 && await q.CountAsync() + req.Rows.Count > limit) return (new(), "عدد أعضاء الدفعة يتجاوز حد ترخيص الصالة");

@@ -145,6 +145,8 @@ public static class CloudServiceExtensions
         services.AddScoped<ISuperAdminService, SuperAdminService>();
         services.AddScoped<ISuperAdminExtras, SuperAdminExtras>();
         services.AddScoped<IDiscoveryService, DiscoveryService>();
+        services.AddScoped<ITenantPaymentService, TenantPaymentService>();
+        services.AddHostedService<MembershipExpiryService>();
         // Payouts are the platform's: a desktop replica of one gym computes none.
         if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<PayoutSchedulerService>();
         return services;

@@ -8,12 +8,8 @@ namespace CloudServer.Services;
 public interface ITenantPaymentService
 {
     Task<PaymentOutcome> RecordAsync(Guid gymId, TenantRecordPaymentDto dto);
+    Task ReverseAsync(Guid gymId, Guid paymentId, RevertSource source);
 }
-
-public record PaymentOutcome(
-    PaymentOutcomeStatus Status,
-    string Message,
-    long? PaymentId = null);
 
 public enum PaymentOutcomeStatus
 {

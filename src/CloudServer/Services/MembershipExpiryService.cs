@@ -42,7 +42,7 @@ public sealed partial class MembershipExpiryService : BackgroundService
         var expiringGyms = await db.TenantMemberships.Where(m => !m.IsDeleted && m.Status == "Active" && m.EndDate < now).Select(m => m.GymId).Distinct().OrderBy(g => g).ToListAsync(ct);
         foreach (var gym in expiringGyms)
         {
-            await using var replicaLock = await TenantReplicaLock.Acquire(db, gym, ct, allowDegrade: false);
+            await using var replicaLock = await TenantReplicaLock.Acquire(db, gym, ct, allowReconciliation: false);
             if (desktop is not null && !desktop.Status(DateTime.UtcNow).CanWrite) break;
             await using var tx = await db.Database.BeginTransactionAsync(ct);
             await RunGymAsync(db, gym, now, ct);

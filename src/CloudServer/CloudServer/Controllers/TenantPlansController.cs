@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using CloudServer.Data;
 using CloudServer.Models.Entities;
+using CloudServer.Models.DTOs;
 using CloudServer.Filters;
 using CloudServer.Services;
 using System.ComponentModel.DataAnnotations;
