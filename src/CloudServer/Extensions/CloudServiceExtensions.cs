@@ -148,6 +148,8 @@ public static class CloudServiceExtensions
         services.AddScoped<IGymOwnerService, GymOwnerService>();
         services.AddScoped<IGymOwnerExtras, GymOwnerExtras>();
         services.AddScoped<IStripeService, StripeService>();
+        services.AddScoped<ITenantPaymentService, TenantPaymentService>();
+        services.AddHostedService<MembershipExpiryService>();
         // Payouts are the platform's: a desktop replica of one gym computes none.
         if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<PayoutSchedulerService>();
         return services;
