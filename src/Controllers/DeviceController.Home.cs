@@ -182,14 +182,15 @@ public partial class DeviceController
         // Debit via wallet service
         var debit = await _wallet.ApplyTransaction(
             memberId: member.Id,
+            homeGymId: member.GymId,
             gymId: gymId,
             type: WalletTxnType.HomeAccess,
             direction: WalletTxnDirection.Debit,
             credits: totalCost,
             idempotencyKey: req.IdempotencyKey,
-            descriptionAr: "دخول النادي (كريدت)",
-            descriptionEn: "Gym home access (credits)",
-            cancellationToken: ct);
+            noteAr: "دخول النادي (كريدت)",
+            noteEn: "Gym home access (credits)",
+            ct: ct);
 
         if (!debit.IsSuccess)
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
@@ -59,5 +60,41 @@ public static class Api
         })).ReadData();
         return (result.GetProperty("gym").GetProperty("id").GetGuid(), result.GetProperty("owner").GetProperty("id").GetGuid(),
             result.GetProperty("subscription").GetProperty("id").GetGuid());
+    }
+}
+
+/// <summary>The stand-ins of the outside hosts (stubs/, built with the tests), started as a process on a free loopback port.</summary>
+public sealed class Stubs : IAsyncDisposable
+{
+    private readonly Process _process;
+    public Uri BaseAddress { get; }
+    public string Url => BaseAddress.ToString().TrimEnd('/');
+
+    private Stubs(Process process, Uri baseAddress) => (_process, BaseAddress) = (process, baseAddress);
+
+    public static async Task<Stubs> Start(IDictionary<string, string> environment)
+    {
+        var program = new DirectoryInfo(ProgramFixture.ProgramDirectory); // <root>/src/bin/<Configuration>/net10.0
+        var directory = Path.Combine(program.Parent!.Parent!.Parent!.Parent!.FullName, "stubs", "bin", program.Parent.Name, "net10.0");
+        var info = new ProcessStartInfo("dotnet", Path.Combine(directory, "Stubs.dll")) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
+        var baseAddress = new Uri($"http://127.0.0.1:{ProgramFixture.FreePort()}");
+        info.Environment["ASPNETCORE_URLS"] = baseAddress.ToString();
+        foreach (var (key, value) in environment) info.Environment[key] = value;
+        var stubs = new Stubs(Process.Start(info)!, baseAddress);
+        stubs._process.BeginOutputReadLine();
+        stubs._process.BeginErrorReadLine();
+        using var client = new HttpClient { BaseAddress = baseAddress };
+        for (var deadline = DateTime.UtcNow.AddMinutes(1); DateTime.UtcNow < deadline; await Task.Delay(200))
+        {
+            if (stubs._process.HasExited) throw new InvalidOperationException("The stubs stopped at start");
+            try { await client.GetAsync("/"); return stubs; } catch (HttpRequestException) { }
+        }
+        throw new TimeoutException("The stubs did not start");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (!_process.HasExited) _process.Kill(entireProcessTree: true);
+        await _process.WaitForExitAsync();
     }
 }

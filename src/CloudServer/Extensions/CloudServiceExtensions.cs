@@ -145,6 +145,10 @@ public static class CloudServiceExtensions
         services.AddScoped<ISuperAdminService, SuperAdminService>();
         services.AddScoped<ISuperAdminExtras, SuperAdminExtras>();
         services.AddScoped<IDiscoveryService, DiscoveryService>();
+        services.AddScoped<IDeviceService, DeviceService>();
+        services.AddScoped<IWalletService, WalletService>();
+        services.AddScoped<ICreditEngineService, CreditEngineService>();
+        services.AddScoped<INetworkAccessService, NetworkAccessService>();
         // Payouts are the platform's: a desktop replica of one gym computes none.
         if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<PayoutSchedulerService>();
         return services;

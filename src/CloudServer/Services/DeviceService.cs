@@ -223,7 +223,7 @@ public partial class DeviceService : IDeviceService
             });
             outcome = "valid";
         }
-        else if (inst.ExpiresAt < DateTime.UtcNow)
+        if (outcome == "valid" && inst.ExpiresAt < DateTime.UtcNow)
         {
             var graceEnd = inst.ExpiresAt.AddDays(14);
             graceEnds = graceEnd;

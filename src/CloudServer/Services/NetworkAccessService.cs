@@ -192,10 +192,10 @@ public class NetworkAccessService : INetworkAccessService
             direction: WalletTxnDirection.Debit,
             credits: price,
             idempotencyKey: req.IdempotencyKey,
-            hostGymId: req.HostGymId,
-            referenceType: $"netaccess:{installationId}:{req.HostGymId}",
-            descriptionAr: "دخول شبكة cGym",
-            descriptionEn: "cGym network entry",
+            gymId: req.HostGymId,
+            reference: $"netaccess:{installationId}:{req.HostGymId}",
+            noteAr: "دخول شبكة cGym",
+            noteEn: "cGym network entry",
             ct: ct);
 
         if (!debit.IsSuccess)

@@ -1,4 +1,3 @@
-using CloudServer.Common;
 using CloudServer.Data;
 using CloudServer.Models;
 using CloudServer.Models.Common;
@@ -338,7 +337,7 @@ public class WalletService : IWalletService
             noteEn: "Package purchase",
             ct: ct);
 
-        if (!txnResult.is_success)
+        if (!txnResult.IsSuccess)
         {
             purchase.Status = PurchaseStatus.Failed;
             purchase.FailureReason = txnResult.Message;
@@ -348,7 +347,7 @@ public class WalletService : IWalletService
 
         purchase.Status = PurchaseStatus.Completed;
         purchase.CompletedAt = DateTime.UtcNow;
-        purchase.WalletTransactionId = txnResult.data!.Id;
+        purchase.WalletTransactionId = txnResult.Data!.Id;
         await _db.SaveChangesAsync(ct);
 
         return ApiResponse<CreditPurchaseDto>.Success(MapPurchase(purchase, pkg), "Purchase completed", 201);
@@ -370,14 +369,14 @@ public class WalletService : IWalletService
         var debitResult = await ApplyTransaction(
             memberId, homeGymId,
             WalletTxnType.DayPass, WalletTxnDirection.Debit,
-            pricing.DayPassCredits, key,
+            pricing.DayPassCredits ?? 0, key,
             gymId: gymId,
             reference: $"day|{gymId}",
             noteAr: "تذكرة يوم",
             noteEn: "Day pass",
             ct: ct);
 
-        if (!debitResult.is_success)
+        if (!debitResult.IsSuccess)
             return ApiResponse<DayPassDto>.Fail(debitResult.Message ?? "Debit failed",
                 debitResult.Message?.Contains("Insufficient") == true ? 409 : 400);
 
@@ -385,8 +384,8 @@ public class WalletService : IWalletService
         {
             MemberId = memberId,
             GymId = gymId,
-            WalletTransactionId = debitResult.data!.Id,
-            CreditsCharged = pricing.DayPassCredits,
+            WalletTransactionId = debitResult.Data!.Id,
+            CreditsCharged = pricing.DayPassCredits ?? 0,
             PurchasedAt = DateTime.UtcNow,
             ValidFromUtc = DateTime.UtcNow,
             ValidUntilUtc = DateTime.UtcNow.AddHours(pricing.DayPassValidHours),
