@@ -4,5 +4,6 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
 StripeStub.Map(app);
+GymServerStub.Map(app);
 
 app.Run(app.Configuration["urls"] ?? "http://127.0.0.1:5080");
