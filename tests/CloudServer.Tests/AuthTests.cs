@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace CloudServer.Tests;
@@ -96,5 +97,28 @@ public class AuthTests : IClassFixture<ProgramFixture>
         Assert.Equal(HttpStatusCode.Forbidden, wrongScope.StatusCode);
         Assert.Contains("wrong scope", await wrongScope.Content.ReadAsStringAsync());
         Assert.DoesNotContain((await owner.GetAsync(route)).StatusCode, new[] { HttpStatusCode.Unauthorized, HttpStatusCode.Forbidden });
+    }
+
+    [Fact]
+    public async Task ALapsedSubscriptionLeavesTheGymReadOnlyExceptForItsBillingRoutes()
+    {
+        var admin = await _program.SuperAdmin();
+        var (gymId, _, subscriptionId) = await admin.ProvisionGym("Lapsed Gym", "lapsed-owner@gym.test", "Owner!2026pass");
+        var owner = _program.Client.WithToken(await _program.Client.SignIn("lapsed-owner@gym.test", "Owner!2026pass"));
+        using (var db = _program.Database.Context()) // the year passes
+        {
+            var subscription = await db.Subscriptions.SingleAsync(s => s.Id == subscriptionId);
+            subscription.EndsAt = DateTime.UtcNow.AddDays(-1);
+            await db.SaveChangesAsync();
+        }
+
+        Assert.DoesNotContain((await owner.GetAsync($"/cloud-api/tenant/objects/member-photo/{Guid.NewGuid()}")).StatusCode, new[] { HttpStatusCode.Forbidden, (HttpStatusCode)423 });
+        var write = await owner.PostAsJsonAsync("/cloud-api/tenant/object-owners", new { kind = "member-photo", id = Guid.NewGuid() });
+        Assert.Equal((HttpStatusCode)423, write.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/cloud-api/owner/subscription")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/cloud-api/owner/invoices")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/cloud-api/owner/dashboard")).StatusCode);
+        // A write marked AllowExpiredSubscription still passes the guard (Stripe is not configured here: 503).
+        Assert.NotEqual((HttpStatusCode)423, (await owner.PostAsJsonAsync("/cloud-api/owner/billing/checkout", new { subscriptionId, successUrl = "https://x.test/ok", cancelUrl = "https://x.test/no" })).StatusCode);
     }
 }
