@@ -42,25 +42,6 @@ public static class Api
         return JsonDocument.Parse(body).RootElement.GetProperty("data").Clone();
     }
 
-    /// <summary>The stand-ins of the outside hosts (stubs/, built with the tests) started on a free loopback port.</summary>
-    public static async Task<(Process Process, Uri Address)> StartStubs()
-    {
-        var address = new Uri($"http://127.0.0.1:{ProgramFixture.FreePort()}");
-        var program = new DirectoryInfo(ProgramFixture.ProgramDirectory); // <root>/src/bin/<Configuration>/net10.0
-        var dll = Path.Combine(program.Parent!.Parent!.Parent!.Parent!.FullName, "stubs", "bin", program.Parent.Name, "net10.0", "Stubs.dll");
-        var info = new ProcessStartInfo("dotnet", [dll, "--urls", address.ToString()]);
-        info.Environment["Logging__LogLevel__Default"] = "Warning";
-        var process = Process.Start(info)!;
-        using var client = new HttpClient { BaseAddress = address };
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(200))
-        {
-            if (process.HasExited) throw new InvalidOperationException("The stand-ins stopped at start: " + dll);
-            try { await client.GetAsync("/"); return (process, address); } catch (HttpRequestException) { }
-        }
-        process.Kill(entireProcessTree: true);
-        throw new TimeoutException("The stand-ins did not answer at " + address);
-    }
-
     /// <summary>
     /// A gym the super admin provisions in one call: the gym, its main branch, its owner (role GymOwner) and an
     /// active subscription on the plan with that code, ending a year on.
