@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CloudServer.Data;
 using CloudServer.Models;
-using CloudServer.Security;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

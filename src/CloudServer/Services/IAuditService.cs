@@ -4,5 +4,5 @@ public interface IAuditService
 {
     Task Log(string action, string? target = null, Guid? targetId = null,
         object? before = null, object? after = null,
-        Guid? gymIdOverride = null, Guid? branchIdOverride = null);
+        Guid? gymId = null, Guid? branchIdOverride = null);
 }
