@@ -1,4 +1,3 @@
-using CloudServer.Models.Support;
 using CloudServer.Services;
 using System.ComponentModel.DataAnnotations;
 

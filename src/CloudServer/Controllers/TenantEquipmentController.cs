@@ -5,7 +5,6 @@ using CloudServer.Data;
 using CloudServer.Filters;
 using CloudServer.Helpers;
 using CloudServer.Models.Entities;
-using CloudServer.Models.Requests;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -119,7 +118,7 @@ public sealed class TenantEquipmentController(CloudDb db, IAuditService audit) :
         var evt = new TenantMaintenanceEvent { Id = dto.RequestId, GymId = GymId, EquipmentId = id, Notes = dto.Notes.Trim(), ResultStatus = dto.ResultStatus, Cost = dto.Cost, NextServiceAt = dto.NextServiceAt, OperatorId = CurrentUser.GetUserId()!.Value, RequestHash = hash };
         if (dto.Cost > 0)
         {
-            var expense = new TenantExpense { GymId = GymId, BranchId = asset.BranchId, Amount = dto.Cost, Date = DateTime.UtcNow.Date, Description = "صيانة: " + asset.Name, Notes = "مرجع الصيانة " + evt.Id, ReferenceNumber = "MAINT-" + evt.Id.ToString("N")[..12], PaymentMethod = PaymentMethod.Cash, CreatedById = evt.OperatorId };
+            var expense = new TenantExpense { GymId = GymId, BranchId = asset.BranchId, Amount = dto.Cost, Date = DateTime.UtcNow.Date, Description = "صيانة: " + asset.Name, Notes = "مرجع الصيانة " + evt.Id, ReferenceNumber = "MAINT-" + evt.Id.ToString("N")[..12], PaymentMethod = TenantPaymentMethod.Cash, CreatedById = evt.OperatorId };
             Db.TenantExpenses.Add(expense); evt.ExpenseId = expense.Id;
         }
         Db.TenantMaintenanceEvents.Add(evt);

@@ -5,22 +5,22 @@ namespace CloudServer.Controllers;
 
 public record TenantExpenseDto(
     Guid? CategoryId,
-    [property: Range(typeof(decimal), "0.01", "100000000000")] decimal Amount,
+    [param: Range(typeof(decimal), "0.01", "100000000000")] decimal Amount,
     DateTime Date,
-    [property: Range(0, 4)] int PaymentMethod,
-    [property: MaxLength(500)] string? Description,
-    [property: MaxLength(1000)] string? Notes,
-    [property: MaxLength(500)] string? AttachmentUrl,
-    [property: MaxLength(100)] string? ReferenceNumber,
-    [property: MaxLength(8)] string? Currency = "IQD",
+    [param: Range(0, 4)] int PaymentMethod,
+    [param: MaxLength(500)] string? Description,
+    [param: MaxLength(1000)] string? Notes,
+    [param: MaxLength(500)] string? AttachmentUrl,
+    [param: MaxLength(100)] string? ReferenceNumber,
+    [param: MaxLength(8)] string? Currency = "IQD",
     Guid? RequestId = null);
 
 public record TenantExpenseApprovalDto(
-    [property: Range(1, 2)] int Status,
-    [property: MaxLength(500)] string? Note,
+    [param: Range(1, 2)] int Status,
+    [param: MaxLength(500)] string? Note,
     bool OwnExpenseOverride = false);
 
 public record TenantExpenseCategoryDto(
-    [property: Required, MaxLength(100)] string Name,
-    [property: MaxLength(500)] string? Description,
-    [property: MaxLength(20)] string? Color);
+    [param: Required, MaxLength(100)] string Name,
+    [param: MaxLength(500)] string? Description,
+    [param: MaxLength(20)] string? Color);
