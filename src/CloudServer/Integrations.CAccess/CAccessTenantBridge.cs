@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CloudServer.Integrations.CAccess;
 
-public record CAccessConfigurationDto(bool Enabled, string BaseUrl, string SiteCode, int PollSeconds, string Token, Guid? BranchId = null, string? Version = null);
+public record CAccessConfigurationDto(bool Enabled, string BaseUrl, string SiteCode, int PollSeconds, string? Token, Guid? BranchId = null, string? Version = null);
 
 public sealed record CAccessTenantConfiguration(bool Enabled, string BaseUrl, string SiteCode, int PollSeconds, string ProtectedToken, Guid? BranchId = null);
 
