@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CloudServer.Controllers;
 
-[ApiController, Route("cloud-api/tenant/training"), Authorize(Roles = "SuperAdmin,GymOwner,BranchManager,Accountant,Reception,Viewer,Trainer"), TenantScope("gym_owner"), SwaggerGroup("tenant")]
 public partial class TenantTrainingController : TenantBaseController
 {
     [HttpGet("packages")]
@@ -31,8 +30,8 @@ public partial class TenantTrainingController : TenantBaseController
         var prior=await Db.TenantPayments.SingleOrDefaultAsync(x=>x.GymId==GymId&&x.TrainingIdempotencyKey==d.IdempotencyKey);
         if(prior!=null){if(prior.TrainingPackageId!=id||prior.IsDeleted||prior.Amount!=d.Amount)return Conflict(new{message="مرجع التسديد مستخدم سابقاً"});return Ok(prior);}
         if(d.Amount>p.Price-p.AmountPaid)return Conflict(new{message="المبلغ يتجاوز المتبقي على الباقة"});
-        var receipt=await hte.RecordAsync(GymId,new TenantRecordPaymentDto(p.MemberId,null,d.Amount,"IQD","Cash",null,"تسديد باقة تدريب: "+p.Name,null,p.Id,d.IdempotencyKey,null,null));
-        await htf.Log("training.package.payment","training-package",p.Id,null,new{PaymentId=receipt.Payment.Id,d.Amount},GymId);await tx.CommitAsync();
+        var receipt=await payments.RecordAsync(GymId,new TenantRecordPaymentDto(p.MemberId,null,d.Amount,"IQD","Cash",null,"تسديد باقة تدريب: "+p.Name,null,p.Id,d.IdempotencyKey,null,null));
+        await audit.Log("training.package.payment","training-package",p.Id,null,new{PaymentId=receipt.Payment.Id,d.Amount},GymId);await tx.CommitAsync();
         return Ok(receipt.Payment);
     }
 
@@ -80,7 +79,7 @@ public partial class TenantTrainingController : TenantBaseController
         var classConflict=await Db.TenantClassSessions.AnyAsync(c=>c.GymId==GymId&&c.TrainerId==p.TrainerId&&!c.IsDeleted&&!c.IsCancelled&&c.StartsAt<end&&c.StartsAt.AddMinutes(c.DurationMinutes)>start);
         if(classConflict)return Conflict(new{message="الموعد يتعارض مع حصة جماعية للمدرب"});
         var s=new TenantTrainingSession{GymId=GymId,PackageId=p.Id,MemberId=p.MemberId,TrainerId=p.TrainerId,MembershipId=membership.Id,StartsAt=start,EndsAt=end,Notes=d.Notes,IdempotencyKey=d.IdempotencyKey};
-        Db.TenantTrainingSessions.Add(s);await Db.SaveChangesAsync();await htf.Log("training.session.book","training-session",s.Id,null,new{s.PackageId,s.StartsAt},GymId);await tx.CommitAsync();
+        Db.TenantTrainingSessions.Add(s);await Db.SaveChangesAsync();await audit.Log("training.session.book","training-session",s.Id,null,new{s.PackageId,s.StartsAt},GymId);await tx.CommitAsync();
         return await SessionDetail(s.Id);
     }
 
@@ -96,7 +95,7 @@ public partial class TenantTrainingController : TenantBaseController
         if (d.Status != "Cancelled" && s.EndsAt > DateTime.UtcNow)
             return Conflict(new { message = "لا يمكن تسجيل الحضور أو الغياب قبل انتهاء موعد الجلسة" });
         s.Status = d.Status; s.Rating = d.Rating; s.Notes = d.Notes ?? s.Notes; s.CompletedAt = DateTime.UtcNow; s.UpdatedAt = DateTime.UtcNow;
-        await Db.SaveChangesAsync(); await htf.Log("training.session.status", "training-session", id, null, new { s.Status, s.Rating }, GymId); await tx.CommitAsync(); return await SessionDetail(id);
+        await Db.SaveChangesAsync(); await audit.Log("training.session.status", "training-session", id, null, new { s.Status, s.Rating }, GymId); await tx.CommitAsync(); return await SessionDetail(id);
     }
 
 }

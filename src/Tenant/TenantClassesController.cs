@@ -201,6 +201,7 @@ public class TenantClassesController : TenantBaseController
             BookingOutcomeStatus.SessionCancelled => BadRequest(new { message = "الحصة ملغاة" }),
             BookingOutcomeStatus.AlreadyBooked => Conflict(new { message = "العضو محجوز بالفعل في هذه الحصة" }),
             BookingOutcomeStatus.CapacityFull => Conflict(new { message = "الحصة ممتلئة" }),
+            BookingOutcomeStatus.CreditsExhausted => Conflict(new { message = "نفد رصيد الحصص لهذا الاشتراك" }),
             _ => StatusCode(StatusCodes.Status500InternalServerError),
         };
     }

@@ -73,11 +73,11 @@ namespace CloudServer.Controllers
             Db.TenantTrainingPackages.Add(p);
             await Db.SaveChangesAsync();
             if (d.AmountPaid > 0)
-                await paymentService.RecordAsync(GymId, new TenantRecordPaymentDto(p.MemberId,
+                await payments.RecordAsync(GymId, new TenantRecordPaymentDto(p.MemberId,
                     null, d.AmountPaid, "IQD", "Cash", null,
                     "باقة تدريب: " + p.Name, null, p.Id, "initial:" +
                         p.Id.ToString("N")));
-            await auditLog.Log("training.package.sell", "training-package", p.Id, null,
+            await audit.Log("training.package.sell", "training-package", p.Id, null,
                 new
                 {
                     p.Price,

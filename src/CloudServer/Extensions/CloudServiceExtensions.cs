@@ -149,6 +149,7 @@ public static class CloudServiceExtensions
         services.AddScoped<IGymOwnerExtras, GymOwnerExtras>();
         services.AddScoped<IStripeService, StripeService>();
         services.AddScoped<ITenantPaymentService, TenantPaymentService>();
+        services.AddScoped<ITenantBookingService, TenantBookingService>();
         services.AddHostedService<MembershipExpiryService>();
         services.AddScoped<IDeviceService, DeviceService>();
         services.AddScoped<IWalletService, WalletService>();

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace CloudServer.Services;
 
 /// Single owner of trainer commission accrual/reversal lifecycle.
-public static class TenantCommissionService
+public static partial class TenantCommissionService
 {
     public static async Task Accrue(CloudDb db, TenantPayment p)
     {

@@ -44,6 +44,7 @@ public partial class TenantPaymentService
         };
         _db.TenantPayments.Add(payment);
         await Settle(gymId, payment, payment.Amount, now);
+        await TenantCommissionService.Accrue(_db, payment);
         await _db.SaveChangesAsync();
         return new PaymentOutcome { Status = PaymentOutcomeStatus.Success, Payment = payment };
     }

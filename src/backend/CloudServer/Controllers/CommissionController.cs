@@ -1,5 +1,4 @@
 using CloudServer.Data;
-using CloudServer.DTOs;
 using CloudServer.Models;
 using CloudServer.Services;
 using System.ComponentModel.DataAnnotations;

@@ -11,7 +11,7 @@ namespace CloudServer.Controllers;
 
 public partial class TenantTrainingController : TenantBaseController
 {
-    [HttpPost("trainers")]
+    [NonAction]
     public async Task<IActionResult> SaveTrainer(Guid? id, TrainingTrainerDto d)
     {
         if (string.IsNullOrWhiteSpace(d.FullName)) return BadRequest(new { error = "اسم المدرب مطلوب" });
@@ -31,7 +31,7 @@ public partial class TenantTrainingController : TenantBaseController
         t.UserId = d.UserId; t.FullName = d.FullName.Trim(); t.Phone = d.Phone; t.Specialty = d.Specialty; t.Notes = d.Notes; t.IsActive = d.IsActive;
         if (!id.HasValue) Db.TenantTrainers.Add(t); else t.UpdatedAt = DateTime.UtcNow;
         await Db.SaveChangesAsync();
-        await _audit.Log(id.HasValue ? "trainer.update" : "trainer.create", "trainer", t.Id, null, new { t.FullName, t.IsActive, t.UserId }, GymId, null);
+        await audit.Log(id.HasValue ? "trainer.update" : "trainer.create", "trainer", t.Id, null, new { t.FullName, t.IsActive, t.UserId }, GymId, null);
         await tx.CommitAsync();
         return Ok(t);
     }

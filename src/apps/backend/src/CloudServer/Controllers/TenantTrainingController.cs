@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using CloudServer.Data;
 using CloudServer.Filters;
 using CloudServer.Models.DTOs;
-using CloudServer.Models.DTOs.Requests;
 using CloudServer.Models.Entities;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Authorization;
@@ -11,11 +10,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CloudServer.Controllers;
 
-[ApiController]
-[Route("cloud-api/tenant/training")]
-[Authorize(Roles = "SuperAdmin,GymOwner,BranchManager,Accountant,Reception,Viewer,Trainer")]
-[TenantScope("gym_owner")]
-[SwaggerGroup("tenant")]
 public partial class TenantTrainingController : TenantBaseController
 {
     [HttpGet("trainers")]
