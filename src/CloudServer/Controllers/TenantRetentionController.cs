@@ -4,6 +4,7 @@ using System.Text.Json;
 using CloudServer.Data;
 using CloudServer.Filters;
 using CloudServer.Helpers;
+using CloudServer.Models.Dtos;
 using CloudServer.Models.Entities;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Authorization;
@@ -11,9 +12,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 namespace CloudServer.Controllers;
-
-public record FollowUpDto(Guid RequestId, string Cohort, string Outcome, string Notes, DateTime? NextFollowUpAt);
-public record ConsentDto(bool WhatsAppOptIn, string? Evidence, int Version, string? PhoneNumber);
 
 [ApiController]
 [Route("cloud-api/tenant/retention")]
