@@ -5,5 +5,6 @@ var app = builder.Build();
 
 StripeStub.Map(app);
 GymServerStub.Map(app);
+WhatsAppStub.Map(app);
 
 app.Run(app.Configuration["urls"] ?? "http://127.0.0.1:5080");

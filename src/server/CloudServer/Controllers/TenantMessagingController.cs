@@ -52,11 +52,11 @@ public sealed class TenantMessagingController(CloudDb db, WhatsAppRegistry regis
             BitConverter.ToInt64(gymBytes, 0) ^ BitConverter.ToInt64(gymBytes, 8)).ConfigureAwait(false);
         var enabled = config.GetValue<bool>("WhatsApp:EnableSending");
         var evidence = enabled && CurrentUser.GetUserId()!.Value.ToString() == config["WhatsApp:ApproverOperatorId"]
-            ? await Db.CloudSystemSettings.SingleOrDefaultAsync(s => s.Key == "WhatsApp:LiveSendEvidence")
+            ? await Db.SystemSettings.SingleOrDefaultAsync(s => s.Key == "WhatsApp:LiveSendEvidence")
                 .ConfigureAwait(false)
             : null;
         if (!await registry.Upsert(Db, GymId, CurrentUser.GetUserId()!.Value, dto.ApiVersion,
-                dto.BusinessAccountId, dto.PhoneNumberId, dto.Token, enabled, evidence).ConfigureAwait(false))
+                dto.BusinessAccountId, dto.PhoneNumberId, dto.AccessToken, enabled, evidence).ConfigureAwait(false))
             return Conflict(new { error = "تغيّر حساب الربط أثناء الحفظ؛ أعد التحميل" });
         await Db.SaveChangesAsync().ConfigureAwait(false);
         await tx.CommitAsync().ConfigureAwait(false);

@@ -5,13 +5,15 @@ using CloudServer.Models.Entities;
 
 namespace CloudServer.Integrations.WhatsApp;
 
-public sealed class WhatsAppProvider(IHttpClientFactory clients, WhatsAppRegistry registry)
+public sealed class WhatsAppProvider(IHttpClientFactory clients, WhatsAppRegistry registry, IConfiguration config)
 {
     IHttpClientFactory factory = clients; WhatsAppRegistry store = registry;
+    // WhatsApp:ApiBase points the Cloud API calls at another host (a stand-in); empty: graph.facebook.com.
+    string apiBase = config["WhatsApp:ApiBase"] is { Length: > 0 } b ? b.TrimEnd('/') : "https://graph.facebook.com";
     HttpRequestMessage Request(WhatsAppConfiguration c, Guid gym, HttpMethod method, string resource)
     {
         if (!WhatsAppRegistry.Valid(c)) throw new InvalidOperationException("Invalid WhatsApp configuration");
-        var message = new HttpRequestMessage(method, $"https://graph.facebook.com/{c.ApiVersion}/{resource}");
+        var message = new HttpRequestMessage(method, $"{apiBase}/{c.ApiVersion}/{resource}");
         message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", store.Unprotect(c.ProtectedToken, gym));
         return message;
     }
