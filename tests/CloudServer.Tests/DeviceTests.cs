@@ -259,7 +259,9 @@ public class DeviceTests : IClassFixture<DeviceProgram>
 
         using (var db = _program.Database.Context())
         {
-            Assert.Equal([(visitor, 40L), (local, 5L)], (await db.Wallets.Where(w => w.MemberId == visitor || w.MemberId == local).ToListAsync())
+            // The visitor's first network visit also earns the First Visit achievement (50 credits), paid just after the entry.
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < deadline && !await db.MemberAchievements.AnyAsync(a => a.MemberId == visitor);) await Task.Delay(200);
+            Assert.Equal([(visitor, 90L), (local, 5L)], (await db.Wallets.Where(w => w.MemberId == visitor || w.MemberId == local).ToListAsync())
                 .OrderBy(w => w.MemberId == local).Select(w => (w.MemberId, w.BalanceCredits)));
             Assert.Equal(2, await db.PricingAuditLogs.CountAsync(p => p.GymId == host));
             Assert.Single(await db.CloudAttendanceLogs.Where(a => a.GymId == host && a.Source == "network").ToListAsync());

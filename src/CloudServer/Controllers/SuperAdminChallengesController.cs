@@ -1,5 +1,6 @@
 using CloudServer.Filters;
 using CloudServer.Models.Common;
+using CloudServer.Models.Dtos;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,7 +1,7 @@
 using System.Security.Claims;
 using System.Text.Json;
 using CloudServer.Data;
-using CloudServer.Middleware;
+using Role = CloudServer.Models.Entities.CloudRoles;
 using CloudServer.Models.Common;
 using CloudServer.Models.Entities;
 using CloudServer.Models.Enums;
@@ -84,8 +84,8 @@ public class SuperAdminCreditsController : ControllerBase
         //   - REFUND = sum(Credits) on incoming AccessRefund rows
         // Refunds are reported separately alongside gross.
         var grossBase = _db.WalletTransactions.AsNoTracking()
-            .Where(t => t.Type == WalletTransactionType.AccessBooking
-                     && t.Direction == WalletDirection.Out
+            .Where(t => t.Type == WalletTxnType.NetworkAccess
+                     && t.Direction == WalletTxnDirection.Debit
                      && t.CreatedAt >= since);
         if (gymId is not null)
             grossBase = grossBase.Where(t => t.GymId == gymId.Value);
@@ -97,8 +97,8 @@ public class SuperAdminCreditsController : ControllerBase
             .ToListAsync(ct);
 
         var refundBase = _db.WalletTransactions.AsNoTracking()
-            .Where(t => t.Direction == WalletDirection.In
-                     && t.Type == WalletTransactionType.AccessRefund
+            .Where(t => t.Direction == WalletTxnDirection.Credit
+                     && t.Type == WalletTxnType.AccessRefund
                      && t.CreatedAt >= since);
         if (gymId is not null)
         {
@@ -124,8 +124,8 @@ public class SuperAdminCreditsController : ControllerBase
         // order by createdAt (desc) so operator audits get a deterministic
         // page boundary.
         var recentBase = _db.WalletTransactions.AsNoTracking()
-            .Where(t => t.Type == WalletTransactionType.AccessBooking
-                     && t.Direction == WalletDirection.Out
+            .Where(t => t.Type == WalletTxnType.NetworkAccess
+                     && t.Direction == WalletTxnDirection.Debit
                      && t.CreatedAt >= since);
         if (gymId is not null)
             recentBase = recentBase.Where(t => t.GymId == gymId.Value);

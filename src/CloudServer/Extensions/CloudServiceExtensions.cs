@@ -154,8 +154,10 @@ public static class CloudServiceExtensions
         services.AddScoped<IWalletService, WalletService>();
         services.AddScoped<ICreditEngineService, CreditEngineService>();
         services.AddScoped<INetworkAccessService, NetworkAccessService>();
-        // Payouts are the platform's: a desktop replica of one gym computes none.
+        services.AddScoped<IRewardsService, RewardsService>();
+        // Payouts and network peak pricing are the platform's: a desktop replica of one gym computes neither.
         if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<PayoutSchedulerService>();
+        if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<OccupancyMonitorService>();
         return services;
     }
 

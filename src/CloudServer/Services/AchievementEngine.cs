@@ -8,9 +8,9 @@ namespace CloudServer.Services;
 /// Static definitions of every achievement, with Arabic and English texts,
 /// reward points and icon name.
 /// </summary>
-internal static class AchievementDefs
+internal static class AchievementDefinitions
 {
-    public static readonly Dictionary<AchievementType, (string NameAr, string NameEn, string DescAr, string DescEn, long RewardPoints, string Icon)> Defs =
+    public static readonly Dictionary<AchievementType, (string TitleAr, string TitleEn, string DescAr, string DescEn, long RewardCredits, string Icon)> Defs =
         new()
         {
             [AchievementType.FirstVisit] = ("الزيارة الأولى", "First Visit", "زيارتك الأولى للصالة", "Your very first gym visit", 50, "star"),

@@ -129,6 +129,7 @@ public class WalletService : IWalletService
         }
 
         long debitedBalance = 0;
+        await using var dbTxn = await _db.Database.BeginTransactionAsync(ct); // the balance moves only with its ledger row
         if (direction == WalletTxnDirection.Debit)
         {
             // Atomic guarded debit: the WHERE clause itself is the balance check.
@@ -187,11 +188,14 @@ public class WalletService : IWalletService
         }
         catch (DbUpdateException ex) when (IsUniqueViolation(ex))
         {
+            await dbTxn.RollbackAsync(ct);
+            _db.Entry(txn).State = EntityState.Detached;
             var winner = await _db.WalletTransactions
                 .FirstAsync(t => t.IdempotencyKey == idempotencyKey, ct);
             return ApiResponse<WalletTransactionDto>.Success(MapTxn(winner),
                 "Already applied (idempotent)", 200);
         }
+        await dbTxn.CommitAsync(ct);
 
         _log.LogInformation("Wallet txn applied: wallet={W} txn={T} dir={D} credits={C} balanceAfter={B}",
             wallet.Id, txn.Id, direction, credits, balanceAfter);

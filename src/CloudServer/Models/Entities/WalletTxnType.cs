@@ -15,5 +15,6 @@ public enum WalletTxnType
     AchievementBonus = 10,
     ReferralBonus = 11,
     ChallengeReward = 12,
-    ActivityReward = 13
+    ActivityReward = 13,
+    AccessRefund = 14
 }

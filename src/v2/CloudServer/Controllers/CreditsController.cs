@@ -97,12 +97,12 @@ public class CreditsController : ControllerBase
 
         var r = await _wallet.ApplyTransaction(
             memberId: dto.MemberId,
-            gymId:    dto.HomeGymId,
+            homeGymId: dto.HomeGymId,
             type:     WalletTxnType.Manual,
             direction:direction,
             credits:  dto.Credits,
             idempotencyKey: dto.IdempotencyKey,
-            referenceNoteEn: dto.Reason,
+            noteEn: dto.Reason,
             ct: ct);
 
         return Result(r);
@@ -355,7 +355,7 @@ public class CreditsController : ControllerBase
         var txnRes = await _wallet.ApplyTransaction(
             req.MemberId, wallet.GymId, WalletTxnType.Recharge, WalletTxnDirection.Credit,
             req.Credits, idemKey,
-            referenceNoteAr: "شحن عبر " + req.PaymentMethod, referenceNoteEn: "Recharge via " + req.PaymentMethod,
+            noteAr: "شحن عبر " + req.PaymentMethod, noteEn: "Recharge via " + req.PaymentMethod,
             ct: ct);
 
         if (!txnRes.IsSuccess) return StatusCode(txnRes.StatusCode, txnRes);

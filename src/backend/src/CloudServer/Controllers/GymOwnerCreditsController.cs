@@ -515,10 +515,9 @@ public class GymOwnerCreditsController : ControllerBase
         // alreadyApplied rather than crediting twice.
         var idemp = $"recharge-approve:{req.Id}";
         var txnRes = await _wallet.ApplyTransaction(
-            memberId: req.MemberId, gymId: wallet.GymId,
+            memberId: req.MemberId, homeGymId: wallet.GymId,
             type: WalletTxnType.RechargeApproved, direction: WalletTxnDirection.Credit, credits: req.Credits,
             idempotencyKey: idemp,
-            performedBy: null, affiliateId: null,
             noteAr: $"شحن عبر {req.PaymentMethod}",
             noteEn: $"Recharge via {req.PaymentMethod}",
             ct: ct);
