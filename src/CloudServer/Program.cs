@@ -238,6 +238,7 @@ using (var scope = app.Services.CreateScope())
         var roleManager = sp.GetRequiredService<Microsoft.AspNetCore.Identity.RoleManager<CloudRole>>();
         await Seeder.EnsureRoles(roleManager);
         await Seeder.EnsurePlans(db);
+        if (DesktopRuntime.Enabled(builder.Configuration)) await Seeder.EnsureDesktopPlan(db);
         await Seeder.EnsureCreditPackages(db);
 
         var userManager = sp.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<CloudUser>>();

@@ -17,12 +17,17 @@ public sealed class Database : IDisposable
     public string Name { get; } = "cgym_test_" + Guid.NewGuid().ToString("N")[..12];
     public string ConnectionString { get; }
 
-    public Database()
+    public Database() : this(null) { }
+
+    /// <summary>A copy of <paramref name="template"/> (no one may be connected to it).</summary>
+    public static Database CopyOf(Database template) => new(template);
+
+    private Database(Database? template)
     {
         using (var conn = new NpgsqlConnection(Admin))
         {
             conn.Open();
-            using var cmd = new NpgsqlCommand($"CREATE DATABASE \"{Name}\"", conn);
+            using var cmd = new NpgsqlCommand($"CREATE DATABASE \"{Name}\"" + (template is null ? "" : $" TEMPLATE \"{template.Name}\""), conn);
             cmd.ExecuteNonQuery();
         }
         ConnectionString = new NpgsqlConnectionStringBuilder(Admin) { Database = Name, Pooling = false }.ConnectionString;

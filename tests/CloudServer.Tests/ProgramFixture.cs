@@ -117,15 +117,31 @@ public class ProgramFixture : IAsyncLifetime
     }
 }
 
-/// <summary>A desktop instance (Desktop:Enabled) on its own fresh database, verifying leases with the given key.</summary>
-public sealed class DesktopFixture(string publicKeyPath, string stateDirectory) : ProgramFixture
+/// <summary>
+/// A desktop instance (Desktop:Enabled) on its own fresh database (or the given one), verifying leases with the given key;
+/// with a cloud address it replicates with that cloud instance.
+/// </summary>
+public sealed class DesktopFixture(string publicKeyPath, string stateDirectory, string? cloudUrl = null, string? secret = null,
+    string? fingerprint = null, Database? database = null) : ProgramFixture(database ?? new Database())
 {
-    protected override IDictionary<string, string> Settings => new Dictionary<string, string>
+    public string StateDirectory => stateDirectory;
+    public string Secret { get; } = secret ?? Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+    public string Fingerprint { get; } = fingerprint ?? Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+
+    protected override IDictionary<string, string> Settings
     {
-        ["Desktop__Enabled"] = "true",
-        ["Desktop__PublicKeyPath"] = publicKeyPath,
-        ["Desktop__StateDirectory"] = stateDirectory,
-        ["Desktop__Secret"] = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)),
-        ["Desktop__Fingerprint"] = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant(),
-    };
+        get
+        {
+            var settings = new Dictionary<string, string>
+            {
+                ["Desktop__Enabled"] = "true",
+                ["Desktop__PublicKeyPath"] = publicKeyPath,
+                ["Desktop__StateDirectory"] = stateDirectory,
+                ["Desktop__Secret"] = Secret,
+                ["Desktop__Fingerprint"] = Fingerprint,
+            };
+            if (cloudUrl is not null) settings["Desktop__CloudUrl"] = cloudUrl;
+            return settings;
+        }
+    }
 }

@@ -56,6 +56,8 @@ public sealed partial class OfflineReplication
           "Batch" jsonb NOT NULL,"ReceivedAt" timestamptz NOT NULL DEFAULT now(),"AppliedAt" timestamptz,PRIMARY KEY("GymId","Id"));
         CREATE INDEX IF NOT EXISTS "IX_DesktopIncomingBatches_Pending" ON cloud."DesktopIncomingBatches"("GymId","FirstCursor") WHERE "AppliedAt" IS NULL;
         CREATE TABLE IF NOT EXISTS cloud."DesktopAppliedBatches" ("GymId" uuid NOT NULL,"InstallationId" uuid NOT NULL,"Id" uuid NOT NULL,"Hash" text NOT NULL,"AppliedAt" timestamptz NOT NULL DEFAULT now(),PRIMARY KEY("GymId","InstallationId","Id"));
+        CREATE TABLE IF NOT EXISTS cloud."DesktopTransfers" ("GymId" uuid NOT NULL,"InstallationId" uuid NOT NULL,"Id" uuid NOT NULL,"Kind" text NOT NULL,"Manifest" jsonb NOT NULL,"CreatedAt" timestamptz NOT NULL DEFAULT now(),"CompletedAt" timestamptz,PRIMARY KEY("GymId","InstallationId","Id"));
+        CREATE TABLE IF NOT EXISTS cloud."DesktopTransferChunks" ("GymId" uuid NOT NULL,"InstallationId" uuid NOT NULL,"TransferId" uuid NOT NULL,"Index" integer NOT NULL,"Payload" text NOT NULL,"Hash" text NOT NULL,PRIMARY KEY("GymId","InstallationId","TransferId","Index"));
         CREATE TABLE IF NOT EXISTS cloud."DesktopAcknowledgedBatches" ("GymId" uuid NOT NULL,"Id" uuid NOT NULL,PRIMARY KEY("GymId","Id"));
         CREATE TABLE IF NOT EXISTS cloud."DesktopConflicts" ("Id" bigserial PRIMARY KEY,"GymId" uuid NOT NULL,"BatchId" uuid NOT NULL UNIQUE,"Detail" jsonb NOT NULL,"CreatedAt" timestamptz NOT NULL DEFAULT now(),"ResolvedAt" timestamptz);
         CREATE TABLE IF NOT EXISTS cloud."DesktopConflictReviews" (

@@ -1,7 +1,7 @@
 namespace CloudServer.Desktop;
 
 /// <summary>The bounds every replica payload keeps, and the identity hash of a whole transaction.</summary>
-public sealed class ReplicaTransfers
+public sealed partial class ReplicaTransfers
 {
     const int MaxRows = 1_000_000;
     const int MaxRowBytes = 1 << 20;

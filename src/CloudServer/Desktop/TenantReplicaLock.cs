@@ -84,6 +84,8 @@ public sealed class TenantReplicaLock : IAsyncDisposable
     {
         if(context.Request.Path.StartsWithSegments("/cloud-api/desktop/sync")||
            context.Request.Path.StartsWithSegments("/cloud-api/desktop/conflicts")||
+           context.Request.Path.StartsWithSegments("/cloud-api/desktop/transfer")||
+           context.Request.Path.StartsWithSegments("/cloud-api/desktop/activate")||
            !context.Request.Path.StartsWithSegments("/cloud-api")||
            HttpMethods.IsGet(context.Request.Method)||
            HttpMethods.IsHead(context.Request.Method)||

@@ -60,6 +60,16 @@ namespace CloudServer.Services
             await db.SaveChangesAsync();
         }
 
+        /// <summary>A desktop instance's plan once it runs on a cloud licence (DesktopController.Setup): the limits are the lease's.</summary>
+        public static async Task EnsureDesktopPlan(CloudDb db)
+        {
+            if (await db.SubscriptionPlans.AnyAsync(p => p.Code == "desktop-licensed")) return;
+            db.SubscriptionPlans.Add(new SubscriptionPlan {
+                Code = "desktop-licensed", Name = "Desktop (licensed)", Description = "Local copy of a gym licensed by the cloud; its limits come with the licence."
+            });
+            await db.SaveChangesAsync();
+        }
+
         public static async Task EnsureCreditPackages(CloudDb db)
         {
             try

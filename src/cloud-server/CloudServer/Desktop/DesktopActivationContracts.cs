@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using CloudServer.Models.Dtos;
 
 namespace CloudServer.Desktop;
 

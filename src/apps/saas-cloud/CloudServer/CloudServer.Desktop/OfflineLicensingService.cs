@@ -41,6 +41,67 @@ public sealed class OfflineLicensingService
         var result = await Issue(installation, gym, sub, plan, now, ct, request.LastReceiptNumber);
         await tx.CommitAsync(ct); return result;
     }
+    /// <summary>Binds a new desktop installation to the gym of a super-admin activation code and issues its first lease;
+    /// the device's request-proof key arrives sealed under the platform key and is kept for <see cref="DesktopDeviceProof"/>.</summary>
+    public async Task<OfflineActivationResult> Activate(OfflineActivationRequest request, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(request.ActivationCode) || request.ActivationCode.Length > 200 || request.Fingerprint?.Length != 64
+            || string.IsNullOrEmpty(request.ProofKeyEnvelope) || request.ProofKeyEnvelope.Length > 4096 || request.Version?.Length > 64)
+            throw new OfflineRequestException(400, "Invalid offline activation request", "offline_request_rejected");
+        try { if (signer.OpenDeviceProofKey(request.ProofKeyEnvelope).Length != 32) throw new FormatException(); }
+        catch (Exception e) when (e is FormatException or System.Security.Cryptography.CryptographicException)
+        { throw new OfflineRequestException(400, "Invalid device proof key", "offline_request_rejected"); }
+        var now = DateTime.UtcNow; var value = request.ActivationCode.Trim();
+        using var tx = await db.Database.BeginTransactionAsync(ct);
+        var code = await db.ActivationCodes.SingleOrDefaultAsync(c => c.Code == value && !c.IsDeleted, ct);
+        if (code == null || code.IsRevoked || code.ExpiresAt <= now) throw new OfflineRequestException(403, "مفتاح التفعيل غير صالح أو منتهي", "offline_request_rejected");
+        await LockGym(code.GymId, ct); await db.Entry(code).ReloadAsync(ct);
+        if (code.UsedByInstallationId != null) throw new OfflineRequestException(409, "مفتاح التفعيل مستخدم مسبقًا", "offline_request_rejected");
+        var (gym, sub, plan) = await Subscription(code.GymId, now, ct);
+        if (plan.MaxInstallations > 0 && await db.Installations.CountAsync(i => i.GymId == gym.Id && i.Status == InstallationStatus.Active && !i.IsDeleted, ct) >= plan.MaxInstallations)
+            throw new OfflineRequestException(403, "تم الوصول إلى عدد التثبيتات في باقة الصالة", "offline_request_rejected");
+        var installation = new Installation { GymId = gym.Id, BranchId = code.BranchId, PlanId = plan.Id, MachineFingerprintHash = request.Fingerprint, AppVersion = request.Version,
+            Label = "desktop", Status = InstallationStatus.Active, ActivatedAt = now, ExpiresAt = sub.EndsAt, LastSeenAt = now };
+        db.Installations.Add(installation);
+        code.UsedByInstallationId = installation.Id; code.UsedAt = now;
+        db.LicenseEvents.Add(new LicenseEvent { GymId = gym.Id, InstallationId = installation.Id, EventType = "desktop.activated", Detail = "code=" + code.Id });
+        await db.SaveChangesAsync(ct);
+        await db.Database.ExecuteSqlInterpolatedAsync($"INSERT INTO cloud.\"DesktopInstallationKeys\"(\"InstallationId\",\"Envelope\") VALUES ({installation.Id},{request.ProofKeyEnvelope})", ct);
+        var result = await Issue(installation, gym, sub, plan, now, ct);
+        await tx.CommitAsync(ct); return result;
+    }
+    /// <summary>Moves the installation to the device a restored copy runs on: the old lease is revoked and a new one
+    /// (with a fresh receipt range) is issued for the new fingerprint. A retry of the same request gets a fresh lease.</summary>
+    public async Task<OfflineActivationResult> Transfer(OfflineTransferRequest request, CancellationToken ct)
+    {
+        if (string.IsNullOrEmpty(request.LicenseToken) || request.LicenseToken.Length > 32768 || request.Fingerprint?.Length != 64 || request.RequestId == Guid.Empty)
+            throw new OfflineRequestException(400, "Invalid offline transfer request", "offline_request_rejected");
+        var jwt = signer.VerifyToken(request.LicenseToken);
+        if (jwt?.Value<string>("aud") != "cgym-desktop-v1" || !Guid.TryParse(jwt.Value<string>("sub"), out var id)) throw new OfflineRequestException(401, "ترخيص الجهاز غير صالح", "offline_request_rejected");
+        var previous = jwt.Value<string>("fingerprint") ?? ""; var hash = HashHelper.Sha256(request.LicenseToken);
+        using var tx = await db.Database.BeginTransactionAsync(ct);
+        var installation = await db.Installations.SingleOrDefaultAsync(i => i.Id == id && !i.IsDeleted, ct);
+        if (installation == null) throw new OfflineRequestException(401, "الجهاز غير مسجل", "offline_request_rejected");
+        await LockGym(installation.GymId, ct); await db.Entry(installation).ReloadAsync(ct);
+        var done = await db.Database.SqlQueryRaw<TransferRecord>("SELECT \"PreviousTokenHash\",\"Fingerprint\",\"CompletedAt\",\"Current\" FROM cloud.\"DesktopDeviceTransfers\" WHERE \"InstallationId\"={0} AND \"RequestId\"={1}", id, request.RequestId).ToListAsync(ct);
+        if (done.Count > 0 ? done[0].PreviousTokenHash != hash || done[0].Fingerprint != request.Fingerprint || !done[0].Current || installation.MachineFingerprintHash != request.Fingerprint
+            : installation.MachineFingerprintHash != previous || previous == request.Fingerprint)
+            throw new OfflineRequestException(409, "طلب النقل لا يطابق التثبيت أو استُخدم لجهاز آخر", "offline_request_rejected");
+        if (installation.Status != InstallationStatus.Active || (done.Count == 0 && !await db.LicenseTokens.AnyAsync(t => t.InstallationId == id && t.TokenHash == hash && !t.Revoked && !t.IsDeleted, ct)))
+            throw new OfflineRequestException(403, "ترخيص الجهاز ملغى أو موقوف", "installation_inactive");
+        var now = DateTime.UtcNow; var (gym, sub, plan) = await Subscription(installation.GymId, now, ct);
+        if (done.Count == 0)
+        {
+            foreach (var old in await db.LicenseTokens.Where(t => t.InstallationId == id && !t.Revoked).ToListAsync(ct)) { old.Revoked = true; old.RevokedReason = "desktop.transferred"; }
+            installation.MachineFingerprintHash = request.Fingerprint;
+            await db.Database.ExecuteSqlInterpolatedAsync($"UPDATE cloud.\"DesktopDeviceTransfers\" SET \"Current\"=false WHERE \"InstallationId\"={id}", ct);
+            await db.Database.ExecuteSqlInterpolatedAsync($"INSERT INTO cloud.\"DesktopDeviceTransfers\"(\"InstallationId\",\"RequestId\",\"PreviousTokenHash\",\"Fingerprint\",\"CompletedAt\") VALUES ({id},{request.RequestId},{hash},{request.Fingerprint},{now})", ct);
+            db.LicenseEvents.Add(new LicenseEvent { GymId = gym.Id, InstallationId = id, EventType = "desktop.transferred", Detail = "request=" + request.RequestId });
+        }
+        installation.ExpiresAt = sub.EndsAt; installation.PlanId = plan.Id; installation.LastSeenAt = now;
+        var result = await Issue(installation, gym, sub, plan, now, ct, request.LastReceiptNumber, done.Count == 0);
+        await tx.CommitAsync(ct); return result;
+    }
     public async Task<Installation> Authenticate(string token, CancellationToken ct)
     {
         var jwt = signer.VerifyToken(token); var now = DateTime.UtcNow;
