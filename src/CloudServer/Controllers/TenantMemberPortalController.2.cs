@@ -22,10 +22,6 @@ namespace CloudServer.Controllers;
 /// Self-service portal for tenant gym members.
 /// Requires TenantMember JWT authentication.
 /// </summary>
-[ApiController]
-[Route("cloud-api/member-portal")]
-[Authorize(AuthenticationSchemes = "TenantMember")]
-[ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
 public sealed partial class TenantMemberPortalController : ControllerBase
 {
     /// <summary>
@@ -49,20 +45,20 @@ public sealed partial class TenantMemberPortalController : ControllerBase
         if (string.IsNullOrWhiteSpace(stripeKey))
             return StatusCode(503, new { message = "Payment not configured for this gym. Please contact the front desk to renew." });
 
-        await using var db = await _tenantDb.CreateDbContextAsync(tenantId);
+        var db = _db;
 
         // Check no pending payment already exists (MemberPortal or POS&QR)
-        var hasPending = await db.MembershipRequests
-            .AnyAsync(r => r.MemberId == memberId
-                        && (r.RequestSource == "POS&QrWeb" || r.RequestSource == "MemberPortal")
-                        && r.PaymentStatus == PaymentStatus.Pending, ct);
+        var hasPending = await db.TenantMemberships
+            .AnyAsync(r => r.MemberId == memberId && r.GymId == tenantId && !r.IsDeleted
+                        && (r.Notes == "POS&QrWeb" || r.Notes == "MemberPortal")
+                        && r.Status == MemberRenewalService.PendingPayment, ct);
 
         if (hasPending)
             return Conflict(new { message = "You already have a pending renewal request. Please complete payment or wait for approval." });
 
         // Look up membership plan for this gym
-        var plan = await db.MembershipPlans
-            .FirstOrDefaultAsync(p => p.Name == dto.PlanName && p.GymId == null, ct);
+        var plan = await db.TenantPlans
+            .FirstOrDefaultAsync(p => p.Name == dto.PlanName && p.GymId == tenantId && p.IsActive && !p.IsDeleted, ct);
 
         if (plan is null)
         {
@@ -74,23 +70,23 @@ public sealed partial class TenantMemberPortalController : ControllerBase
         StripeConfiguration.ApiKey = stripeKey;
 
         string? cancelUrl = dto.QrObserveCancelled
-            ? $"{_settings.FrontendUrl}/self-service/review?source=qr_observe"
+            ? $"{_gymService.FrontendUrl}/self-service/review?source=qr_observe"
             : null;  // If not QR, let RenewWithPayment decide based on Origin header
 
         // Compute renewal start date: if subscription is still active, start after it expires
         DateTime? renewalStartDate = null;
-        var member = await db.TenantGymMembers
+        var member = await db.TenantMembers
             .AsNoTracking()
             .FirstOrDefaultAsync(m => m.Id == memberId, ct);
 
         if (member is not null)
         {
-            var activeSub = await db.Subscriptions
+            var activeSub = await db.TenantMemberships
                 .AsNoTracking()
                 .Where(s => s.GymId == member.GymId
                          && !s.IsDeleted
-                         && s.Status == SubscriptionStatus.Active
-                         && s.MemberName == member.Name
+                         && s.Status == "Active"
+                         && s.MemberId == member.Id
                          && s.EndDate >= DateTime.UtcNow.Date)
                 .OrderByDescending(s => s.EndDate)
                 .FirstOrDefaultAsync(ct);
@@ -108,7 +104,7 @@ public sealed partial class TenantMemberPortalController : ControllerBase
         try
         {
             result = await _gymService.RenewWithPayment(
-                stripeKey, memberId, dto.PlanName, plan.Cost, ct,
+                stripeKey, memberId, dto.PlanName, plan.Price, ct,
                 cancelUrl, "MemberPortal", renewalStartDate);
         }
         catch (Exception ex)
@@ -135,9 +131,9 @@ public sealed partial class TenantMemberPortalController : ControllerBase
             return Unauthorized();
 
         var (_, tenantId, memberId) = ctx;
-        await using var db = await _tenantDb.CreateDbContextAsync(tenantId);
+        var db = _db;
 
-        var member = await db.TenantGymMembers
+        var member = await db.TenantMembers
             .AsNoTracking()
             .FirstOrDefaultAsync(m => m.Id == memberId, ct);
 
@@ -145,20 +141,21 @@ public sealed partial class TenantMemberPortalController : ControllerBase
             return NotFound(new { message = "Member not found" });
 
         // Look up member's active subscription via gym_id + member_name + end_date
-        var subscription = await db.Subscriptions
+        var subscription = await db.TenantMemberships
             .AsNoTracking()
             .Where(s => s.GymId == member.GymId 
                      && !s.IsDeleted 
-                     && s.Status == SubscriptionStatus.Active
-                     && s.MemberName == member.Name
+                     && s.Status == "Active"
+                     && s.MemberId == member.Id
                      && s.EndDate >= DateTime.UtcNow.Date)
             .OrderByDescending(s => s.EndDate)
+            .Join(db.TenantPlans, s => s.PlanId, p => p.Id, (s, p) => new { s.Id, s.StartDate, s.EndDate, s.Status, PlanName = p.Name, Amount = s.TotalAmount })
             .FirstOrDefaultAsync(ct);
 
         // Check if there's a pending membership request
-        var hasPendingRequest = await db.MembershipRequests
-            .AnyAsync(r => r.MemberId == memberId &&
-                           r.PaymentStatus == PaymentStatus.Pending, ct);
+        var hasPendingRequest = await db.TenantMemberships
+            .AnyAsync(r => r.MemberId == memberId && r.GymId == tenantId && !r.IsDeleted &&
+                           r.Status == MemberRenewalService.PendingPayment, ct);
 
         // Display name is "Tenant_" + first chars of the tenant ID
         var displayName = $"Tenant_{tenantId.ToString().Replace("-", "")[..10]}";
@@ -166,13 +163,13 @@ public sealed partial class TenantMemberPortalController : ControllerBase
         return Ok(new
         {
             id = member.Id,
-            name = member.Name,
+            name = member.FullName,
             email = member.Email,
-            phone = member.Phone,
+            phone = member.PhoneNumber,
             validFrom = subscription?.StartDate,
             validTill = subscription?.EndDate,
             sub = subscription?.Id.ToString() ?? "",
-            currentStatus = subscription?.Status.ToString() ?? MemberStatus.LapsedOrPending.ToString(),
+            currentStatus = subscription?.Status.ToString() ?? "LapsedOrPending",
             hasPendingRequest,
             planName = subscription?.PlanName,
             amount = subscription?.Amount,

@@ -1,3 +1,4 @@
+using CloudServer.Models.DTOs;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

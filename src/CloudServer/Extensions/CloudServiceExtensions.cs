@@ -150,6 +150,7 @@ public static class CloudServiceExtensions
         services.AddScoped<IStripeService, StripeService>();
         services.AddScoped<ITenantPaymentService, TenantPaymentService>();
         services.AddScoped<ITenantBookingService, TenantBookingService>();
+        services.AddScoped<MemberRenewalService>();
         services.AddHostedService<MembershipExpiryService>();
         services.AddScoped<IDeviceService, DeviceService>();
         services.AddScoped<IWalletService, WalletService>();

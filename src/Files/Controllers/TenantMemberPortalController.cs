@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using CloudServer.Middleware;
 using CloudServer.Models.Entities;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Authorization;
@@ -11,23 +10,8 @@ namespace CloudServer.Controllers;
 /// <summary>
 /// بوابة تطبيق الأعضاء: دخول/بروفايل بحساب العضو نفسه. لا تعديل داخل الحضور/الاشتراك.
 /// </summary>
-[ApiController]
-[Route("cloud-api/member-portal")]
-[Authorize(AuthenticationSchemes = "TenantMember")]
-[ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
 public sealed partial class TenantMemberPortalController : ControllerBase
 {
-    private readonly TenantService _tenants;
-    private readonly SupabaseHttpClient _supabase;
-    private readonly TenantDbContext _db;
-
-    public TenantMemberPortalController(TenantService tenants, SupabaseHttpClient supabase, TenantDbContext db)
-    {
-        _tenants = tenants;
-        _supabase = supabase;
-        _db = db;
-    }
-
     [HttpGet("profile")]
     public async Task<IActionResult> GetProfile()
     {

@@ -1,5 +1,4 @@
 using CloudServer.Data;
-using CloudServer.Models.DTOs.MemberPortal;
 using CloudServer.Models.Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -8,10 +7,6 @@ using System.Security.Claims;
 
 namespace CloudServer.Controllers;
 
-[ApiController]
-[Route("cloud-api/member-portal")]
-[Authorize(AuthenticationSchemes = "TenantMember")]
-[ResponseCache(Location = ResponseCacheLocation.None, NoStore = true)]
 public sealed partial class TenantMemberPortalController : ControllerBase
 {
     // ── GET /cloud-api/member-portal/attendance ───────────────────────────────
@@ -29,8 +24,8 @@ public sealed partial class TenantMemberPortalController : ControllerBase
 
         var query = _db.TenantAttendanceLogs
             .AsNoTracking()
-            .Where(v => v.GymId    == Gym.Id
-                     && v.MemberId == Member.Id
+            .Where(v => v.GymId    == Gym
+                     && v.MemberId == Member
                      && !v.IsDeleted);
 
         var total = await query.CountAsync();

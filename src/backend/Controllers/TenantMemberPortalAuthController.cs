@@ -49,14 +49,14 @@ public sealed class TenantMemberPortalAuthController(CloudDb db, IAntiforgery an
     {
         if (!ValidBrowser()) return BadRequest();
         var hash = TenantMemberAuthentication.Hash(dto.Token);
-        var a = await db.TenantMemberAccounts.SingleOrDefaultAsync(x => x.ActivationTokenHash == hash && !x.IsDeleted);
-        if (a == null || a.ActivationExpiresAt <= DateTime.UtcNow) return BadRequest();
+        var a = await db.TenantMemberAccounts.SingleOrDefaultAsync(x => x.InviteHash == hash && !x.IsDeleted);
+        if (a == null || a.InviteExpiresAt <= DateTime.UtcNow) return BadRequest();
         await using var tx = await db.Database.BeginTransactionAsync();
         await Lock(a.Id);
         await db.Entry(a).ReloadAsync();
-        if (a.ActivationTokenHash != hash || a.ActivationExpiresAt <= DateTime.UtcNow || !await Usable(a)) return BadRequest();
+        if (a.InviteHash != hash || a.InviteExpiresAt <= DateTime.UtcNow || !await Usable(a)) return BadRequest();
         a.PasswordHash = Hasher.HashPassword(a, dto.Password); a.Enabled = true;
-        a.SecurityVersion = Guid.NewGuid(); a.ActivationTokenHash = null; a.ActivationExpiresAt = null;
+        a.SecurityVersion = Guid.NewGuid(); a.InviteHash = null; a.InviteCipher = null; a.InviteExpiresAt = null;
         a.FailedAttempts = 0; a.LockedUntil = null;
         await db.TenantMemberSessions.Where(s => s.AccountId == a.Id && s.RevokedAt == null).ExecuteUpdateAsync(s => s.SetProperty(x => x.RevokedAt, DateTime.UtcNow));
         var result = await Issue(a);

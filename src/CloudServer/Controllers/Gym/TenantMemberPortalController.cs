@@ -14,52 +14,51 @@ namespace CloudServer.Controllers;
 [Route("cloud-api/member-portal")]
 [Authorize(AuthenticationSchemes = "TenantMember")]
 [ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
-public sealed class TenantMemberPortalController : ControllerBase
+public sealed partial class TenantMemberPortalController : ControllerBase
 {
     private readonly CloudDb _db;
     private readonly ITenantBookingService _booking;
     private readonly IAuditService _audit;
+    private readonly MemberRenewalService _gymService;
+    private readonly ILogger<TenantMemberPortalController> _logger;
+    private readonly IConfiguration _cfg;
 
-    public TenantMemberPortalController(CloudDb db, ITenantBookingService booking, IAuditService audit)
+    public TenantMemberPortalController(CloudDb db, ITenantBookingService booking, IAuditService audit,
+        MemberRenewalService gymService, ILogger<TenantMemberPortalController> logger, IConfiguration cfg)
     {
         _db = db;
         _booking = booking;
         _audit = audit;
+        _gymService = gymService;
+        _logger = logger;
+        _cfg = cfg;
     }
 
     private Guid Gym => Guid.Parse(User.FindFirstValue("gym_id")!);
     private Guid Member => Guid.Parse(User.FindFirstValue("member_id")!);
 
-    /// A member's own standing: their active plans and class bookings awaiting payment.
-    [HttpGet("overview")]
-    public async Task<IActionResult> Overview()
+    /// The platform's Stripe key (as StripeService reads it) with the gym and member of the portal session.
+    private bool TryGetTenantMemberContext(out (string? stripeKey, Guid tenantId, Guid memberId) ctx)
     {
-        var now = DateTime.UtcNow;
-        var plans = await _db.TenantMemberships.AsNoTracking()
-            .Where(m => m.GymId == Gym && m.MemberId == Member && m.Status == "Active" && m.StartDate <= now && m.EndDate >= now)
-            .ToListAsync();
-
-        var awaitingPayment = await _db.TenantClassBookings.AsNoTracking().CountAsync(b =>
-            b.GymId == Gym && b.MemberId == Member && (b.Status == "PendingPayment" || b.Status == "PendingManualPayment"));
-
-        return Ok(new
-        {
-            plans = plans.Select(TenantMappers.ToPlan),
-            hasActivePurchase = plans.Count > 0,
-            awaitingPayment
-        });
+        ctx = default;
+        if (!Guid.TryParse(User.FindFirstValue("gym_id"), out var gym) || !Guid.TryParse(User.FindFirstValue("member_id"), out var member))
+            return false;
+        ctx = (Environment.GetEnvironmentVariable("STRIPE_SECRET_KEY") ?? _cfg["Stripe:SecretKey"], gym, member);
+        return true;
     }
+
+    // GET overview: the fuller copy is in backend/CloudServer/Controllers/TenantMemberPortal.cs.
 
     [HttpGet("visits")]
     public async Task<IActionResult> Visits(int skip = 0)
     {
-        var q = _db.TenantVisitLogs.AsNoTracking()
+        var q = _db.TenantAttendanceLogs.AsNoTracking()
             .Where(v => v.GymId == Gym && v.MemberId == Member);
         var total = await q.CountAsync();
-        var items = await q.OrderByDescending(v => v.VisitedAtUtc)
+        var items = await q.OrderByDescending(v => v.CheckedInAt)
             .Skip(Math.Max(0, skip))
             .Take(50)
-            .Select(v => new { v.Id, v.GymId, v.MemberId, v.VisitedAtUtc, v.Method, v.PerformedBy })
+            .Select(v => new { v.Id, v.GymId, v.MemberId, VisitedAtUtc = v.CheckedInAt, Method = v.Source, v.VisitBranchId })
             .ToListAsync();
         return Ok(new { total, items });
     }
@@ -68,24 +67,21 @@ public sealed class TenantMemberPortalController : ControllerBase
     [HttpGet("receipts")]
     public async Task<IActionResult> Receipts(int skip = 0)
     {
-        var q = _db.TenantInvoices.AsNoTracking().Where(i => i.GymId == Gym && i.MemberId == Member);
+        var q = _db.TenantPayments.AsNoTracking().Where(i => i.GymId == Gym && i.MemberId == Member);
         var total = await q.CountAsync();
-        var items = await q.OrderByDescending(i => i.IssuedAtUtc)
+        var items = await q.OrderByDescending(i => i.PaidAt)
             .Skip(Math.Max(0, skip)).Take(50)
             .Select(i => new
             {
                 i.Id,
-                i.SequenceNumber,
-                i.TrxRef,
-                i.InvoiceKind,
+                i.ReceiptNumber,
+                i.Reference,
+                i.Method,
                 i.Amount,
-                i.Vat,
-                i.Discount,
-                i.GrandTotal,
                 i.Currency,
-                i.InvoicedAtUtc,
-                i.IssuedAtUtc,
-                i.IsSimplified
+                i.PaidAt,
+                i.MembershipId,
+                i.TrainingPackageId
             }).ToListAsync();
         return Ok(new { total, items });
     }
@@ -93,38 +89,13 @@ public sealed class TenantMemberPortalController : ControllerBase
     [HttpGet("receipts/{id:guid}")]
     public async Task<IActionResult> Receipt(Guid id)
     {
-        var invoice = await _db.TenantInvoices.AsNoTracking()
+        var invoice = await _db.TenantPayments.AsNoTracking()
             .FirstOrDefaultAsync(i => i.Id == id && i.GymId == Gym && i.MemberId == Member);
         if (invoice is null) return NotFound();
-        var items = await _db.TenantInvoiceItems.AsNoTracking()
-            .Where(i => i.InvoiceId == id)
-            .Select(i => new { i.Description, i.Qty, i.UnitPrice, i.VatRate, i.LineTotal })
-            .ToListAsync();
-        return Ok(new { invoice, items });
+        return Ok(new { invoice });
     }
 
-    /// Class sessions this member is booked into (or attended, or cancelled).
-    [HttpGet("classes")]
-    public async Task<IActionResult> Classes(int skip = 0)
-    {
-        var sessions = _db.TenantClassBookings.AsNoTracking().Where(b => b.GymId == Gym && b.MemberId == Member)
-            .Join(_db.TenantClassSessions.AsNoTracking(), b => b.SessionId, c => c.Id, (b, c) => new { b, c })
-            .Where(x => !x.b.IsDeleted && !x.c.IsDeleted);
-        var total = await sessions.CountAsync();
-        var items = await sessions.OrderByDescending(x => x.c.StartsAt).Skip(Math.Max(0, skip)).Take(50)
-            .Select(x => new
-            {
-                x.b.Id,
-                x.b.SessionId,
-                x.b.Status,
-                x.c.Title,
-                x.c.StartsAt,
-                x.c.DurationMinutes,
-                x.c.IsCancelled,
-                x.c.Location
-            }).ToListAsync();
-        return Ok(new { total, items });
-    }
+    // GET classes: the fuller copy (upcoming sessions) is in cloud/src/CloudServer/Controllers/TenantMemberPortalController.cs.
 
     /// List the member's class bookings (schedule).
     [HttpGet("bookings")]
@@ -177,26 +148,7 @@ public sealed class TenantMemberPortalController : ControllerBase
         }
     }
 
-    /// Self-cancel own booking (honours the gym's free cancel window).
-    [HttpPost("bookings/{id:guid}/cancel")]
-    public async Task<IActionResult> Cancel(Guid id)
-    {
-        var b = await _db.TenantClassBookings.FirstOrDefaultAsync(x => x.Id == id && x.GymId == Gym && x.MemberId == Member && !x.IsDeleted);
-        if (b is null) return NotFound();
-        if (b.Status == "Cancelled") return Ok(new { alreadyCancelled = true });
-
-        var settings = await _db.TenantSettings.AsNoTracking().FirstOrDefaultAsync(x => x.GymId == Gym && !x.IsDeleted);
-        var session = await _db.TenantClassSessions.AsNoTracking().FirstAsync(x => x.Id == b.SessionId);
-        var withinWindow = (session.StartsAt - DateTime.UtcNow).TotalHours >= settings?.CancelWindowHours;
-        if (settings is not null && !withinWindow && !settings.AllowLateCancel)
-            return Conflict(new { error = "انتهت مهلة الإلغاء المجاني" });
-
-        b.Status = "Cancelled";
-        b.AttendedAtUtc = null;
-        await _db.SaveChangesAsync();
-        await _audit.Log("member.class-cancel", "class_booking", b.Id, null, null, Gym);
-        return Ok();
-    }
+    // Cancelling a booking: the fuller copy is class-bookings/{id}/cancel in CloudServer/Controllers/TenantMemberPortalController.cs.
 
     /// Personal-training sessions of this member, newest first.
     [HttpGet("training")]

@@ -13,10 +13,6 @@ namespace CloudServer.Controllers;
 /// Member-facing read API for the training portal (<c>/cloud-api/member-portal</c>).
 /// Returns only the signed-in member's workout programs, training packages and training sessions.
 /// </summary>
-[ApiController]
-[Route("cloud-api/member-portal")]
-[Authorize(AuthenticationSchemes = "TenantMember")]
-[ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
 public sealed partial class TenantMemberPortalController : ControllerBase
 {
     [HttpGet("overview")]
