@@ -93,7 +93,7 @@ public class MemberWalletController : ControllerBase
         if (dto.PackageId == Guid.Empty)
             return BadRequest(ApiResponse<object>.Fail("PackageId is required", 400));
 
-        var resp = await _wallet.Purchase(ctx.Value.memberId, ctx.Value.gymId, dto, ct);
+        var resp = await _wallet.RequestPurchase(ctx.Value.memberId, ctx.Value.gymId, dto, ct);
         return resp.IsSuccess ? Ok(resp) : StatusCode(resp.StatusCode, resp);
     }
 

@@ -5,6 +5,7 @@ using CloudServer.Data;
 using CloudServer.Filters;
 using CloudServer.Helpers;
 using CloudServer.Models.Common;
+using CloudServer.Models.Dtos;
 using CloudServer.Models.Entities;
 using CloudServer.Services;
 using Microsoft.AspNetCore.Authorization;

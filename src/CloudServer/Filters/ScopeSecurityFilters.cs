@@ -21,6 +21,7 @@ public class TenantScopeAttribute : Attribute, IAsyncAuthorizationFilter
 
     public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
     {
+        if (context.ActionDescriptor.EndpointMetadata.OfType<Microsoft.AspNetCore.Authorization.IAllowAnonymous>().Any()) return; // [AllowAnonymous] actions of a scoped controller
         var user = context.HttpContext.User;
         if (user?.Identity?.IsAuthenticated != true)
         {

@@ -150,6 +150,33 @@ public class DiscoveryService : IDiscoveryService
         return ApiResponse<List<GymReviewDto>>.Success(reviews);
     }
 
+    /// <summary>
+    /// A member reviews a gym they checked in at (a visit synced from the gym or made through the network); one review per
+    /// member and gym, replaced when written again. No moderation surface exists, so it is published as written.
+    /// </summary>
+    public async Task<ApiResponse<GymReviewDto>> UpsertReview(Guid gymId, Guid memberId, GymReviewWriteDto dto, CancellationToken ct)
+    {
+        if (!await GymExists(gymId, ct)) return ApiResponse<GymReviewDto>.Fail("Gym not found", 404);
+        var member = await _db.CloudMembers.AsNoTracking().FirstOrDefaultAsync(m => m.Id == memberId && !m.IsDeleted, ct);
+        if (member == null) return ApiResponse<GymReviewDto>.Fail("Member not found", 404);
+        if (!await _db.CloudAttendanceLogs.AnyAsync(l => l.GymId == gymId && l.MemberId == memberId && l.Direction == "in", ct))
+            return ApiResponse<GymReviewDto>.Fail("Only a member who visited the gym may review it", 403);
+
+        var review = await _db.GymReviews.FirstOrDefaultAsync(r => r.GymId == gymId && r.MemberId == memberId, ct);
+        if (review == null) _db.GymReviews.Add(review = new GymReview { GymId = gymId, MemberId = memberId });
+        else review.UpdatedAt = DateTime.UtcNow;
+        review.AuthorName = member.FullName;
+        review.Comment = dto.Comment.Trim();
+        review.IsApproved = true;
+        review.IsDeleted = false;
+        review.DeletedAt = null;
+        await _db.SaveChangesAsync(ct);
+        return ApiResponse<GymReviewDto>.Success(new GymReviewDto
+        {
+            Id = review.Id, AuthorName = review.AuthorName, AuthorImageUrl = review.AuthorImageUrl, Comment = review.Comment, CreatedAt = review.CreatedAt
+        });
+    }
+
     public Task<ApiResponse<GymProfileDto>> UpdateProfile(Guid gymId, GymProfileWriteDto dto, CancellationToken ct) =>
         UpdateOwnerProfile(gymId, dto, ct);
 

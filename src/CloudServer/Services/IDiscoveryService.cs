@@ -12,6 +12,7 @@ public interface IDiscoveryService
     Task<ApiResponse<GymProfileDto>> GetProfile(Guid gymId, CancellationToken ct);
     Task<ApiResponse<GymOccupancyDto>> GetOccupancy(Guid gymId, CancellationToken ct);
     Task<ApiResponse<List<GymReviewDto>>> ListReviews(Guid gymId, int take, int skip, CancellationToken ct);
+    Task<ApiResponse<GymReviewDto>> UpsertReview(Guid gymId, Guid memberId, GymReviewWriteDto dto, CancellationToken ct);
 
     Task<ApiResponse<GymProfileDto>> GetProfileForAdmin(Guid gymId, CancellationToken ct);
     Task<ApiResponse<GymProfileDto>> UpdateProfile(Guid gymId, GymProfileWriteDto dto, CancellationToken ct);

@@ -27,6 +27,7 @@ public interface IWalletService
     Task<ApiResponse<bool>> DeletePackage(Guid id, CancellationToken ct = default);
 
     Task<ApiResponse<CreditPurchaseDto>> Purchase(Guid memberId, Guid homeGymId, PurchaseRequestDto dto, CancellationToken ct = default);
+    Task<ApiResponse<RechargeRequestAdminDto>> RequestPurchase(Guid memberId, Guid homeGymId, PurchaseRequestDto dto, CancellationToken ct = default);
 
     /// <summary>Buy a one-visit day pass, guarded by the caller's idempotency key.</summary>
     Task<ApiResponse<DayPassDto>> PurchaseDayPass(Guid memberId, Guid homeGymId, Guid gymId, string idempotencyKey, CancellationToken ct = default);

@@ -535,7 +535,7 @@ public class RewardsService : IRewardsService
         Guid memberId, Guid homeGymId,
         HealthReportDto dto, CancellationToken ct = default)
     {
-        var weekStart = dto.WeekStartDate.Date;
+        var weekStart = DateTime.SpecifyKind(dto.WeekStartDate.Date, DateTimeKind.Utc); // a date as sent ("2026-12-06") has no kind
 
         var snapshot = await _db.MemberHealthSnapshots
             .FirstOrDefaultAsync(s => s.MemberId == memberId && s.WeekStartDate == weekStart, ct);

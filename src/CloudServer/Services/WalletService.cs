@@ -357,6 +357,47 @@ public class WalletService : IWalletService
         return ApiResponse<CreditPurchaseDto>.Success(MapPurchase(purchase, pkg), "Purchase completed", 201);
     }
 
+    /// <summary>
+    /// A member's own package purchase: unpaid until reviewed, it waits as a pending recharge request that the gym or the
+    /// platform approves (crediting the wallet once) or rejects. The payment reference keeps a repeat from asking twice.
+    /// </summary>
+    public async Task<ApiResponse<RechargeRequestAdminDto>> RequestPurchase(
+        Guid memberId, Guid homeGymId, PurchaseRequestDto dto, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(dto.PaymentMethod))
+            return ApiResponse<RechargeRequestAdminDto>.Fail("PaymentMethod required (cash|fib|fastpay|sulaf|...)", 400);
+        var pkg = await _db.CreditPackages.FirstOrDefaultAsync(p => p.Id == dto.PackageId, ct);
+        if (pkg is null) return ApiResponse<RechargeRequestAdminDto>.Fail("Package not found", 404);
+        if (!pkg.IsActive) return ApiResponse<RechargeRequestAdminDto>.Fail("Package is not active", 409);
+
+        var key = string.IsNullOrWhiteSpace(dto.PaymentReference) ? null : $"purchase|{pkg.Id}|{dto.PaymentReference.Trim()}";
+        var existing = key is null ? null
+            : await _db.RechargeRequests.FirstOrDefaultAsync(r => r.MemberId == memberId && r.IdempotencyKey == key, ct);
+        if (existing is not null)
+            return ApiResponse<RechargeRequestAdminDto>.Success(MapRecharge(existing), "Already requested (idempotent)", 200);
+
+        var wallet = await GetOrCreateWallet(memberId, homeGymId, ct);
+        var request = new RechargeRequest
+        {
+            MemberId = memberId,
+            WalletId = wallet.Id,
+            PaymentMethod = dto.PaymentMethod.Trim(),
+            Credits = pkg.Credits + pkg.BonusCredits,
+            AmountIqd = pkg.PriceIqd,
+            Reference = dto.PaymentReference?.Trim(),
+            IdempotencyKey = key
+        };
+        _db.RechargeRequests.Add(request);
+        await _db.SaveChangesAsync(ct);
+        return ApiResponse<RechargeRequestAdminDto>.Success(MapRecharge(request), "Purchase pending approval", 201);
+    }
+
+    private static RechargeRequestAdminDto MapRecharge(RechargeRequest r) => new()
+    {
+        Id = r.Id, MemberId = r.MemberId, PaymentMethod = r.PaymentMethod, Credits = r.Credits, AmountIqd = r.AmountIqd,
+        Status = r.Status.ToString(), Reference = r.Reference, ReviewNotes = r.ReviewNotes, CreatedAt = r.CreatedAt, ReviewedAt = r.ReviewedAt
+    };
+
     // ================================================================ DAY PASS
     public async Task<ApiResponse<DayPassDto>> PurchaseDayPass(
         Guid memberId, Guid homeGymId, Guid gymId,
@@ -369,6 +410,9 @@ public class WalletService : IWalletService
         var key = string.IsNullOrWhiteSpace(idempotencyKey)
             ? $"daypass|{memberId}|{gymId}|{DateOnly.FromDateTime(DateTime.UtcNow):yyyyMMdd}"
             : idempotencyKey;
+
+        var prior = await _db.DayPasses.FirstOrDefaultAsync(d => d.MemberId == memberId && d.IdempotencyKey == key, ct);
+        if (prior is not null) return ApiResponse<DayPassDto>.Success(MapDayPass(prior), "Already applied (idempotent)", 200);
 
         var debitResult = await ApplyTransaction(
             memberId, homeGymId,
@@ -388,7 +432,9 @@ public class WalletService : IWalletService
         {
             MemberId = memberId,
             GymId = gymId,
+            WalletId = debitResult.Data!.WalletId,
             WalletTransactionId = debitResult.Data!.Id,
+            IdempotencyKey = key,
             CreditsCharged = pricing.DayPassCredits ?? 0,
             PurchasedAt = DateTime.UtcNow,
             ValidFromUtc = DateTime.UtcNow,

@@ -93,3 +93,9 @@ public class GymReviewDto
     public string? Comment { get; set; }
     public DateTime CreatedAt { get; set; }
 }
+
+/// <summary>A member's review of a gym they visited; writing again replaces their review.</summary>
+public class GymReviewWriteDto
+{
+    [Required, MaxLength(1000)] public string Comment { get; set; } = string.Empty;
+}
