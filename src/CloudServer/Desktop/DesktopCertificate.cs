@@ -15,16 +15,11 @@ public static class DesktopCertificate
         if (File.Exists(path)) throw new IOException("Desktop certificate target already exists");
         var config = new ConfigurationBuilder().AddEnvironmentVariables().Build();
         var connection = config.GetConnectionString("C_str") ?? throw new InvalidOperationException("ConnectionStrings:C_str is required");
-        var services = new ServiceCollection()
-            .AddSingleton<IConfiguration>(config)
-            .AddDbContext<CloudDb>(o => o.UseNpgsql(connection))
-            .BuildServiceProvider();
-        using (var scope = services.CreateScope())
+        using var db = new CloudDb(new DbContextOptionsBuilder<CloudDb>().UseNpgsql(connection).Options, config);
+        using (var tx = db.Database.BeginTransaction())
         {
-            var db = scope.ServiceProvider.GetRequiredService<CloudDb>();
-            using var tx = db.Database.BeginTransaction();
             db.Database.ExecuteSqlRaw("SELECT pg_advisory_xact_lock(724913602)");
-            var pem = LicenseSigner.Load(services).PublicKeyPem;
+            var pem = LicenseSigner.Load(db).PublicKeyPem;
             tx.Commit();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             File.WriteAllText(path, pem);

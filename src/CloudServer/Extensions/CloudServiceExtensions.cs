@@ -139,7 +139,11 @@ public static class CloudServiceExtensions
     {
         services.AddHttpContextAccessor();
         services.AddHttpClient();
-        services.AddSingleton(LicenseSigner.Load);
+        services.AddSingleton(sp =>
+        {
+            using var scope = sp.CreateScope();
+            return LicenseSigner.Load(scope.ServiceProvider.GetRequiredService<CloudDb>());
+        });
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<ISuperAdminService, SuperAdminService>();

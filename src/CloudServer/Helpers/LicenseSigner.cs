@@ -18,10 +18,8 @@ public sealed class LicenseSigner
 
     public LicenseSigner(RSA rsa) => _rsa = rsa;
 
-    public static LicenseSigner Load(IServiceProvider services)
+    public static LicenseSigner Load(CloudDb db)
     {
-        using var scope = services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<CloudDb>();
         var rsa = RSA.Create();
         var stored = db.SystemSettings.SingleOrDefault(s => s.Key == SettingKey);
         if (stored != null)
