@@ -344,25 +344,11 @@ public class AuditLogDto
 
 // ── Manual payment requests ──
 
-public class AdminPaymentRequestDto
+/// <summary>A gym's payment request as the platform reviews it: the owner's view plus the gym and the reviewer.</summary>
+public class AdminPaymentRequestDto : PaymentRequestDto
 {
-    public Guid Id { get; set; }
-    public Guid GymId { get; set; }
     public string GymName { get; set; } = string.Empty;
-    public Guid? InvoiceId { get; set; }
-    public decimal Amount { get; set; }
-    public string Currency { get; set; } = string.Empty;
-    public string Method { get; set; } = string.Empty;
-    public string? ReferenceNumber { get; set; }
-    public string? ProofUrl { get; set; }
-    public string? ProofFileName { get; set; }
-    public string? Notes { get; set; }
-    public string Status { get; set; } = string.Empty;
-    public string? ReviewNotes { get; set; }
     public Guid? ReviewedByUserId { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public DateTime? ReviewedAt { get; set; }
-    public string? PaymentSource { get; set; }
 }
 
 public class PaymentRequestReviewDto
