@@ -89,16 +89,7 @@ public sealed partial class OfflineReplication
             await using (var timeout = new NpgsqlCommand("SET LOCAL lock_timeout='250ms'", conn)) await timeout.ExecuteNonQueryAsync(ct);
             await Lock(conn, gym, ct);
             var hash = ReplicaTransfers.BatchHash(batch);
-            await using (var probe = new NpgsqlCommand("SELECT \"Hash\" FROM cloud.\"DesktopAppliedBatches\" WHERE \"GymId\"=@gym AND \"InstallationId\"=@installation AND \"Id\"=@id", conn))
-            {
-                probe.Parameters.AddWithValue("gym", gym); probe.Parameters.AddWithValue("installation", installation); probe.Parameters.AddWithValue("id", batch.Id);
-                if (await probe.ExecuteScalarAsync(ct) is string existing)
-                {
-                    if (existing != hash) throw new OfflineRequestException(409, "Sync request identifier was reused with another payload", "offline_request_rejected");
-                    if (owned != null) await owned.CommitAsync(ct);
-                    return;
-                }
-            }
+            if (await AppliedBefore(conn, gym, installation, batch.Id, hash, ct)) { if (owned != null) await owned.CommitAsync(ct); return; }
             await ApplyTransferRows(gym, installation, batch.Rows, append ? "local" : origin, transaction ?? owned!, ct, skipUnchanged);
             if (transferComplete) await ValidateAll(gym, ct);
             else
@@ -106,14 +97,27 @@ public sealed partial class OfflineReplication
                 await ValidateReplicaReferencesAsync(conn, batch, gym, ct);
                 await ValidateBatchInvariantsAsync(conn, gym, batch, false, ct);
             }
-            await using (var mark = new NpgsqlCommand("INSERT INTO cloud.\"DesktopAppliedBatches\"(\"GymId\",\"InstallationId\",\"Id\",\"Hash\") VALUES(@gym,@installation,@id,@hash)", conn))
-            {
-                mark.Parameters.AddWithValue("gym", gym); mark.Parameters.AddWithValue("installation", installation); mark.Parameters.AddWithValue("id", batch.Id); mark.Parameters.AddWithValue("hash", hash);
-                await mark.ExecuteNonQueryAsync(ct);
-            }
+            await MarkApplied(conn, gym, installation, batch.Id, hash, ct);
             if (owned != null) await owned.CommitAsync(ct);
         }
         finally { if (owned != null) await owned.DisposeAsync(); }
+    }
+
+    /// <summary>Whether this installation's batch was applied already, with the same payload (the caller is then done); a reused id with another payload is refused.</summary>
+    static async Task<bool> AppliedBefore(NpgsqlConnection conn, Guid gym, Guid installation, Guid id, string hash, CancellationToken ct)
+    {
+        await using var probe = new NpgsqlCommand("SELECT \"Hash\" FROM cloud.\"DesktopAppliedBatches\" WHERE \"GymId\"=@gym AND \"InstallationId\"=@installation AND \"Id\"=@id", conn);
+        probe.Parameters.AddWithValue("gym", gym); probe.Parameters.AddWithValue("installation", installation); probe.Parameters.AddWithValue("id", id);
+        if (await probe.ExecuteScalarAsync(ct) is not string existing) return false;
+        if (existing != hash) throw new OfflineRequestException(409, "Sync request identifier was reused with another payload", "offline_request_rejected");
+        return true;
+    }
+
+    static async Task MarkApplied(NpgsqlConnection conn, Guid gym, Guid installation, Guid id, string hash, CancellationToken ct)
+    {
+        await using var mark = new NpgsqlCommand("INSERT INTO cloud.\"DesktopAppliedBatches\"(\"GymId\",\"InstallationId\",\"Id\",\"Hash\") VALUES(@gym,@installation,@id,@hash)", conn);
+        mark.Parameters.AddWithValue("gym", gym); mark.Parameters.AddWithValue("installation", installation); mark.Parameters.AddWithValue("id", id); mark.Parameters.AddWithValue("hash", hash);
+        await mark.ExecuteNonQueryAsync(ct);
     }
 
     /// <summary>Writes the rows in order under the journal origin; the caller validates and records the whole transaction.</summary>

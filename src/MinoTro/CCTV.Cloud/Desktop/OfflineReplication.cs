@@ -20,24 +20,11 @@ public sealed partial class OfflineReplication
             await using (var lockTimeout = new NpgsqlCommand("SET LOCAL lock_timeout='250ms'", conn)) await lockTimeout.ExecuteNonQueryAsync(ct);
             await Lock(conn, gym, ct);
             var hash = ReplicaTransfers.BatchHash(batch);
-            await using (var probe = new NpgsqlCommand("SELECT \"Hash\" FROM cloud.\"DesktopAppliedBatches\" WHERE \"GymId\"=@gym AND \"InstallationId\"=@installation AND \"Id\"=@id", conn))
-            {
-                probe.Parameters.AddWithValue("gym", gym); probe.Parameters.AddWithValue("installation", installation); probe.Parameters.AddWithValue("id", batch.Id);
-                if (await probe.ExecuteScalarAsync(ct) is string existing)
-                {
-                    if (existing != hash) throw new OfflineRequestException(409, "Sync request identifier was reused with another payload", "offline_request_rejected");
-                    if (owned != null) await owned.CommitAsync(ct);
-                    return;
-                }
-            }
+            if (await AppliedBefore(conn, gym, installation, batch.Id, hash, ct)) { if (owned != null) await owned.CommitAsync(ct); return; }
             var applyTransaction = transaction ?? owned!;
             foreach (var page in batch.Rows.Chunk(256)) await ApplyTransferRows(gym, installation, page.ToList(), origin, applyTransaction, ct);
             await ValidateAll(gym, ct);
-            await using (var ins = new NpgsqlCommand("INSERT INTO cloud.\"DesktopAppliedBatches\"(\"GymId\",\"InstallationId\",\"Id\",\"Hash\") VALUES(@gym,@installation,@id,@hash)", conn))
-            {
-                ins.Parameters.AddWithValue("gym", gym); ins.Parameters.AddWithValue("installation", installation); ins.Parameters.AddWithValue("id", batch.Id); ins.Parameters.AddWithValue("hash", hash);
-                await ins.ExecuteNonQueryAsync(ct);
-            }
+            await MarkApplied(conn, gym, installation, batch.Id, hash, ct);
             if (owned != null) await owned.CommitAsync(ct);
         }
         finally { if (owned != null) await owned.DisposeAsync(); }
