@@ -96,7 +96,7 @@ if (!string.IsNullOrWhiteSpace(dataProtectionKeyPath))
 builder.Services.AddCloudCors(builder.Environment);
 
 // ── Swagger ─────────────────────────────────────────────────────────────────
-builder.Services.AddCloudSwagger();
+builder.Services.AddCloudSwagger(builder.Environment);
 
 // ── Application services ─────────────────────────────────────────────────────
 builder.Services.AddCloudServices();

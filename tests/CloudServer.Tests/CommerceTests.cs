@@ -24,7 +24,7 @@ public class CommerceTests : IClassFixture<ProgramFixture>
     private Task<Shops> Gyms() => All.GetValue(_program, async p =>
     {
         var branched = await Shop(p);
-        await Body(await branched.Owner.PostAsJsonAsync(T + "/inventory/enable", new { openingBranchId = branched.Main, confirmed = true }));
+        Assert.True((await Body(await branched.Owner.PostAsJsonAsync(T + "/inventory/enable", new { openingBranchId = branched.Main, confirmed = true }))).GetProperty("enabled").GetBoolean());
         return new Shops(await Shop(p), branched);
     });
 

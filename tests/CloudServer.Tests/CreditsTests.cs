@@ -45,9 +45,9 @@ public static class CreditsNetwork
         return id;
     }
 
-    public static async Task Visits(this Gym gym, Guid memberId, int count)
+    public static async Task Visits(this Gym gym, Guid memberId, int count, string direction = "in")
     {
-        for (var i = 0; i < count; i++) await Push(gym, "attendance", Guid.NewGuid(), new { memberId, at = DateTime.UtcNow, direction = "in", source = "desk" });
+        for (var i = 0; i < count; i++) await Push(gym, "attendance", Guid.NewGuid(), new { memberId, at = DateTime.UtcNow, direction, source = "desk" });
     }
 }
 
@@ -124,7 +124,7 @@ public class CreditsTests : IClassFixture<ProgramFixture>
         Assert.Equal(100, (await Data(Adjust(admin, sara, home.Id, 100, key))).GetProperty("balanceAfter").GetInt64());
         Assert.Equal((HttpStatusCode.OK, "Already applied (idempotent)"), await Refused(Adjust(admin, sara, home.Id, 100, key)));
         Assert.Equal(70, (await Data(Adjust(admin, sara, home.Id, 30, Unique("adj-"), "debit"))).GetProperty("balanceAfter").GetInt64());
-        Assert.Equal((HttpStatusCode.BadRequest, "Insufficient wallet balance"), await Refused(Adjust(admin, sara, home.Id, 1000, Unique("adj-"), "debit")));
+        Assert.Equal((HttpStatusCode.PaymentRequired, "Insufficient wallet balance"), await Refused(Adjust(admin, sara, home.Id, 1000, Unique("adj-"), "debit")));
         Assert.Equal((HttpStatusCode.BadRequest, "Credits must be positive"), await Refused(Adjust(admin, sara, home.Id, 0, Unique("adj-"))));
         Assert.Equal((HttpStatusCode.BadRequest, "Idempotency key required"), await Refused(Adjust(admin, sara, home.Id, 5, " ")));
 
@@ -215,6 +215,11 @@ public class CreditsTests : IClassFixture<ProgramFixture>
             platform.GetProperty("bookingCount").GetInt32(), platform.GetProperty("ownerPayoutCredits").GetInt64(), platform.GetProperty("platformCutCredits").GetInt64()));
         Assert.All(platform.GetProperty("recent").GetProperty("items").EnumerateArray(), t => Assert.Equal("Visiting Member", t.GetProperty("memberName").GetString()));
         Assert.Equal(HttpStatusCode.Forbidden, (await host.Owner.GetAsync($"{Admin}/revenue")).StatusCode);
+
+        // A peak window in the gym's local time (no timezone set: Baghdad, UTC+3) that the UTC clock is outside of.
+        var local = DateTime.UtcNow.AddHours(3);
+        await Data(host.Owner.PutAsJsonAsync("/cloud-api/owner/network/pricing", new { creditsPerEntry = 12, peakCreditsPerEntry = 20, peakStartLocal = local.AddHours(-1).ToString("HH:mm"), peakEndLocal = local.AddHours(1).ToString("HH:mm"), allowsNetworkAccess = true, hostPayoutPercent = 75 }));
+        Assert.Equal(20, (await Data(host.Device.PostAsJsonAsync("/cloud-api/device/network-access", new { hostGymId = host.Id, credentialType = 1, credentialValue = phone, idempotencyKey = "e3" + visitor }))).GetProperty("creditsCharged").GetInt64());
     }
 
     [Fact]
@@ -246,6 +251,7 @@ public class CreditsTests : IClassFixture<ProgramFixture>
         var (busy, light) = (await gym.Member("Busy Bee"), await gym.Member("Light Walker"));
         await gym.Visits(busy, 6);
         await gym.Visits(light, 1);
+        await gym.Visits(light, 3, "out"); // check-outs are no visits
         var board = await Data(admin.GetAsync("/cloud-api/super-admin/leaderboard/monthly"));
         var entries = board.GetProperty("entries").EnumerateArray().Select(e => (e.GetProperty("displayName").GetString(), e.GetProperty("visitCount").GetInt32(), e.GetProperty("rank").GetInt32())).ToList();
         var (top, low) = (entries.Single(e => e.Item1 == "Busy Bee"), entries.Single(e => e.Item1 == "Light Walker"));
@@ -290,7 +296,8 @@ public class CreditsTests : IClassFixture<ProgramFixture>
         Assert.Equal([(code + "x").ToUpperInvariant()], Codes(await Data(gym.Owner.GetAsync(OwnerCredits + "/vouchers"))));
 
         // Recharge requests of the gym's members: approved once into the wallet, or rejected; another gym cannot act.
-        var member = await gym.Member("Desk Member");
+        var phone = "0791" + Random.Shared.Next(1_000_000, 9_999_999);
+        var member = await gym.Member("Desk Member", phone);
         await Data(Adjust(admin, member, gym.Id, 10, Unique("adj-")));
         var ids = await RechargeRequests(admin, member, 25, 35);
         Assert.Equal(HttpStatusCode.NotFound, (await other.Owner.PostAsJsonAsync($"{OwnerCredits}/recharge-requests/{ids[0]}/approve", "not mine")).StatusCode);
@@ -299,8 +306,11 @@ public class CreditsTests : IClassFixture<ProgramFixture>
         Assert.Equal((HttpStatusCode.BadRequest, "Request is already Completed"), await Refused(gym.Owner.PostAsJsonAsync($"{OwnerCredits}/recharge-requests/{ids[0]}/approve", "again")));
         await Data(gym.Owner.PostAsJsonAsync($"{OwnerCredits}/recharge-requests/{ids[1]}/reject", "no payment"));
         Assert.Equal(35, await Balance(admin, member));
+        // The member enters the hybrid home gym on credits: the gym's revenue counts that entry.
+        var entry = await Data(gym.Device.PostAsJsonAsync("/cloud-api/device/home-access", new { credentialValue = phone, idempotencyKey = Unique("home-") }));
         var revenue = await Data(gym.Owner.GetAsync(OwnerCredits + "/revenue"));
-        Assert.Equal((25L, 70), (revenue.GetProperty("walletCreditsCredited").GetInt64(), revenue.GetProperty("hostPayoutPercent").GetInt32()));
+        Assert.Equal((25L, 70, 1, entry.GetProperty("creditsCharged").GetInt64()), (revenue.GetProperty("walletCreditsCredited").GetInt64(), revenue.GetProperty("hostPayoutPercent").GetInt32(),
+            revenue.GetProperty("accessCount").GetInt32(), revenue.GetProperty("totalRevenueCredits").GetInt64()));
     }
 
     [Fact]
@@ -317,6 +327,11 @@ public class CreditsTests : IClassFixture<ProgramFixture>
         await Window(-1, 2);
         var peak = await State(gym.Id);
         Assert.Equal((true, "time-window", 10L, 15L), (peak.GetProperty("isPeak").GetBoolean(), peak.GetProperty("source").GetString(), peak.GetProperty("standardCredits").GetInt64(), peak.GetProperty("currentCredits").GetInt64()));
+        // A window across midnight that has begun ends tomorrow, not earlier today.
+        await Window(-1, -2);
+        var overnight = await State(gym.Id);
+        Assert.True(overnight.GetProperty("isPeak").GetBoolean());
+        Assert.True(overnight.GetProperty("peakEndsAt").GetDateTime() > DateTime.UtcNow);
         await Window(2, 3);
         var calm = await State(gym.Id);
         Assert.Equal((false, "none", 10L), (calm.GetProperty("isPeak").GetBoolean(), calm.GetProperty("source").GetString(), calm.GetProperty("currentCredits").GetInt64()));

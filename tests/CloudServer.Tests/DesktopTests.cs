@@ -382,6 +382,35 @@ public class DesktopTests(DesktopSite site) : IClassFixture<DesktopSite>
     }
 
     [Fact]
+    public async Task ARenewalAfterTheSubscriptionLapsedOpensTheDesktopAgain()
+    {
+        var d = await site.StartDesktop("lapse");
+        try
+        {
+            // A gym whose subscription ends in a few seconds, linked to its own desktop.
+            const string email = "lapse@desktop.test";
+            var planId = (await (await site.Admin.GetAsync("/cloud-api/super-admin/plans")).ReadData()).EnumerateArray().First(p => p.GetProperty("code").GetString() == "professional").GetProperty("id").GetGuid();
+            var endsAt = DateTime.UtcNow.AddSeconds(20);
+            var gym = await (await site.Admin.PostAsJsonAsync("/cloud-api/super-admin/gyms/provision", new
+            { gym = new { name = "Lapse Gym" }, owner = new { email, password = DesktopSite.Password, fullName = "Lapse Owner", role = "GymOwner" }, planId, endsAt })).ReadData();
+            var code = (await (await site.Admin.PostAsJsonAsync("/cloud-api/super-admin/activation-codes", new { gymId = gym.GetProperty("gym").GetProperty("id").GetGuid() })).ReadData()).GetProperty("code").GetString();
+            (await d.Client.PostAsJsonAsync("/cloud-api/desktop/activate", new { activationCode = code })).EnsureSuccessStatusCode();
+            (await d.Client.PostAsJsonAsync("/cloud-api/desktop/setup", new { gymName = "Lapse Gym", fullName = "Lapse Owner", email, password = DesktopSite.Password })).EnsureSuccessStatusCode();
+            var desk = DesktopSite.SignedIn(d, await d.Client.SignIn(email, DesktopSite.Password));
+            await Member(desk, "Before The Lapse");
+
+            // The lease ends with the subscription; the cloud renews it and a sync brings the new lease: writes open again.
+            await Task.Delay(endsAt - DateTime.UtcNow + TimeSpan.FromSeconds(1));
+            Assert.Equal(HttpStatusCode.Locked, (await desk.PostAsJsonAsync(T + "/members", new { fullName = "During The Lapse" })).StatusCode);
+            await (await site.Admin.PostAsJsonAsync($"/cloud-api/super-admin/subscriptions/{gym.GetProperty("subscription").GetProperty("id").GetGuid()}/renew", new { newEndsAt = DateTime.UtcNow.AddYears(1), amount = 100 })).ReadData();
+            Assert.Equal(HttpStatusCode.OK, (await Sync(desk)).StatusCode);
+            Assert.Equal("licensed", (await Json(await desk.GetAsync("/cloud-api/desktop/status"))).GetProperty("licence").GetProperty("mode").GetString());
+            await Member(desk, "After The Renewal");
+        }
+        finally { await d.DisposeAsync(); }
+    }
+
+    [Fact]
     public async Task ARestoredCopyOnAnotherDeviceTakesOverTheInstallation()
     {
         var d = await site.StartDesktop("moved-from");

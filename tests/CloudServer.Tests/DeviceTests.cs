@@ -228,7 +228,7 @@ public class DeviceTests : IClassFixture<DeviceProgram>
 
         Assert.StartsWith("network_not_allowed", (await Network(hostDevice, Unique("k"))).GetProperty("reason").GetString());
         await (await admin.PutAsJsonAsync($"/cloud-api/super-admin/gyms/{host}/pricing", new { creditsPerEntry = 10, allowsNetworkAccess = true, hostPayoutPercent = 80 })).ReadData();
-        Assert.Equal("wallet_error: Insufficient wallet balance", (await Network(hostDevice, Unique("k"))).GetProperty("reason").GetString());
+        Assert.Equal("insufficient_credits: Insufficient wallet balance", (await Network(hostDevice, Unique("k"))).GetProperty("reason").GetString());
         using (var db = _program.Database.Context())
         {
             await db.Wallets.Where(w => w.MemberId == visitor).ExecuteUpdateAsync(s => s.SetProperty(w => w.BalanceCredits, 50));
@@ -255,7 +255,8 @@ public class DeviceTests : IClassFixture<DeviceProgram>
         Assert.Equal(15, (await Home(homeKey)).GetProperty("balanceAfter").GetInt64());
         Assert.Equal("idempotent replay", (await Home(homeKey)).GetProperty("reason").GetString());
         Assert.Equal(5, (await Home(Unique("h"))).GetProperty("balanceAfter").GetInt64());
-        Assert.False((await Home(Unique("h"))).GetProperty("allowed").GetBoolean());
+        var dry = await Home(Unique("h"));
+        Assert.Equal((false, "insufficient-credits"), (dry.GetProperty("allowed").GetBoolean(), dry.GetProperty("decisionType").GetString()));
 
         using (var db = _program.Database.Context())
         {

@@ -105,7 +105,8 @@ public class GymOwnerTests : IClassFixture<GymOwnerFixture>
         var invoices = (await (await gym.Owner.GetAsync($"{Owner}/invoices")).ReadData()).EnumerateArray().ToList();
         var invoice = invoices.Single(i => i.GetProperty("stripeSessionId").GetString() == sessionId);
         Assert.Contains(invoices, i => i.GetProperty("stripeSessionId").GetString() == second.Split('/')[^1]);
-        Assert.Equal(("Unpaid", "Stripe", 720m), (invoice.GetProperty("status").GetString(), invoice.GetProperty("paymentSource").GetString(), invoice.GetProperty("amount").GetDecimal()));
+        // The subscription has no amount of its own: the plan's price, in the plan's currency.
+        Assert.Equal(("Unpaid", "Stripe", 720m, "USD"), (invoice.GetProperty("status").GetString(), invoice.GetProperty("paymentSource").GetString(), invoice.GetProperty("amount").GetDecimal(), invoice.GetProperty("currency").GetString()));
 
         // The stand-in kept the session, open and unpaid, with the invoice in its metadata.
         using var stripe = new HttpClient { BaseAddress = _program.StubsAddress };
@@ -273,8 +274,9 @@ public class GymOwnerTests : IClassFixture<GymOwnerFixture>
             db.Wallets.Add(wallet);
             foreach (var direction in new[] { "in", "in", "out" })
                 db.CloudAttendanceLogs.Add(new CloudAttendanceLog { GymId = gym.Id, At = checkIn, Direction = direction });
-            foreach (var (type, sign, credits, at) in new[] { (WalletTxnType.HostPayout, WalletTxnDirection.Credit, 10L, DateTime.UtcNow),
-                (WalletTxnType.HostPayout, WalletTxnDirection.Credit, 15L, DateTime.UtcNow), (WalletTxnType.NetworkAccess, WalletTxnDirection.Debit, 30L, lastMonth) })
+            foreach (var (type, sign, credits, at) in new[] { (WalletTxnType.NetworkAccess, WalletTxnDirection.Debit, 10L, DateTime.UtcNow),
+                (WalletTxnType.DayPass, WalletTxnDirection.Debit, 15L, DateTime.UtcNow), (WalletTxnType.NetworkAccess, WalletTxnDirection.Debit, 30L, lastMonth),
+                (WalletTxnType.RechargeApproved, WalletTxnDirection.Credit, 100L, DateTime.UtcNow) })
                 db.WalletTransactions.Add(new CloudWalletTransaction { WalletId = wallet.Id, MemberId = wallet.MemberId, GymId = gym.Id, Type = type,
                     Direction = sign, Credits = credits, IdempotencyKey = Guid.NewGuid().ToString("N"), CreatedAt = at });
             await db.SaveChangesAsync();

@@ -127,7 +127,7 @@ public class MemberAppTests : IClassFixture<MemberAppProgram>
         Assert.Equal(balance - 30, (await Data(saraApp.GetAsync(Wallet + "/balance"))).GetProperty("balanceCredits").GetInt64());
         Assert.Equal([partner.Id], (await Data(saraApp.GetAsync(Wallet + "/daypasses/active"))).EnumerateArray().Select(p => p.GetProperty("gymId").GetGuid()));
         Assert.Equal((HttpStatusCode.BadRequest, "This gym does not offer day passes"), await Refused(saraApp.PostAsJsonAsync(Wallet + "/daypass", new { gymId = home.Id })));
-        Assert.Equal((HttpStatusCode.Conflict, "Insufficient wallet balance"), await Refused(omarApp.PostAsJsonAsync(Wallet + "/daypass", new { gymId = partner.Id })));
+        Assert.Equal((HttpStatusCode.Conflict, "Insufficient wallet balance"), await Refused(omarApp.PostAsJsonAsync(Wallet + "/daypass", new { gymId = partner.Id, idempotencyKey = key }))); // another member's key buys nothing
         var ledger = await Data(saraApp.GetAsync(Wallet + "/transactions"));
         Assert.Equal([("DayPass", -30L), ("Recharge", balance)], ledger.GetProperty("items").EnumerateArray().Select(t => (t.GetProperty("type").GetString(), t.GetProperty("signedCredits").GetInt64())));
 
@@ -239,5 +239,39 @@ public class MemberAppTests : IClassFixture<MemberAppProgram>
         Assert.Equal(("Karrada St", "Partner gym in Karrada", 2, 1), (profile.GetProperty("addressLine").GetString(), profile.GetProperty("shortDescriptionEn").GetString(),
             profile.GetProperty("hours").GetArrayLength(), profile.GetProperty("reviewCount").GetInt32()));
         Assert.Equal(HttpStatusCode.NotFound, (await _program.Client.GetAsync($"/cloud-api/discovery/gyms/{Guid.NewGuid()}")).StatusCode);
+    }
+}
+
+/// <summary>The member rewards jobs on their own program: the first daily pass (a minute after the start) moves challenge progress and pays last week's steps.</summary>
+public class RewardsWorkerTests(MemberAppProgram program) : IClassFixture<MemberAppProgram>
+{
+    [Fact]
+    public async Task TheDailyPassCompletesChallengesAndPaysLastWeeksActivity()
+    {
+        var gym = await program.NetworkGym("Home");
+        var (sara, omar) = (await gym.Member("Sara Steps"), await gym.Member("Omar Steps"));
+        await gym.Visits(sara, 2);
+        await gym.Visits(omar, 1);
+        var admin = await program.SuperAdmin();
+        var challenge = (await (await admin.PostAsJsonAsync("/cloud-api/super-admin/challenges", new { titleAr = "زيارتان", titleEn = "Two visits", targetCount = 2, startsAt = DateTime.UtcNow.AddDays(-1), endsAt = DateTime.UtcNow.AddDays(20), rewardCredits = 50 })).ReadData()).GetProperty("id").GetGuid();
+        async Task<HttpClient> App(Guid member) => program.Client.WithToken((await (await program.Client.PostAsJsonAsync("/cloud-api/member/auth/dev-token", new { memberId = member })).ReadData()).GetProperty("token").GetString()!);
+        var (saraApp, omarApp) = (await App(sara), await App(omar));
+        foreach (var app in new[] { saraApp, omarApp }) await (await app.PostAsync($"/cloud-api/member/challenges/{challenge}/join", null)).ReadData();
+        var lastMonday = DateTime.UtcNow.Date.AddDays(-(((int)DateTime.UtcNow.DayOfWeek + 6) % 7) - 7);
+        await (await saraApp.PostAsJsonAsync("/cloud-api/member/health/report", new { weekStartDate = lastMonday.ToString("yyyy-MM-dd"), stepCount = 5400 })).ReadData();
+
+        // The pass evaluates challenges, then pays last week's 5,400 steps at the default 10 credits per 1,000.
+        async Task<List<(string?, long)>> Ledger()
+        {
+            var response = await saraApp.GetAsync("/cloud-api/member/wallet/transactions"); // no wallet until credited
+            return response.StatusCode == HttpStatusCode.NotFound ? [] : (await response.ReadData())
+                .GetProperty("items").EnumerateArray().Select(t => (t.GetProperty("type").GetString(), t.GetProperty("signedCredits").GetInt64())).ToList();
+        }
+        for (var deadline = DateTime.UtcNow.AddSeconds(100); (await Ledger()).Count == 0; await Task.Delay(1000))
+            Assert.True(DateTime.UtcNow < deadline, "no rewards pass ran");
+        Assert.Equal([("ActivityReward", 50L)], await Ledger());
+        var participants = (await (await admin.GetAsync($"/cloud-api/super-admin/challenges/{challenge}/participants")).ReadData())
+            .EnumerateArray().ToDictionary(p => p.GetProperty("memberId").GetGuid(), p => (p.GetProperty("status").GetString(), p.GetProperty("progress").GetInt32()));
+        Assert.Equal([("Completed", 2), ("InProgress", 1)], [participants[sara], participants[omar]]);
     }
 }

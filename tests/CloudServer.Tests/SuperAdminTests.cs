@@ -89,11 +89,12 @@ public class SuperAdminTests : IClassFixture<ProgramFixture>
     public async Task SelfRegisteredGymsWaitInPendingReviewUntilApprovedOrRejected()
     {
         var admin = await _program.SuperAdmin();
-        async Task<JsonElement> Register(string planCode) => await (await _program.Client.PostAsJsonAsync("/cloud-api/public/register-gym", new
+        var email = Unique("self") + "@gym.test";
+        async Task<JsonElement> Register(string planCode, string? mail = null) => await (await _program.Client.PostAsJsonAsync("/cloud-api/public/register-gym", new
         {
-            gymName = Unique("Self "), ownerName = "Owner", email = Unique("self") + "@gym.test", password = "Self!2026pass", city = "Najaf", planCode,
+            gymName = Unique("Self "), ownerName = "Owner", email = mail ?? Unique("self") + "@gym.test", phone = "07701234567", password = "Self!2026pass", city = "Najaf", planCode,
         })).ReadData();
-        var first = await Register("Professional");
+        var first = await Register("Professional", email);
         var second = await Register("basic");
         Assert.Equal("PendingPayment", first.GetProperty("subscriptionStatus").GetString());
         var refused = await _program.Client.PostAsJsonAsync("/cloud-api/public/register-gym", new
@@ -112,6 +113,12 @@ public class SuperAdminTests : IClassFixture<ProgramFixture>
             .EnumerateArray().Select(g => g.GetProperty("id").GetGuid()).ToList();
         var (firstId, secondId) = (first.GetProperty("gymId").GetGuid(), second.GetProperty("gymId").GetGuid());
         Assert.Contains(firstId, await Pending());
+        // The registration lands under the names the super admin reads: contact, subscription dates, an owner of scope gym_owner.
+        var listed = (await (await admin.GetAsync(Root + "/gyms/pending-review")).ReadData()).EnumerateArray().Single(g => g.GetProperty("id").GetGuid() == firstId);
+        Assert.Equal((email, "07701234567"), (listed.GetProperty("contactEmail").GetString(), listed.GetProperty("contactPhone").GetString()));
+        var subscription = (await (await admin.GetAsync($"{Root}/subscriptions?gymId={firstId}")).ReadData()).EnumerateArray().Single();
+        Assert.Equal(DateTime.UtcNow.Year + 1, subscription.GetProperty("endsAt").GetDateTime().Year);
+        Assert.Equal(email, (await (await admin.GetAsync($"{Root}/owner-users?gymId={firstId}")).ReadData()).EnumerateArray().Single().GetProperty("email").GetString());
         Assert.True((await (await admin.GetAsync(Root + "/gyms/pending-review/count")).ReadData()).GetInt32() >= 2);
 
         var planId = (await (await admin.GetAsync(Root + "/plans")).ReadData()).EnumerateArray()

@@ -278,7 +278,7 @@ public class TrainingTests : IClassFixture<ProgramFixture>
 
         // Every receipt of the trainer's packages accrues the trainer's percentage.
         var package = await Id(s.Owner.PostAsJsonAsync(T + "/training/packages", Package(sara, huda, 100000, 30000, Key("pkg-"))));
-        await Body(await s.Owner.PostAsJsonAsync($"{T}/training/packages/{package}/payments", new { amount = 20000, idempotencyKey = Key("pay-") }));
+        var paid = (await Body(await s.Owner.PostAsJsonAsync($"{T}/training/packages/{package}/payments", new { amount = 20000, idempotencyKey = Key("pay-") }))).GetProperty("id").GetGuid();
         List<Models.Entities.TenantCommissionEntry> entries;
         await using (var db = _program.Database.Context())
             entries = await db.TenantCommissionEntries.Where(e => e.TrainerId == huda).OrderBy(e => e.Id).ToListAsync();
@@ -300,6 +300,17 @@ public class TrainingTests : IClassFixture<ProgramFixture>
             var expense = await db.TenantExpenses.SingleAsync(x => x.Id == settled.GetProperty("expenseId").GetGuid());
             Assert.Equal((6250m, "TrainerCommission"), (expense.Amount, expense.SourceKind));
             Assert.Equal(2, await db.TenantCommissionClaims.CountAsync(c => c.SettlementId == request));
+        }
+
+        // A voided receipt takes back its commission that no settlement has claimed, so no settlement pays it.
+        var voided = (await Body(await s.Owner.PostAsJsonAsync($"{T}/training/packages/{package}/payments", new { amount = 10000, idempotencyKey = Key("pay-") }))).GetProperty("id").GetGuid();
+        foreach (var payment in new[] { voided, paid }) Assert.Equal(HttpStatusCode.OK, await Status(s.Owner.DeleteAsync($"{T}/payments/{payment}")));
+        await using (var db = _program.Database.Context())
+        {
+            var reversed = await db.TenantCommissionEntries.IgnoreQueryFilters().Where(e => e.PaymentId == voided || e.PaymentId == paid).ToDictionaryAsync(e => e.PaymentId);
+            Assert.Equal((true, false), (reversed[voided].IsDeleted, reversed[paid].IsDeleted));
+            var left = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new[] { new { reversed[voided].Id, reversed[voided].Amount } })));
+            Assert.Equal(HttpStatusCode.Conflict, await Status(Settle(s.Owner, Settlement(Guid.NewGuid(), left))));
         }
     }
 }

@@ -59,7 +59,7 @@ namespace CloudServer.Services
 
             // Use per-gym amount override if set; otherwise fall back to plan annual price
             decimal amount   = sub.Amount > 0 ? sub.Amount : (sub.Plan?.AnnualPrice ?? 0m);
-            string currency  = string.IsNullOrWhiteSpace(sub.Currency)
+            string currency  = sub.Amount <= 0 || string.IsNullOrWhiteSpace(sub.Currency)
                                ? (sub.Plan?.Currency ?? "USD")
                                : sub.Currency;
 

@@ -84,7 +84,7 @@ public class GymCreditsPublicController : ControllerBase
             var windowDate = localNow.Date;
             if (TimeSpan.TryParse(p.PeakStartLocal, out var peakStart) && peakStart > peakEnd && localNow.TimeOfDay < peakEnd)
                 windowDate = localNow.Date;
-            else if (peakStart < peakEnd && localNow.TimeOfDay >= peakEnd)
+            else if (localNow.TimeOfDay >= peakEnd)
                 windowDate = localNow.Date.AddDays(1);
             var localEnd = windowDate + peakEnd;
             peakEndsAtUtc = (tz != null ? TimeZoneInfo.ConvertTimeToUtc(localEnd, tz) : localEnd.AddHours(-3)).ToString("yyyy-MM-ddTHH:mm:ssZ");

@@ -92,8 +92,8 @@ public class GymOwnerAnalyticsController : ControllerBase
 
         var totals = await _db.WalletTransactions.AsNoTracking()
             .Where(t => t.GymId == gymId.Value
-                     && t.Type == CloudServer.Models.Entities.WalletTxnType.HostPayout
-                     && t.Direction == CloudServer.Models.Entities.WalletTxnDirection.Credit
+                     && (t.Type == CloudServer.Models.Entities.WalletTxnType.NetworkAccess || t.Type == CloudServer.Models.Entities.WalletTxnType.DayPass)
+                     && t.Direction == CloudServer.Models.Entities.WalletTxnDirection.Debit
                      && t.CreatedAt >= monthStart)
             .GroupBy(_ => 1)
             .Select(g => new { Credits = g.Sum(t => t.Credits), Entries = g.Count(), UniqueMembers = g.Select(t => t.MemberId).Distinct().Count() })
@@ -113,8 +113,8 @@ public class GymOwnerAnalyticsController : ControllerBase
         // 30-day daily breakdown for a tiny chart.
         var daily = await _db.WalletTransactions.AsNoTracking()
             .Where(t => t.GymId == gymId.Value
-                     && t.Type == CloudServer.Models.Entities.WalletTxnType.HostPayout
-                     && t.Direction == CloudServer.Models.Entities.WalletTxnDirection.Credit
+                     && (t.Type == CloudServer.Models.Entities.WalletTxnType.NetworkAccess || t.Type == CloudServer.Models.Entities.WalletTxnType.DayPass)
+                     && t.Direction == CloudServer.Models.Entities.WalletTxnDirection.Debit
                      && t.CreatedAt >= thirtyDaysAgo)
             .GroupBy(t => t.CreatedAt.Date)
             .Select(g => new { Date = g.Key, Credits = g.Sum(t => t.Credits), Entries = g.Count() })
@@ -272,8 +272,8 @@ public class GymOwnerAnalyticsController : ControllerBase
         var monthStart = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
         var monthTotals = await _db.WalletTransactions.AsNoTracking()
             .Where(t => t.GymId == gymId.Value
-                     && t.Type == CloudServer.Models.Entities.WalletTxnType.HostPayout
-                     && t.Direction == CloudServer.Models.Entities.WalletTxnDirection.Credit
+                     && (t.Type == CloudServer.Models.Entities.WalletTxnType.NetworkAccess || t.Type == CloudServer.Models.Entities.WalletTxnType.DayPass)
+                     && t.Direction == CloudServer.Models.Entities.WalletTxnDirection.Debit
                      && t.CreatedAt >= monthStart)
             .GroupBy(_ => 1)
             .Select(g => new { Credits = g.Sum(t => t.Credits), Entries = g.Count() })

@@ -33,7 +33,7 @@ public sealed class DesktopSyncService(CloudDb db, OfflineReplication replica, D
         var gyms = await db.Gyms.IgnoreQueryFilters().Select(g => g.Id).ToListAsync(ct);
         if (gyms.Count > 0 && !gyms.Contains(lease.GymId))
             throw new OfflineRequestException(409, "بيانات هذه النسخة تخص صالة أخرى؛ لا يُربط بها ترخيص صالة مختلفة.");
-        Activated(result);
+        await Activated(result, ct);
         if (gyms.Count > 0) await EnsureReplica(lease.GymId, ct);
     }
 
@@ -42,7 +42,7 @@ public sealed class DesktopSyncService(CloudDb db, OfflineReplication replica, D
     {
         var request = state.TransferRequestId ?? throw new OfflineRequestException(409, "لا يوجد نقل جهاز معلق لهذه النسخة");
         var lease = state.Lease(DateTime.UtcNow) ?? throw new OfflineRequestException(403, "ترخيص النسخة المستعادة غير صالح للنقل");
-        Activated(await Send<OfflineActivationResult>(HttpMethod.Post, "transfer", new OfflineTransferRequest(state.Token!, Fingerprint, request, await LastReceipt(lease, ct)), ct));
+        await Activated(await Send<OfflineActivationResult>(HttpMethod.Post, "transfer", new OfflineTransferRequest(state.Token!, Fingerprint, request, await LastReceipt(lease, ct)), ct), ct);
         state.RequireRecovery();
         await Sync(ct);
     }
@@ -150,14 +150,18 @@ public sealed class DesktopSyncService(CloudDb db, OfflineReplication replica, D
         OfflineActivationResult result;
         try { result = await Send<OfflineActivationResult>(HttpMethod.Post, "renew", new OfflineRenewRequest(state.Token!, Fingerprint, await LastReceipt(lease, ct)), ct); }
         catch (OfflineRequestException e) when (e.Code is "installation_inactive" or "subscription_inactive") { state.Block(e.Message); throw; }
-        Activated(result);
+        await Activated(result, ct);
         return state.Lease(DateTime.UtcNow) ?? throw new OfflineRequestException(502, "ردّ المنصة بترخيص غير صالح");
     }
 
-    void Activated(OfflineActivationResult result)
+    /// <summary>Keeps the new lease, and the gym's local subscription (which the subscription guard reads) runs to its end.</summary>
+    async Task Activated(OfflineActivationResult result, CancellationToken ct)
     {
         try { state.Activate(result.LicenseToken, DateTime.UtcNow); }
         catch (InvalidOperationException e) { throw new OfflineRequestException(400, e.Message); }
+        if (state.Lease(DateTime.UtcNow) is { } lease)
+            await db.Subscriptions.IgnoreQueryFilters().Where(s => s.GymId == lease.GymId && !s.IsDeleted)
+                .ExecuteUpdateAsync(s => s.SetProperty(x => x.EndsAt, lease.ExpiresAt).SetProperty(x => x.Status, SubscriptionStatus.Active), ct);
     }
 
     Task<long?> LastReceipt(OfflineLease lease, CancellationToken ct) => db.TenantPayments.IgnoreQueryFilters()

@@ -111,12 +111,12 @@ public static class CloudServiceExtensions
         ("public", "Public API"), ("device", "Device API")
     ];
 
-    public static IServiceCollection AddCloudSwagger(this IServiceCollection services)
+    public static IServiceCollection AddCloudSwagger(this IServiceCollection services, IWebHostEnvironment env)
     {
         services.AddEndpointsApiExplorer();
         return services.AddSwaggerGen(c =>
         {
-            foreach (var (name, title) in SwaggerDocuments)
+            foreach (var (name, title) in SwaggerDocuments.Where(d => d.Name != "device" || env.IsDevelopment()))
                 c.SwaggerDoc(name, new OpenApiInfo { Title = "cGym Cloud · " + title, Version = "v1" });
             // Each action is listed in the documents its SwaggerGroup (on the action or its controller) names.
             c.DocInclusionPredicate((doc, api) =>
@@ -161,9 +161,10 @@ public static class CloudServiceExtensions
         services.AddScoped<ICreditEngineService, CreditEngineService>();
         services.AddScoped<INetworkAccessService, NetworkAccessService>();
         services.AddScoped<IRewardsService, RewardsService>();
-        // Payouts and network peak pricing are the platform's: a desktop replica of one gym computes neither.
+        // Payouts, network peak pricing and member rewards are the platform's: a desktop replica of one gym computes neither.
         if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<PayoutSchedulerService>();
         if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<OccupancyMonitorService>();
+        if (!Desktop.DesktopRuntime.Enabled(Config)) services.AddHostedService<RewardsSchedulerService>();
         return services;
     }
 

@@ -26,4 +26,9 @@ public interface IRewardsService
     Task<ApiResponse<ChallengeDto>> UpdateChallengeAsync(Guid id, ChallengeWriteDto dto, CancellationToken ct = default);
     Task<ApiResponse<bool>> DeleteChallengeAsync(Guid id, CancellationToken ct = default);
     Task<List<object>> ListChallengeParticipantsAsync(Guid challengeId, CancellationToken ct = default);
+
+    // Background jobs (RewardsSchedulerService).
+    Task RunDailyChallengeEvaluationAsync(CancellationToken ct = default);
+    Task RunWeeklyActivityRewardsAsync(CancellationToken ct = default);
+    Task RunMonthlyLeaderboardRewardsAsync(CancellationToken ct = default);
 }

@@ -274,10 +274,7 @@ public class NetworkAccessService : INetworkAccessService
             && TryParseHm(pricing.PeakStartLocal, out var peakStart)
             && TryParseHm(pricing.PeakEndLocal, out var peakEnd))
         {
-            var now = nowUtc.TimeOfDay;
-            var inPeak = peakStart <= peakEnd
-                ? now >= peakStart && now < peakEnd
-                : now >= peakStart || now < peakEnd;
+            var inPeak = CreditEngineService.IsPeakTime(nowUtc, pricing.PeakStartLocal!, pricing.PeakEndLocal!, pricing.Timezone);
             if (inPeak) return peakPrice;
         }
         return pricing.CreditsPerEntry;

@@ -419,7 +419,7 @@ public class RewardsService : IRewardsService
 
         // Top 50 by visit count this month (across ALL gyms)
         var top = await _db.CloudAttendanceLogs
-            .Where(l => l.MemberId != null && l.At >= monthStart)
+            .Where(l => l.MemberId != null && l.At >= monthStart && (l.Direction == null || l.Direction == "in"))
             .GroupBy(l => l.MemberId!.Value)
             .Select(g => new { MemberId = g.Key, Count = g.Count() })
             .OrderByDescending(x => x.Count)
@@ -461,7 +461,7 @@ public class RewardsService : IRewardsService
         if (myRank is null && requestingMemberId != Guid.Empty)
         {
             var selfCount = await _db.CloudAttendanceLogs
-                .CountAsync(l => l.MemberId == requestingMemberId && l.At >= monthStart, ct);
+                .CountAsync(l => l.MemberId == requestingMemberId && l.At >= monthStart && (l.Direction == null || l.Direction == "in"), ct);
             myVisits = selfCount;
         }
 
@@ -729,7 +729,7 @@ public class RewardsService : IRewardsService
         var creditTiers = new[] { cfg.LeaderboardTop1Credits, cfg.LeaderboardTop2Credits, cfg.LeaderboardTop3Credits };
 
         var top3 = await _db.CloudAttendanceLogs
-            .Where(l => l.MemberId != null && l.At >= monthStart && l.At < monthEnd)
+            .Where(l => l.MemberId != null && l.At >= monthStart && l.At < monthEnd && (l.Direction == null || l.Direction == "in"))
             .GroupBy(l => l.MemberId!.Value)
             .Select(g => new { MemberId = g.Key, Count = g.Count() })
             .OrderByDescending(x => x.Count)

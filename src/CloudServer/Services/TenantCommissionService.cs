@@ -24,4 +24,18 @@ public static partial class TenantCommissionService
             Amount = amount, Currency = p.Currency
         });
     }
+
+    /// <summary>A voided payment's commission: its entries no live settlement has claimed are soft-deleted.</summary>
+    public static async Task Reverse(CloudDb db, TenantPayment p)
+    {
+        await TenantInventoryService.Lock(db, p.GymId);
+        var now = DateTime.UtcNow;
+        foreach (var e in await db.TenantCommissionEntries.Where(e => e.GymId == p.GymId && e.PaymentId == p.Id && !e.IsDeleted
+                     && !ReservedEntries(db, p.GymId).Contains(e.Id)).ToListAsync())
+        {
+            e.IsDeleted = true;
+            e.DeletedAt = now;
+            e.UpdatedAt = now;
+        }
+    }
 }

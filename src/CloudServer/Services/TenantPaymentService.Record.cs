@@ -59,6 +59,7 @@ public partial class TenantPaymentService
         payment.DeletedAt = now;
         payment.UpdatedAt = now;
         await Settle(gymId, payment, -payment.Amount, now);
+        await TenantCommissionService.Reverse(_db, payment);
         _db.AuditLogs.Add(new AuditLog
         {
             GymId = gymId, BranchId = payment.BranchId, ActorUserId = CurrentUser.GetUserId(), ActorScope = CurrentUser.GetScope(),

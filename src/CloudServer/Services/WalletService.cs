@@ -101,7 +101,7 @@ public class WalletService : IWalletService
 
         // Fast idempotency check (no transaction needed for reads).
         var existing = await _db.WalletTransactions
-            .FirstOrDefaultAsync(t => t.IdempotencyKey == idempotencyKey, ct);
+            .FirstOrDefaultAsync(t => t.MemberId == memberId && t.IdempotencyKey == idempotencyKey, ct);
         if (existing is not null)
         {
             _log.LogInformation("Idempotent reuse: key={K} already created txn {Id}", idempotencyKey, existing.Id);
@@ -145,7 +145,7 @@ public class WalletService : IWalletService
             if (rows == 0)
             {
                 _log.LogWarning("Guarded debit blocked by WHERE Balance>={N} for wallet {W}", credits, wallet!.Id);
-                return ApiResponse<WalletTransactionDto>.Fail("Insufficient wallet balance");
+                return ApiResponse<WalletTransactionDto>.Fail("Insufficient wallet balance", 402);
             }
             debitedBalance = await _db.Wallets.Where(w => w.Id == wallet!.Id)
                 .Select(w => w.BalanceCredits).FirstAsync(ct);
@@ -191,7 +191,7 @@ public class WalletService : IWalletService
             await dbTxn.RollbackAsync(ct);
             _db.Entry(txn).State = EntityState.Detached;
             var winner = await _db.WalletTransactions
-                .FirstAsync(t => t.IdempotencyKey == idempotencyKey, ct);
+                .FirstAsync(t => t.MemberId == memberId && t.IdempotencyKey == idempotencyKey, ct);
             return ApiResponse<WalletTransactionDto>.Success(MapTxn(winner),
                 "Already applied (idempotent)", 200);
         }

@@ -306,7 +306,7 @@ public class GymOwnerCreditsController : ControllerBase
 
         // ── DAILY REVENUE: gym entry access deductions (Type 9 = GymAccessPayment, Direction -1) ──────────
         var byDay = await _db.WalletTransactions.AsNoTracking()
-            .Where(t => t.GymId == gymId && t.Type == WalletTxnType.GymAccessPayment && t.Direction == WalletTxnDirection.Debit
+            .Where(t => t.GymId == gymId && t.Type == WalletTxnType.HomeAccess && t.Direction == WalletTxnDirection.Debit
                      && t.CreatedAt >= since)
             .GroupBy(t => t.CreatedAt.Date)
             .Select(g => new { Date = g.Key, Credits = g.Sum(t => t.Credits), Count = g.Count() })
@@ -335,11 +335,11 @@ public class GymOwnerCreditsController : ControllerBase
 
         // ── ACCESS ENTRIES: paginated gym access deductions with member names ──
         var accessTotal = await _db.WalletTransactions.AsNoTracking()
-            .CountAsync(t => t.GymId == gymId && t.Type == WalletTxnType.GymAccessPayment
+            .CountAsync(t => t.GymId == gymId && t.Type == WalletTxnType.HomeAccess
                           && t.Direction == WalletTxnDirection.Debit && t.CreatedAt >= since, ct);
 
         var accessTxns = await _db.WalletTransactions.AsNoTracking()
-            .Where(t => t.GymId == gymId && t.Type == WalletTxnType.GymAccessPayment
+            .Where(t => t.GymId == gymId && t.Type == WalletTxnType.HomeAccess
                      && t.Direction == WalletTxnDirection.Debit && t.CreatedAt >= since)
             .OrderByDescending(t => t.CreatedAt)
             .Skip(skip).Take(take)
