@@ -47,7 +47,7 @@ public static class Api
     /// active subscription on the plan with that code, ending a year on.
     /// </summary>
     public static async Task<(Guid GymId, Guid OwnerId, Guid SubscriptionId)> ProvisionGym(this HttpClient superAdmin,
-        string name, string ownerEmail, string ownerPassword, string planCode = "professional")
+        string name, string ownerEmail, string ownerPassword, string planCode = "professional", DateTime? endsAt = null)
     {
         var plans = await (await superAdmin.GetAsync("/cloud-api/super-admin/plans")).ReadData();
         var planId = plans.EnumerateArray().First(p => p.GetProperty("code").GetString() == planCode).GetProperty("id").GetGuid();
@@ -56,7 +56,7 @@ public static class Api
             gym = new { name },
             owner = new { email = ownerEmail, password = ownerPassword, fullName = name + " owner", role = "GymOwner" },
             planId,
-            endsAt = DateTime.UtcNow.AddYears(1),
+            endsAt = endsAt ?? DateTime.UtcNow.AddYears(1),
         })).ReadData();
         return (result.GetProperty("gym").GetProperty("id").GetGuid(), result.GetProperty("owner").GetProperty("id").GetGuid(),
             result.GetProperty("subscription").GetProperty("id").GetGuid());

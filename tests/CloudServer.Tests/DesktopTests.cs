@@ -55,8 +55,8 @@ public sealed class DesktopSite : IAsyncLifetime
         return desktop;
     }
 
-    public async Task<string> NewCode() =>
-        (await (await Admin.PostAsJsonAsync("/cloud-api/super-admin/activation-codes", new { gymId = GymId })).ReadData()).GetProperty("code").GetString()!;
+    public async Task<string> NewCode(Guid? gymId = null) =>
+        (await (await Admin.PostAsJsonAsync("/cloud-api/super-admin/activation-codes", new { gymId = gymId ?? GymId })).ReadData()).GetProperty("code").GetString()!;
 
     /// <summary>Desktop A activated with a fresh code and set up for the cloud gym: its owner's client.</summary>
     public Task<HttpClient> Linked() => _linked ??= Link(A);
@@ -389,11 +389,9 @@ public class DesktopTests(DesktopSite site) : IClassFixture<DesktopSite>
         {
             // A gym whose subscription ends in a few seconds, linked to its own desktop.
             const string email = "lapse@desktop.test";
-            var planId = (await (await site.Admin.GetAsync("/cloud-api/super-admin/plans")).ReadData()).EnumerateArray().First(p => p.GetProperty("code").GetString() == "professional").GetProperty("id").GetGuid();
             var endsAt = DateTime.UtcNow.AddSeconds(20);
-            var gym = await (await site.Admin.PostAsJsonAsync("/cloud-api/super-admin/gyms/provision", new
-            { gym = new { name = "Lapse Gym" }, owner = new { email, password = DesktopSite.Password, fullName = "Lapse Owner", role = "GymOwner" }, planId, endsAt })).ReadData();
-            var code = (await (await site.Admin.PostAsJsonAsync("/cloud-api/super-admin/activation-codes", new { gymId = gym.GetProperty("gym").GetProperty("id").GetGuid() })).ReadData()).GetProperty("code").GetString();
+            var (gymId, _, subscription) = await site.Admin.ProvisionGym("Lapse Gym", email, DesktopSite.Password, endsAt: endsAt);
+            var code = await site.NewCode(gymId);
             (await d.Client.PostAsJsonAsync("/cloud-api/desktop/activate", new { activationCode = code })).EnsureSuccessStatusCode();
             (await d.Client.PostAsJsonAsync("/cloud-api/desktop/setup", new { gymName = "Lapse Gym", fullName = "Lapse Owner", email, password = DesktopSite.Password })).EnsureSuccessStatusCode();
             var desk = DesktopSite.SignedIn(d, await d.Client.SignIn(email, DesktopSite.Password));
@@ -402,8 +400,13 @@ public class DesktopTests(DesktopSite site) : IClassFixture<DesktopSite>
             // The lease ends with the subscription; the cloud renews it and a sync brings the new lease: writes open again.
             await Task.Delay(endsAt - DateTime.UtcNow + TimeSpan.FromSeconds(1));
             Assert.Equal(HttpStatusCode.Locked, (await desk.PostAsJsonAsync(T + "/members", new { fullName = "During The Lapse" })).StatusCode);
-            await (await site.Admin.PostAsJsonAsync($"/cloud-api/super-admin/subscriptions/{gym.GetProperty("subscription").GetProperty("id").GetGuid()}/renew", new { newEndsAt = DateTime.UtcNow.AddYears(1), amount = 100 })).ReadData();
-            Assert.Equal(HttpStatusCode.OK, (await Sync(desk)).StatusCode);
+            await (await site.Admin.PostAsJsonAsync($"/cloud-api/super-admin/subscriptions/{subscription}/renew", new { newEndsAt = DateTime.UtcNow.AddYears(1), amount = 100 })).ReadData();
+            // A lease this close to its end is renewed on every sync, through the cloud's sign-in rate limit (10 a minute
+            // from one address, which the desktop's own worker has been spending): a refused round waits for the next window.
+            HttpResponseMessage synced;
+            for (var deadline = DateTime.UtcNow.AddSeconds(70); (synced = await Sync(desk)).StatusCode == HttpStatusCode.TooManyRequests && DateTime.UtcNow < deadline;)
+                await Task.Delay(5000);
+            Assert.Equal(HttpStatusCode.OK, synced.StatusCode);
             Assert.Equal("licensed", (await Json(await desk.GetAsync("/cloud-api/desktop/status"))).GetProperty("licence").GetProperty("mode").GetString());
             await Member(desk, "After The Renewal");
         }
