@@ -51,7 +51,7 @@ public sealed class OccupancyMonitorService : Microsoft.Extensions.Hosting.Backg
 
         var configs = await db.AutoPeakPricingConfigs
             .AsNoTracking()
-            .Where(c => c.IsEnabled && !c.IsDeleted)
+            .Where(c => !c.IsDeleted)
             .ToListAsync(ct);
 
         if (configs.Count == 0) return;
@@ -87,7 +87,7 @@ public sealed class OccupancyMonitorService : Microsoft.Extensions.Hosting.Backg
             .CountAsync(ct);
 
         var occupancy   = Math.Max(0, checkIns - checkOuts);
-        var overThreshold = occupancy >= config.OccupancyThreshold;
+        var overThreshold = config.IsEnabled && occupancy >= config.OccupancyThreshold;
 
         var existingOverride = await db.PeakPricingOverrides
             .Where(o => o.GymId == config.GymId && o.IsActive && !o.IsDeleted)

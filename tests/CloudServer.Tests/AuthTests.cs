@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -120,5 +121,55 @@ public class AuthTests : IClassFixture<ProgramFixture>
         Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/cloud-api/owner/dashboard")).StatusCode);
         // A write marked AllowExpiredSubscription still passes the guard (Stripe is not configured here: 503).
         Assert.NotEqual((HttpStatusCode)423, (await owner.PostAsJsonAsync("/cloud-api/owner/billing/checkout", new { subscriptionId, successUrl = "https://x.test/ok", cancelUrl = "https://x.test/no" })).StatusCode);
+    }
+}
+
+/// <summary>
+/// Turning two-factor sign-in on, on its own program: its ten sign-ins and confirmations are as many as the program
+/// allows from one address in a minute.
+/// </summary>
+public class TwoFactorTests(ProgramFixture program) : IClassFixture<ProgramFixture>
+{
+    // The code an authenticator app shows now for a base32 key (RFC 6238: HMAC-SHA1, 30 s steps, 6 digits).
+    private static string Code(string key)
+    {
+        var bits = string.Concat(key.Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
+        var secret = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
+        var step = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+        if (BitConverter.IsLittleEndian) Array.Reverse(step);
+        var hash = HMACSHA1.HashData(secret, step);
+        var offset = hash[^1] & 0x0f;
+        return (((hash[offset] & 0x7f) << 24 | hash[offset + 1] << 16 | hash[offset + 2] << 8 | hash[offset + 3]) % 1_000_000).ToString("D6");
+    }
+
+    [Fact]
+    public async Task TwoFactorIsTurnedOnWithAConfirmedAuthenticatorCodeAndThenAsksForItAtSignIn()
+    {
+        const string Security = "/cloud-api/auth/security";
+        var (email, password) = (ProgramFixture.SuperAdminEmail, ProgramFixture.SuperAdminPassword);
+        var admin = program.Client.WithToken(await program.Client.SignInAsSuperAdmin());
+        static async Task<JsonElement> Json(HttpResponseMessage response) => JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync(Security + "/authenticator", new { password = "wrong" })).StatusCode);
+        var key = (await Json(await admin.PostAsJsonAsync(Security + "/authenticator", new { password }))).GetProperty("authenticatorKey").GetString()!;
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync(Security + "/enable", new { password, code = "000000" })).StatusCode);
+        var recovery = (await Json(await admin.PostAsJsonAsync(Security + "/enable", new { password, code = Code(key) }))).GetProperty("recoveryCodes")
+            .EnumerateArray().Select(c => c.GetString()).ToList();
+        Assert.Equal(10, recovery.Count);
+
+        async Task<(HttpStatusCode, JsonElement)> SignIn(object body)
+        {
+            var response = await program.Client.PostAsJsonAsync("/cloud-api/auth/login", body);
+            return (response.StatusCode, await Json(response));
+        }
+        var (refused, answer) = await SignIn(new { email, password });
+        Assert.Equal((HttpStatusCode.Unauthorized, "mfa_required"), (refused, answer.GetProperty("message").GetString()));
+        var (signedIn, session) = await SignIn(new { email, password, twoFactorCode = Code(key) });
+        Assert.Equal(HttpStatusCode.OK, signedIn);
+        Assert.Equal(HttpStatusCode.OK, (await SignIn(new { email, password, recoveryCode = recovery[0] })).Item1);
+        (refused, answer) = await SignIn(new { email, password, recoveryCode = recovery[0] });
+        Assert.Equal((HttpStatusCode.Unauthorized, "mfa_invalid"), (refused, answer.GetProperty("message").GetString()));
+        var renewed = await program.Client.WithToken(session.GetProperty("data").GetProperty("token").GetString()!)
+            .PostAsJsonAsync(Security + "/recovery-codes", new { password, code = Code(key) });
+        Assert.Equal(10, (await Json(renewed)).GetProperty("recoveryCodes").GetArrayLength());
     }
 }

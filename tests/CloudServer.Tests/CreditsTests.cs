@@ -343,7 +343,7 @@ public class CreditsTests : IClassFixture<ProgramFixture>
     }
 }
 
-/// <summary>The occupancy worker on its own program: its first pass (two minutes after the start) raises the price of a gym at its threshold.</summary>
+/// <summary>The occupancy worker on its own program: its first pass (two minutes after the start) raises the price of a gym at its threshold, the next lifts it once turned off.</summary>
 public class OccupancyWorkerTests : IClassFixture<ProgramFixture>
 {
     private readonly ProgramFixture _program;
@@ -371,5 +371,13 @@ public class OccupancyWorkerTests : IClassFixture<ProgramFixture>
         Assert.False((await State(quiet.Id)).GetProperty("isPeak").GetBoolean());
         var summary = await (await busy.Owner.GetAsync("/cloud-api/gym-admin/analytics/credits-summary")).ReadData();
         Assert.Equal(2, summary.GetProperty("peakOverride").GetProperty("occupancyAtActivation").GetInt32());
+
+        // Turned off, the override is lifted at the next pass.
+        await (await busy.Owner.PutAsJsonAsync("/cloud-api/gym-admin/analytics/auto-peak-pricing", new { isEnabled = false, occupancyThreshold = 2, priceMultiplier = 2.0 })).ReadData();
+        deadline = DateTime.UtcNow.AddSeconds(150);
+        while (DateTime.UtcNow < deadline && (await State(busy.Id)).GetProperty("isPeak").GetBoolean())
+            await Task.Delay(2000);
+        var ended = await State(busy.Id);
+        Assert.Equal((false, 10L), (ended.GetProperty("isPeak").GetBoolean(), ended.GetProperty("currentCredits").GetInt64()));
     }
 }

@@ -252,6 +252,7 @@ public class RewardsWorkerTests(MemberAppProgram program) : IClassFixture<Member
         var (sara, omar) = (await gym.Member("Sara Steps"), await gym.Member("Omar Steps"));
         await gym.Visits(sara, 2);
         await gym.Visits(omar, 1);
+        await gym.Visits(omar, 1, "out"); // a check-out is no visit
         var admin = await program.SuperAdmin();
         var challenge = (await (await admin.PostAsJsonAsync("/cloud-api/super-admin/challenges", new { titleAr = "زيارتان", titleEn = "Two visits", targetCount = 2, startsAt = DateTime.UtcNow.AddDays(-1), endsAt = DateTime.UtcNow.AddDays(20), rewardCredits = 50 })).ReadData()).GetProperty("id").GetGuid();
         async Task<HttpClient> App(Guid member) => program.Client.WithToken((await (await program.Client.PostAsJsonAsync("/cloud-api/member/auth/dev-token", new { memberId = member })).ReadData()).GetProperty("token").GetString()!);

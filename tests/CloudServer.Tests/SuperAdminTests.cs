@@ -86,6 +86,35 @@ public class SuperAdminTests : IClassFixture<ProgramFixture>
     }
 
     [Fact]
+    public async Task ProvisionFromAShowcaseLeadConvertsItOnceAndReplaysTheSameRequest()
+    {
+        // The showcase site's lead tables (their stand-in in stubs/) and one lead, at version 1.
+        var lead = Guid.NewGuid();
+        using var db = _program.Database.Context();
+        await db.Database.ExecuteSqlRawAsync(await File.ReadAllTextAsync(Path.Combine(ProgramFixture.ProgramDirectory, "../../../../stubs/showcase_leads.sql")));
+        await db.Database.ExecuteSqlAsync($"INSERT INTO public.showcase_leads (id) VALUES ({lead})");
+        var admin = await _program.SuperAdmin();
+        var planId = (await (await admin.GetAsync(Root + "/plans")).ReadData()).EnumerateArray().First().GetProperty("id").GetGuid();
+        var (email, endsAt) = (Unique("lead") + "@gym.test", DateTime.UtcNow.AddYears(1));
+        Task<HttpResponseMessage> Provision(string name, int version) => admin.PostAsJsonAsync(Root + "/gyms/provision", new
+        {
+            gym = new { name }, owner = new { email, password = "Owner!2026pass", fullName = "Lead owner", role = "GymOwner" },
+            planId, endsAt, sourceRequestId = lead, sourceRequestVersion = version,
+        });
+
+        Assert.Equal(HttpStatusCode.Conflict, (await Provision("Lead Gym", 2)).StatusCode);
+        var created = await Provision("Lead Gym", 1);
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var gymId = (await created.ReadData()).GetProperty("gym").GetProperty("id").GetGuid();
+        var again = await Provision("Lead Gym", 1);
+        Assert.Equal((HttpStatusCode.OK, gymId), (again.StatusCode, (await again.ReadData()).GetProperty("gym").GetProperty("id").GetGuid()));
+        Assert.Equal(HttpStatusCode.Conflict, (await Provision("Other Gym", 1)).StatusCode);
+        var converted = await db.Database.SqlQuery<string>($@"SELECT status || ' ' || version || ' ' || converted_gym_id || ' ' ||
+            (SELECT count(*) FROM public.showcase_lead_audit WHERE lead_id = l.id) AS ""Value"" FROM public.showcase_leads l WHERE id = {lead}").SingleAsync();
+        Assert.Equal($"Converted 2 {gymId} 1", converted);
+    }
+
+    [Fact]
     public async Task SelfRegisteredGymsWaitInPendingReviewUntilApprovedOrRejected()
     {
         var admin = await _program.SuperAdmin();

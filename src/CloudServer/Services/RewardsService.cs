@@ -644,7 +644,7 @@ public class RewardsService : IRewardsService
         {
             case ChallengeGoalType.TotalVisits:
                 return await _db.CloudAttendanceLogs
-                    .CountAsync(l => l.MemberId == memberId && l.At >= ch.StartsAt && l.At <= ch.EndsAt, ct);
+                    .CountAsync(l => l.MemberId == memberId && l.At >= ch.StartsAt && l.At <= ch.EndsAt && (l.Direction == null || l.Direction == "in"), ct);
 
             case ChallengeGoalType.UniqueGymVisits:
                 return await _db.CloudAttendanceLogs
