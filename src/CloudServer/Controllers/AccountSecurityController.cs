@@ -59,83 +59,67 @@ public sealed class AccountSecurityController : ControllerBase
     private Task Lock(Guid actor) => _db.Database.ExecuteSqlInterpolatedAsync(
         $"SELECT pg_advisory_xact_lock(hashtext({"mfa:" + actor}))");
 
+    // Every MFA transition: the password confirmed, then the step on the
+    // reloaded user under Lock, committed when it answers 200.
+    private async Task<IActionResult> Transition(string password, Func<CloudUser, Task<IActionResult>> step)
+    {
+        var user = await Confirm(password);
+        if (user is null) return BadRequest(new { Message = "تحقق من كلمة المرور" });
+        await using var tx = await _db.Database.BeginTransactionAsync();
+        await Lock(user.Id);
+        await _db.Entry(user).ReloadAsync();
+        var result = await step(user);
+        if (result is OkObjectResult) await tx.CommitAsync();
+        return result;
+    }
+
     // A new authenticator key for the app to be set up with. The security
     // stamp is kept, so this session can confirm it (enable).
     [HttpPost("authenticator")]
     [EnableRateLimiting("login")]
-    public async Task<IActionResult> Authenticator(PasswordConfirmDto dto)
+    public Task<IActionResult> Authenticator(PasswordConfirmDto dto) => Transition(dto.Password, async user =>
     {
-        var user = await Confirm(dto.Password);
-        if (user is null) return BadRequest(new { Message = "تحقق من كلمة المرور" });
-        var tx = await _db.Database.BeginTransactionAsync();
-        try
-        {
-            await Lock(user.Id);
-            await _db.Entry(user).ReloadAsync();
-            var key = _users.GenerateNewAuthenticatorKey();
-            var store = (IUserAuthenticatorKeyStore<CloudUser>)HttpContext.RequestServices.GetRequiredService<IUserStore<CloudUser>>();
-            await store.SetAuthenticatorKeyAsync(user, key, HttpContext.RequestAborted);
-            await _users.UpdateAsync(user);
-            await _audit.Log("security.mfa-authenticator-reset", "user", user.Id);
-            await tx.CommitAsync();
-            return Ok(new { AuthenticatorKey = key });
-        }
-        finally { if (tx is not null) await tx.DisposeAsync(); }
-    }
+        var key = _users.GenerateNewAuthenticatorKey();
+        var store = (IUserAuthenticatorKeyStore<CloudUser>)HttpContext.RequestServices.GetRequiredService<IUserStore<CloudUser>>();
+        await store.SetAuthenticatorKeyAsync(user, key, HttpContext.RequestAborted);
+        await _users.UpdateAsync(user);
+        await _audit.Log("security.mfa-authenticator-reset", "user", user.Id);
+        return Ok(new { AuthenticatorKey = key });
+    });
 
     // Turning 2FA on requires the password AND a code of the authenticator
     // key; the new stamp ends every session, this one too.
     [HttpPost("enable")]
     [EnableRateLimiting("login")]
-    public async Task<IActionResult> Enable(FactorConfirmDto dto)
+    public Task<IActionResult> Enable(FactorConfirmDto dto) => Transition(dto.Password, async user =>
     {
-        var user = await Confirm(dto.Password);
-        if (user is null) return BadRequest(new { Message = "تحقق من كلمة المرور" });
-        var tx = await _db.Database.BeginTransactionAsync();
-        try
-        {
-            await Lock(user.Id);
-            await _db.Entry(user).ReloadAsync();
-            if (user.TwoFactorEnabled)
-                return Conflict(new { Message = "التحقق بخطوتين مفعّل بالفعل" });
-            if (!await _users.VerifyTwoFactorTokenAsync(user,
-                    TokenOptions.DefaultAuthenticatorProvider,
-                    dto.Code.Replace(" ", "").Replace("-", "")))
-                return BadRequest(new { Message = "أدخل رمز تطبيق التحقق الحالي" });
-            await _users.SetTwoFactorEnabledAsync(user, true);
-            var codes = await _users.GenerateNewTwoFactorRecoveryCodesAsync(user, 10);
-            await _audit.Log("security.mfa-enable", "user", user.Id);
-            await tx.CommitAsync();
-            return Ok(new { RecoveryCodes = codes, SessionsRevoked = true });
-        }
-        finally { if (tx is not null) await tx.DisposeAsync(); }
-    }
+        if (user.TwoFactorEnabled)
+            return Conflict(new { Message = "التحقق بخطوتين مفعّل بالفعل" });
+        if (!await _users.VerifyTwoFactorTokenAsync(user,
+                TokenOptions.DefaultAuthenticatorProvider,
+                dto.Code.Replace(" ", "").Replace("-", "")))
+            return BadRequest(new { Message = "أدخل رمز تطبيق التحقق الحالي" });
+        await _users.SetTwoFactorEnabledAsync(user, true);
+        var codes = await _users.GenerateNewTwoFactorRecoveryCodesAsync(user, 10);
+        await _audit.Log("security.mfa-enable", "user", user.Id);
+        return Ok(new { RecoveryCodes = codes, SessionsRevoked = true });
+    });
 
     // Renewing recovery codes requires the password AND the current
     // authenticator code; an account without 2FA enabled is rejected.
     [HttpPost("recovery-codes")]
     [EnableRateLimiting("login")]
-    public async Task<IActionResult> RecoveryCodes(FactorConfirmDto dto)
+    public Task<IActionResult> RecoveryCodes(FactorConfirmDto dto) => Transition(dto.Password, async user =>
     {
-        var user = await Confirm(dto.Password);
-        if (user is null) return BadRequest(new { Message = "تحقق من كلمة المرور" });
-        var tx = await _db.Database.BeginTransactionAsync();
-        try
-        {
-            await Lock(user.Id);
-            await _db.Entry(user).ReloadAsync();
-            if (!user.TwoFactorEnabled ||
-                !await _users.VerifyTwoFactorTokenAsync(user,
-                    TokenOptions.DefaultAuthenticatorProvider,
-                    dto.Code.Replace(" ", "").Replace("-", "")))
-                return BadRequest(new { Message = "أدخل رمز تطبيق التحقق الحالي" });
-            var codes = await _users.GenerateNewTwoFactorRecoveryCodesAsync(user, 10);
-            await _audit.Log("security.mfa-recovery-renew", "user", user.Id);
-            await tx.CommitAsync();
-            return Ok(new { RecoveryCodes = codes, SessionsRevoked = false });
-        }
-        finally { if (tx is not null) await tx.DisposeAsync(); }
-    }
+        if (!user.TwoFactorEnabled ||
+            !await _users.VerifyTwoFactorTokenAsync(user,
+                TokenOptions.DefaultAuthenticatorProvider,
+                dto.Code.Replace(" ", "").Replace("-", "")))
+            return BadRequest(new { Message = "أدخل رمز تطبيق التحقق الحالي" });
+        var codes = await _users.GenerateNewTwoFactorRecoveryCodesAsync(user, 10);
+        await _audit.Log("security.mfa-recovery-renew", "user", user.Id);
+        return Ok(new { RecoveryCodes = codes, SessionsRevoked = false });
+    });
 }
 
 // Password confirmation body.
