@@ -69,8 +69,10 @@ public sealed class Stubs : IAsyncDisposable
     private readonly Process _process;
     public Uri BaseAddress { get; }
     public string Url => BaseAddress.ToString().TrimEnd('/');
+    /// <summary>A client of the stand-ins, to set up and read what they hold.</summary>
+    public HttpClient Client { get; }
 
-    private Stubs(Process process, Uri baseAddress) => (_process, BaseAddress) = (process, baseAddress);
+    private Stubs(Process process, Uri baseAddress) => (_process, BaseAddress, Client) = (process, baseAddress, new HttpClient { BaseAddress = baseAddress });
 
     public static async Task<Stubs> Start(IDictionary<string, string> environment)
     {
@@ -83,11 +85,10 @@ public sealed class Stubs : IAsyncDisposable
         var stubs = new Stubs(Process.Start(info)!, baseAddress);
         stubs._process.BeginOutputReadLine();
         stubs._process.BeginErrorReadLine();
-        using var client = new HttpClient { BaseAddress = baseAddress };
         for (var deadline = DateTime.UtcNow.AddMinutes(1); DateTime.UtcNow < deadline; await Task.Delay(200))
         {
             if (stubs._process.HasExited) throw new InvalidOperationException("The stubs stopped at start");
-            try { await client.GetAsync("/"); return stubs; } catch (HttpRequestException) { }
+            try { await stubs.Client.GetAsync("/"); return stubs; } catch (HttpRequestException) { }
         }
         throw new TimeoutException("The stubs did not start");
     }
@@ -96,5 +97,6 @@ public sealed class Stubs : IAsyncDisposable
     {
         if (!_process.HasExited) _process.Kill(entireProcessTree: true);
         await _process.WaitForExitAsync();
+        Client.Dispose();
     }
 }

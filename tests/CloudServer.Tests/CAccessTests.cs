@@ -68,11 +68,8 @@ public class CAccessTests : IClassFixture<CAccessFixture>
         new { enabled = true, baseUrl = baseUrl ?? _program.Origin, siteCode = siteCode ?? site.Code, pollSeconds, token = token == "" ? site.Token : token, branchId = site.Main, version };
 
     /// <summary>A call to the stand-in's own surface (plain HTTP on the same port).</summary>
-    private async Task<JsonElement> Stand(HttpMethod method, string path, object? body = null)
-    {
-        using var gate = new HttpClient { BaseAddress = _program.Gate.BaseAddress };
-        return await Body(await gate.SendAsync(new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) }));
-    }
+    private async Task<JsonElement> Stand(HttpMethod method, string path, object? body = null) =>
+        await Body(await _program.Gate.Client.SendAsync(new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) }));
 
     private static async Task<T> Until<T>(Func<Task<T?>> probe, int seconds = 60)
     {

@@ -11,28 +11,17 @@ using Xunit;
 namespace CloudServer.Tests;
 
 /// <summary>The program with the GymServer stand-in (stubs/) behind its demo tools.</summary>
-public sealed class DeviceProgram : ProgramFixture, IAsyncLifetime
+public sealed class DeviceProgram : StubbedProgram
 {
     public const string DemoKey = "demo-key-for-tests";
-    private Stubs? _stubs;
 
     protected override IDictionary<string, string> Settings => new Dictionary<string, string>
     {
-        ["GymServer__BaseUrl"] = _stubs!.Url,
+        ["GymServer__BaseUrl"] = Stubs.Url,
         ["GymServer__DemoInternalKey"] = DemoKey,
     };
 
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        _stubs = await Stubs.Start(new Dictionary<string, string> { ["DEMO_INTERNAL_KEY"] = DemoKey });
-        await StartAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await _stubs!.DisposeAsync();
-    }
+    protected override IDictionary<string, string> StubSettings => new Dictionary<string, string> { ["DEMO_INTERNAL_KEY"] = DemoKey };
 }
 
 /// <summary>

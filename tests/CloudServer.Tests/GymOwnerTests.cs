@@ -12,31 +12,17 @@ using Xunit;
 namespace CloudServer.Tests;
 
 /// <summary>The program with Stripe pointed at the stand-ins, and one signed-in owner per gym (sign-in allows 10 a minute).</summary>
-public sealed class GymOwnerFixture : ProgramFixture, IAsyncLifetime
+public sealed class GymOwnerFixture : StubbedProgram
 {
     public const string WebhookSecret = "whsec_gym_owner_tests";
     public const string Password = "Owner!2026pass";
-    private Stubs _stubs = null!;
-    public Uri StubsAddress => _stubs.BaseAddress;
 
     protected override IDictionary<string, string> Settings => new Dictionary<string, string>
     {
         ["Stripe__SecretKey"] = "sk_test_gym_owner",
         ["Stripe__WebhookSecret"] = WebhookSecret,
-        ["Stripe__ApiBase"] = _stubs.Url,
+        ["Stripe__ApiBase"] = Stubs.Url,
     };
-
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        _stubs = await Stubs.Start(new Dictionary<string, string>());
-        await StartAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await _stubs.DisposeAsync();
-    }
 
     public sealed record OwnedGym(Guid Id, Guid SubscriptionId, Guid OwnerId, HttpClient Owner);
 
@@ -100,7 +86,7 @@ public class GymOwnerTests : IClassFixture<GymOwnerFixture>
             { subscriptionId = gym.SubscriptionId, successUrl = "https://portal.test/ok", cancelUrl = "https://portal.test/cancel" }))
             .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("checkoutUrl").GetString()!;
         var (first, second) = (await Checkout(), await Checkout());
-        Assert.StartsWith(_program.StubsAddress + "stripe/checkout/cs_test_", first);
+        Assert.StartsWith(_program.Stubs.BaseAddress + "stripe/checkout/cs_test_", first);
         var sessionId = first.Split('/')[^1];
         var invoices = (await (await gym.Owner.GetAsync($"{Owner}/invoices")).ReadData()).EnumerateArray().ToList();
         var invoice = invoices.Single(i => i.GetProperty("stripeSessionId").GetString() == sessionId);
@@ -109,7 +95,7 @@ public class GymOwnerTests : IClassFixture<GymOwnerFixture>
         Assert.Equal(("Unpaid", "Stripe", 720m, "USD"), (invoice.GetProperty("status").GetString(), invoice.GetProperty("paymentSource").GetString(), invoice.GetProperty("amount").GetDecimal(), invoice.GetProperty("currency").GetString()));
 
         // The stand-in kept the session, open and unpaid, with the invoice in its metadata.
-        using var stripe = new HttpClient { BaseAddress = _program.StubsAddress };
+        using var stripe = new HttpClient { BaseAddress = _program.Stubs.BaseAddress };
         stripe.DefaultRequestHeaders.Authorization = new("Bearer", "sk_test_gym_owner");
         var session = await stripe.GetFromJsonAsync<JsonElement>($"/v1/checkout/sessions/{sessionId}");
         Assert.Equal("unpaid", session.GetProperty("payment_status").GetString());

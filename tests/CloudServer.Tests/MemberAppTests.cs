@@ -6,28 +6,13 @@ using Xunit;
 namespace CloudServer.Tests;
 
 /// <summary>The program with the GymServer stand-in (stubs/) behind the member exchange, and the development member token on.</summary>
-public sealed class MemberAppProgram : ProgramFixture, IAsyncLifetime
+public sealed class MemberAppProgram : StubbedProgram
 {
-    private Stubs? _stubs;
-    public Stubs GymServer => _stubs!;
-
     protected override IDictionary<string, string> Settings => new Dictionary<string, string>
     {
-        ["GYM_SERVER_URL"] = _stubs!.Url,
+        ["GYM_SERVER_URL"] = Stubs.Url,
         ["CLOUD_DEV_TOKEN_ENABLED"] = "true",
     };
-
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        _stubs = await Stubs.Start(new Dictionary<string, string>());
-        await StartAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await _stubs!.DisposeAsync();
-    }
 }
 
 /// <summary>
@@ -55,8 +40,7 @@ public class MemberAppTests : IClassFixture<MemberAppProgram>
     /// <summary>The member's session at the gym (GymServer stand-in), then the exchange for a cloud member token.</summary>
     private async Task<HttpResponseMessage> Exchange(Guid memberId)
     {
-        using var gymServer = new HttpClient { BaseAddress = _program.GymServer.BaseAddress };
-        var local = (await (await gymServer.PostAsJsonAsync("/gymserver-stub/member-sessions", new { memberId })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
+        var local = (await (await _program.Stubs.Client.PostAsJsonAsync("/gymserver-stub/member-sessions", new { memberId })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
         return await _program.Client.WithToken(local).PostAsync(Auth + "/exchange", null);
     }
 

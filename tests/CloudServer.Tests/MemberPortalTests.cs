@@ -9,28 +9,13 @@ using static CloudServer.Tests.FrontDeskTests;
 namespace CloudServer.Tests;
 
 /// <summary>The program with the Stripe stand-in (stubs/) behind the member portal's renewal checkout.</summary>
-public sealed class MemberPortalProgram : ProgramFixture, IAsyncLifetime
+public sealed class MemberPortalProgram : StubbedProgram
 {
-    private Stubs? _stubs;
-    public string StripeUrl => _stubs!.Url;
-
     protected override IDictionary<string, string> Settings => new Dictionary<string, string>
     {
-        ["Stripe__ApiBase"] = _stubs!.Url,
+        ["Stripe__ApiBase"] = Stubs.Url,
         ["Stripe__SecretKey"] = "sk_test_portal",
     };
-
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        _stubs = await Stubs.Start(new Dictionary<string, string>());
-        await StartAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await _stubs!.DisposeAsync();
-    }
 }
 
 /// <summary>
@@ -201,7 +186,7 @@ public class MemberPortalTests(MemberPortalProgram program) : IClassFixture<Memb
         Assert.Equal(HttpStatusCode.BadRequest, (await site.Portal.PostAsJsonAsync(P + "/renew-checkout", new { planName = "" })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await site.Portal.PostAsJsonAsync(P + "/renew-checkout", new { planName = "No such plan" })).StatusCode);
         var started = await Body(await site.Portal.PostAsJsonAsync(P + "/renew-checkout", new { planName = site.PlanName }));
-        Assert.StartsWith(program.StripeUrl + "/stripe/checkout/cs_test_", started.GetProperty("checkoutUrl").GetString());
+        Assert.StartsWith(program.Stubs.Url + "/stripe/checkout/cs_test_", started.GetProperty("checkoutUrl").GetString());
         Assert.Equal(HttpStatusCode.Conflict, (await site.Portal.PostAsJsonAsync(P + "/renew-checkout", new { planName = site.PlanName })).StatusCode);
         Assert.True((await Body(await site.Portal.GetAsync(P + "/me"))).GetProperty("hasPendingRequest").GetBoolean());
 

@@ -11,11 +11,9 @@ using static CloudServer.Tests.FrontDeskTests;
 namespace CloudServer.Tests;
 
 /// <summary>The program with WhatsApp sending on, pointed at the WhatsApp stand-in (stubs/), which signs its callbacks with the app secret.</summary>
-public sealed class MessagingProgram : ProgramFixture, IAsyncLifetime
+public sealed class MessagingProgram : StubbedProgram
 {
     public const string AppSecret = "whatsapp-app-secret-tests", VerifyToken = "whatsapp-verify-tests";
-    public Stubs Stubs { get; private set; } = null!;
-    public HttpClient Stand { get; private set; } = null!;
 
     protected override IDictionary<string, string> Settings => new Dictionary<string, string>
     {
@@ -25,18 +23,7 @@ public sealed class MessagingProgram : ProgramFixture, IAsyncLifetime
         ["WhatsApp__ApiBase"] = Stubs.Url,
     };
 
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        Stubs = await Stubs.Start(new Dictionary<string, string> { ["WhatsApp__AppSecret"] = AppSecret });
-        Stand = new HttpClient { BaseAddress = Stubs.BaseAddress };
-        await StartAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await Stubs.DisposeAsync();
-    }
+    protected override IDictionary<string, string> StubSettings => new Dictionary<string, string> { ["WhatsApp__AppSecret"] = AppSecret };
 
     public sealed record Gym(Guid Id, Guid OwnerId, HttpClient Owner, string Account, string Sender);
     private readonly ConcurrentDictionary<string, Task<Gym>> _gyms = new();
@@ -54,7 +41,7 @@ public sealed class MessagingProgram : ProgramFixture, IAsyncLifetime
     });
 
     public async Task Account(Gym gym, params (string Name, string Body, string Status)[] templates) =>
-        (await Stand.PutAsJsonAsync($"/whatsapp/accounts/{gym.Account}", new
+        (await Stubs.Client.PutAsJsonAsync($"/whatsapp/accounts/{gym.Account}", new
         {
             accessToken = "token-" + gym.Account,
             phoneNumbers = new[] { new { id = gym.Sender } },
@@ -199,14 +186,14 @@ public class MessagingTests : IClassFixture<MessagingProgram>
         var wamid = sent.GetProperty("providerMessageId").GetString()!;
         var failed = await Message(gym, welcome);
         Assert.Equal(("Failed", JsonValueKind.Null), (failed.GetProperty("status").GetString(), failed.GetProperty("providerMessageId").ValueKind));
-        var kept = (await _program.Stand.GetFromJsonAsync<JsonElement>("/whatsapp/messages")).EnumerateArray().Single(m => m.GetProperty("id").GetString() == wamid);
+        var kept = (await _program.Stubs.Client.GetFromJsonAsync<JsonElement>("/whatsapp/messages")).EnumerateArray().Single(m => m.GetProperty("id").GetString() == wamid);
         Assert.Equal("Hello Ali, your membership ends on 1 May", kept.GetProperty("text").GetString());
         Assert.Equal(HttpStatusCode.Conflict, (await gym.Owner.PostAsync($"{C}/messages/{renewal}/cancel", null)).StatusCode);
 
         // The stand-in posts signed delivery callbacks to the webhook; a later "sent" does not move the status back.
         var webhook = new Uri(_program.BaseAddress, Webhook).ToString();
         foreach (var status in new[] { "delivered", "sent" })
-            Assert.Equal(200, (await (await _program.Stand.PostAsJsonAsync($"/whatsapp/messages/{wamid}/status", new { status, webhookUrl = webhook }))
+            Assert.Equal(200, (await (await _program.Stubs.Client.PostAsJsonAsync($"/whatsapp/messages/{wamid}/status", new { status, webhookUrl = webhook }))
                 .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("webhookStatus").GetInt32());
         Assert.Equal("Delivered", (await Message(gym, renewal)).GetProperty("status").GetString());
 

@@ -117,6 +117,27 @@ public class ProgramFixture : IAsyncLifetime
     }
 }
 
+/// <summary>The program with the stand-ins of the outside hosts (stubs/) started before it and stopped after it.</summary>
+public abstract class StubbedProgram : ProgramFixture, IAsyncLifetime
+{
+    public Stubs Stubs { get; private set; } = null!;
+
+    /// <summary>The stand-ins' own settings (environment variable names).</summary>
+    protected virtual IDictionary<string, string> StubSettings => new Dictionary<string, string>();
+
+    async Task IAsyncLifetime.InitializeAsync()
+    {
+        Stubs = await Stubs.Start(StubSettings);
+        await StartAsync();
+    }
+
+    async Task IAsyncLifetime.DisposeAsync()
+    {
+        await DisposeAsync();
+        await Stubs.DisposeAsync();
+    }
+}
+
 /// <summary>
 /// A desktop instance (Desktop:Enabled) on its own fresh database (or the given one), verifying leases with the given key;
 /// with a cloud address it replicates with that cloud instance.
