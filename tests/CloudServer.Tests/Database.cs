@@ -45,6 +45,9 @@ public sealed class Database : IDisposable
         using var conn = new NpgsqlConnection(Admin);
         conn.Open();
         using var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Name}\" WITH (FORCE)", conn);
-        cmd.ExecuteNonQuery();
+        // FORCE may not end an autovacuum worker on it (only a superuser may): that one soon ends by itself.
+        for (var attempt = 0; ; attempt++)
+            try { cmd.ExecuteNonQuery(); return; }
+            catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.InsufficientPrivilege && attempt < 40) { Thread.Sleep(500); }
     }
 }
