@@ -271,8 +271,8 @@ public class NetworkAccessService : INetworkAccessService
     {
         if (pricing.PeakCreditsPerEntry is long peakPrice
             && peakPrice > 0
-            && TryParseHm(pricing.PeakStartLocal, out var peakStart)
-            && TryParseHm(pricing.PeakEndLocal, out var peakEnd))
+            && TryParseHm(pricing.PeakStartLocal, out _)
+            && TryParseHm(pricing.PeakEndLocal, out _))
         {
             var inPeak = CreditEngineService.IsPeakTime(nowUtc, pricing.PeakStartLocal!, pricing.PeakEndLocal!, pricing.Timezone);
             if (inPeak) return peakPrice;
