@@ -153,7 +153,7 @@ public class DiscoveryEarningsTests : IClassFixture<ProgramFixture>
         Assert.Equal(1, (await (await admin.PostAsync($"{earnings}/payouts/compute", null)).ReadData()).GetProperty("payouts").GetInt32());
         Assert.Equal(0, (await (await admin.PostAsync($"{earnings}/payouts/compute", null)).ReadData()).GetProperty("payouts").GetInt32());
         var payout = (await (await admin.GetAsync($"{earnings}/gyms/{gym}/payouts")).ReadData()).EnumerateArray().Single();
-        Assert.Equal((55L, 4, 38L, 17L, "Pending"), (payout.GetProperty("creditsConsumed").GetInt64(), payout.GetProperty("entryCount").GetInt32(),
+        Assert.Equal((55L, 4, 55L, 38L, 17L, "Pending"), (payout.GetProperty("creditsConsumed").GetInt64(), payout.GetProperty("entryCount").GetInt32(), payout.GetProperty("grossCredits").GetInt64(),
             payout.GetProperty("netCredits").GetInt64(), payout.GetProperty("commissionCredits").GetInt64(), payout.GetProperty("status").GetString()));
         var id = payout.GetProperty("id").GetGuid();
 

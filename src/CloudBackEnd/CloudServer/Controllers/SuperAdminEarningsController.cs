@@ -284,7 +284,7 @@ public class SuperAdminEarningsController : ControllerBase
                 CreditsConsumed = r.Credits,
                 EntryCount = r.Entries,
                 HostPayoutPercent = percent,
-                GrossCredits = net,
+                GrossCredits = r.Credits,
                 CommissionCredits = commission,
                 NetCredits = net,
                 Status = PayoutStatus.Pending
