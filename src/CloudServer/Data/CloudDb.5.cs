@@ -10,6 +10,8 @@ namespace CloudServer.Data
 
         protected override void OnModelCreating(ModelBuilder b)
         {
+            base.OnModelCreating(b);
+
             b.Entity<TenantMembershipAccessBranch>(e =>
             {
                 e.HasIndex(x => new { x.GymId, x.BranchId, x.MemberId, x.ValidUntilUtc });
