@@ -56,8 +56,6 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
             }
         }
 
-        var result = await base.SaveChangesAsync(cancellationToken);
-
         var inventoryChanges = ChangeTracker
             .Entries<TenantProduct>()
             .Where(e => e.State == EntityState.Modified)
@@ -84,6 +82,9 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
                 };
             })
             .ToList();
+
+        var directSaleItems = ChangeTracker.Entries<TenantSaleItem>().Count(e => e.State != EntityState.Unchanged && !e.Entity.IsDeleted);
+        var result = await base.SaveChangesAsync(cancellationToken);
 
         foreach (var inv in inventoryChanges)
         {
@@ -124,7 +125,6 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
             await base.SaveChangesAsync(cancellationToken);
         }
 
-        var directSaleItems = ChangeTracker.Entries<TenantSaleItem>().Count(e => e.State != EntityState.Unchanged && !e.Entity.IsDeleted);
         if (Database.IsNpgsql())
         {
             var pendingAudit = ChangeTracker.Entries<PendingAuditEntry>().Select(e => e.Entity).ToArray();
@@ -172,6 +172,7 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
                 await base.SaveChangesAsync(cancellationToken);
                 if (consistencyErrors.Count > 0)
                     throw new AuditConsistencyException(consistencyErrors);
+                await tx.CommitAsync(cancellationToken);
                 return result;
                 }
                 var sequence = await AuditLogs.MaxAsync(x => (long?)x.ReconciliationSequenceNumber, cancellationToken) ?? 0;
@@ -180,6 +181,7 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
                 await base.SaveChangesAsync(cancellationToken);
                 if (consistencyErrors.Count > 0)
                     throw new AuditConsistencyException(consistencyErrors);
+                await tx.CommitAsync(cancellationToken);
                 return result;
             }
         }
@@ -190,6 +192,7 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
                                                 + Environment.NewLine + ""
                                                 + Environment.NewLine + "Do not bypass this.");
 
+        await tx.CommitAsync(cancellationToken);
         return result;
     }
 
