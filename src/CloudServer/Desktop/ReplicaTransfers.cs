@@ -71,6 +71,7 @@ public sealed class ReplicaDependencies
                 properties.Select(p =>
                     p.Name + "=" + p.Value.GetRawText().ToLowerInvariant())));
         if (properties.Length == 1 && properties[0].Name == "Id" &&
+            properties[0].Value.ValueKind == JsonValueKind.String &&
             properties[0].Value.TryGetGuid(out var entity))
         {
             writes.Add("entity:" + entity);
