@@ -110,12 +110,12 @@ namespace CloudServer.Migrations
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.DropForeignKey("FK_TenantSales_GymBranches_StockBranchId", "TenantSales", "cloud");
+            migrationBuilder.Sql("ALTER TABLE cloud.\"TenantSales\" DROP CONSTRAINT IF EXISTS \"FK_TenantSales_GymBranches_StockBranchId\";");
             migrationBuilder.DropTable("TenantBranchStocks", "cloud");
             migrationBuilder.DropTable("TenantInventoryConfigs", "cloud");
             migrationBuilder.DropTable("TenantStockMovements", "cloud");
             migrationBuilder.DropTable("TenantStockOperations", "cloud");
-            migrationBuilder.DropIndex("IX_TenantSales_StockBranchId", "TenantSales", "cloud");
+            migrationBuilder.Sql("DROP INDEX IF EXISTS cloud.\"IX_TenantSales_StockBranchId\";");
             migrationBuilder.DropColumn("StockBranchId", "TenantSales", "cloud");
         }
     }
