@@ -355,10 +355,13 @@ ALTER TABLE ""TenantPlans""
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
 
 ALTER TABLE ""TenantSettings""
-	ADD COLUMN ""CashControlEnabled"" boolean NOT NULL,
+	ADD COLUMN ""CashControlEnabled"" boolean NOT NULL DEFAULT false,
 	ALTER COLUMN ""Id"" DROP DEFAULT,
 	ALTER COLUMN ""CreatedAt"" DROP DEFAULT,
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
+
+ALTER TABLE ""TenantSettings""
+	ALTER COLUMN ""CashControlEnabled"" DROP DEFAULT;
 
 ALTER TABLE ""UserFeaturePermissions""
 	ALTER COLUMN ""Id"" DROP DEFAULT,
@@ -371,8 +374,8 @@ ALTER TABLE ""WalletTransactions""
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
 
 ALTER TABLE ""Wallets""
-	ADD COLUMN ""PaidCredits"" bigint NOT NULL,
-	ADD COLUMN ""FreeCredits"" bigint NOT NULL,
+	ADD COLUMN ""PaidCredits"" bigint NOT NULL DEFAULT 0,
+	ADD COLUMN ""FreeCredits"" bigint NOT NULL DEFAULT 0,
 	ADD COLUMN ""FreeCreditsExpiresAt"" timestamp with time zone,
 	ALTER COLUMN ""BalanceCredits"" DROP DEFAULT,
 	ALTER COLUMN ""LifetimeEarnedCredits"" DROP DEFAULT,
@@ -380,6 +383,10 @@ ALTER TABLE ""Wallets""
 	ALTER COLUMN ""Currency"" DROP DEFAULT,
 	ALTER COLUMN ""CreatedAt"" DROP DEFAULT,
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
+
+ALTER TABLE ""Wallets""
+	ALTER COLUMN ""PaidCredits"" DROP DEFAULT,
+	ALTER COLUMN ""FreeCredits"" DROP DEFAULT;
 
 ALTER TABLE ""AutoPeakPricingConfigs""
 	ADD CONSTRAINT ""PK_AutoPeakPricingConfigs"" PRIMARY KEY (""Id"");
@@ -1965,7 +1972,7 @@ ALTER TABLE ""TenantGymMembers""
 
 ALTER TABLE ""TenantMembershipAccessBranches""
 	DROP COLUMN ""MembershipId"",
-	ADD COLUMN ""Id"" uuid NOT NULL;
+	ADD COLUMN ""Id"" uuid NOT NULL DEFAULT gen_random_uuid();
 
 ALTER TABLE ""TenantMemberships""
 	DROP COLUMN ""ClassCreditLimit"",
