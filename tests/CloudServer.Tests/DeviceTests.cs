@@ -166,6 +166,8 @@ public class DeviceTests : IClassFixture<DeviceProgram>
         Assert.Equal(["", "", "at is required"], Errors(attendance));
         await Push(device, "sync/outbox", "Access", Item(Guid.NewGuid(), new { memberId = sara, at, outcome = "granted" }), Item(Guid.NewGuid(), new { at, outcome = "denied", reason = "expired" }));
         await Push(device, "sync/outbox", "DeviceLog", Item(Guid.NewGuid(), new { at, level = "warn", message = "gate-1 reconnected" }));
+        var clock = Guid.NewGuid();
+        await Push(device, "sync/push", "ClockEvent", Item(clock, new { employee = "E-7", kind = "clock-in" }));
         // The same UUID again updates the member; "delete" marks it deleted.
         await Push(device, "sync/outbox", "Member", Item(sara, new { fullName = "Sara A. Ali", phoneNumber = "0770001" }), Item(omar, new { }, "delete"));
         Assert.Equal(["Unsupported entity type 'Spaceship'"], Errors(await Push(device, "sync/push", "Spaceship", Item(Guid.NewGuid(), new { }))));
@@ -178,6 +180,7 @@ public class DeviceTests : IClassFixture<DeviceProgram>
             Assert.Equal(2, await db.CloudAttendanceLogs.CountAsync(a => a.GymId == gymId));
             Assert.Equal(["denied", "granted"], (await db.CloudAccessLogs.Where(a => a.GymId == gymId).Select(a => a.Outcome).ToListAsync()).Order());
             Assert.Equal("gate-1 reconnected", (await db.CloudDeviceLogs.SingleAsync(d => d.GymId == gymId)).Message);
+            Assert.EndsWith("payload={\"employee\":\"E-7\",\"kind\":\"clock-in\"}", (await db.LicenseEvents.SingleAsync(e => e.Id == clock)).Detail);
         }
 
         // Another gym's installation cannot write over this gym's rows; no licence token, no sync.

@@ -535,7 +535,7 @@ public partial class DeviceService : IDeviceService
                     InstallationId = installationId,
                     GymId = inst.GymId,
                     EventType = "clock_event",
-                    Detail = $"clientUpdatedAt={item.ClientUpdatedAt:O}; payload={Trunc(item.PayloadJson)}"
+                    Detail = $"clientUpdatedAt={item.ClientUpdatedAt:O}; payload={item.PayloadJson}"
                 });
                 results.Add(new CloudSyncItemResult { EntityUuid = item.EntityUuid, Ok = true });
             }
