@@ -242,19 +242,23 @@ public class RewardsWorkerTests(MemberAppProgram program) : IClassFixture<Member
         async Task<HttpClient> App(Guid member) => program.Client.WithToken((await (await program.Client.PostAsJsonAsync("/cloud-api/member/auth/dev-token", new { memberId = member })).ReadData()).GetProperty("token").GetString()!);
         var (saraApp, omarApp) = (await App(sara), await App(omar));
         foreach (var app in new[] { saraApp, omarApp }) await (await app.PostAsync($"/cloud-api/member/challenges/{challenge}/join", null)).ReadData();
+        // A challenge that ends before the pass: its progress is counted first, so Omar's one visit still earns it.
+        var lastDay = (await (await admin.PostAsJsonAsync("/cloud-api/super-admin/challenges", new { titleAr = "زيارة", titleEn = "One visit", targetCount = 1, startsAt = DateTime.UtcNow.AddDays(-1), endsAt = DateTime.UtcNow.AddSeconds(10), rewardCredits = 30 })).ReadData()).GetProperty("id").GetGuid();
+        await (await omarApp.PostAsync($"/cloud-api/member/challenges/{lastDay}/join", null)).ReadData();
         var lastMonday = DateTime.UtcNow.Date.AddDays(-(((int)DateTime.UtcNow.DayOfWeek + 6) % 7) - 7);
         await (await saraApp.PostAsJsonAsync("/cloud-api/member/health/report", new { weekStartDate = lastMonday.ToString("yyyy-MM-dd"), stepCount = 5400 })).ReadData();
 
         // The pass evaluates challenges, then pays last week's 5,400 steps at the default 10 credits per 1,000.
-        async Task<List<(string?, long)>> Ledger()
+        async Task<List<(string?, long)>> Ledger(HttpClient app)
         {
-            var response = await saraApp.GetAsync("/cloud-api/member/wallet/transactions"); // no wallet until credited
+            var response = await app.GetAsync("/cloud-api/member/wallet/transactions"); // no wallet until credited
             return response.StatusCode == HttpStatusCode.NotFound ? [] : (await response.ReadData())
                 .GetProperty("items").EnumerateArray().Select(t => (t.GetProperty("type").GetString(), t.GetProperty("signedCredits").GetInt64())).ToList();
         }
-        for (var deadline = DateTime.UtcNow.AddSeconds(100); (await Ledger()).Count == 0; await Task.Delay(1000))
+        for (var deadline = DateTime.UtcNow.AddSeconds(100); (await Ledger(saraApp)).Count == 0; await Task.Delay(1000))
             Assert.True(DateTime.UtcNow < deadline, "no rewards pass ran");
-        Assert.Equal([("ActivityReward", 50L)], await Ledger());
+        Assert.Equal([("ActivityReward", 50L)], await Ledger(saraApp));
+        Assert.Equal([("ChallengeReward", 30L)], await Ledger(omarApp));
         var participants = (await (await admin.GetAsync($"/cloud-api/super-admin/challenges/{challenge}/participants")).ReadData())
             .EnumerateArray().ToDictionary(p => p.GetProperty("memberId").GetGuid(), p => (p.GetProperty("status").GetString(), p.GetProperty("progress").GetInt32()));
         Assert.Equal([("Completed", 2), ("InProgress", 1)], [participants[sara], participants[omar]]);

@@ -40,7 +40,7 @@ public class RewardsService : IRewardsService
 
         // Gather visit data
         var visitLogs = await _db.CloudAttendanceLogs
-            .Where(l => l.MemberId == memberId)
+            .Where(l => l.MemberId == memberId && (l.Direction == null || l.Direction == "in"))
             .Select(l => new { l.GymId, l.At })
             .ToListAsync(ct);
 
@@ -138,9 +138,8 @@ public class RewardsService : IRewardsService
 
     private static (int Year, int Week) IsoWeekKey(DateTime d)
     {
-        var cal = System.Globalization.CultureInfo.InvariantCulture.Calendar;
-        int w = cal.GetWeekOfYear(d, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-        return (d.Year, w);
+        int w = System.Globalization.ISOWeek.GetWeekOfYear(d);
+        return (System.Globalization.ISOWeek.GetYear(d), w);
     }
 
     private static (int Year, int Week) PreviousWeekKey((int Year, int Week) current)
@@ -274,8 +273,9 @@ public class RewardsService : IRewardsService
             do
             {
                 code = prefix + Random.Shared.Next(100, 999).ToString();
+                if (attempts >= 20) code += Random.Shared.Next(100, 999).ToString();
                 attempts++;
-            } while (await _db.ReferralCodes.AnyAsync(r => r.Code == code, ct) && attempts < 20);
+            } while (await _db.ReferralCodes.AnyAsync(r => r.Code == code, ct));
 
             existing = new ReferralCode { MemberId = memberId, HomeGymId = homeGymId, Code = code };
             _db.ReferralCodes.Add(existing);
@@ -576,6 +576,8 @@ public class RewardsService : IRewardsService
 
         foreach (var ch in expiredChallenges)
         {
+            await UpdateChallengeProgressForAllAsync(ch, ct);
+            await _db.SaveChangesAsync(ct);
             ch.Status = ChallengeStatus.Completed;
             await DistributeChallengeRewardsAsync(ch, ct);
         }
