@@ -137,7 +137,9 @@ public class SuperAdminExtras : ISuperAdminExtras
         if (user is null)
             return ApiResponse<bool>.Fail("User not found", 404);
         user.IsActive = false;
-        await _users.UpdateAsync(user);
+        var res = await _users.UpdateAsync(user);
+        if (!res.Succeeded)
+            return ApiResponse<bool>.Fail(string.Join("; ", res.Errors.Select(e => e.Description)), 400);
         await _audit.Log("admin.owner_user.delete", "user", id, null, null, user.GymId);
         return ApiResponse<bool>.Success(true);
     }
