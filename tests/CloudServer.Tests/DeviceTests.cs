@@ -99,6 +99,7 @@ public class DeviceTests : IClassFixture<DeviceProgram>
 
         // A used, revoked or unknown code, or no fingerprint, is refused.
         var revoked = await (await admin.PostAsJsonAsync("/cloud-api/super-admin/activation-codes", new { gymId })).ReadData();
+        Assert.Equal(new DateTime(2027, 6, 1, 0, 0, 0, DateTimeKind.Utc), (await (await admin.PostAsJsonAsync("/cloud-api/super-admin/activation-codes", new { gymId, expiresAt = "2027-06-01T00:00:00" })).ReadData()).GetProperty("expiresAt").GetDateTime().ToUniversalTime());
         await (await admin.PostAsync($"/cloud-api/super-admin/activation-codes/{revoked.GetProperty("id")}/revoke", null)).ReadData();
         foreach (var (refused, message) in new[] { (code, "already used"), (revoked.GetProperty("code").GetString()!, "revoked"), ("NOPE-NOPE-NOPE-NOPE", "revoked") })
         {

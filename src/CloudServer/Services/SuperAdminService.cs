@@ -781,7 +781,7 @@ public partial class SuperAdminService : ISuperAdminService
             GymId = dto.GymId,
             BranchId = dto.BranchId,
             Code = HashHelper.NewActivationCode(),
-            ExpiresAt = dto.ExpiresAt,
+            ExpiresAt = dto.ExpiresAt is DateTime expiresAt ? Utc(expiresAt) : dto.ExpiresAt,
             AllowRebind = dto.AllowRebind,
             CreatedByUserId = CurrentUser.GetUserId() ?? Guid.Empty
         };
