@@ -289,7 +289,7 @@ public class TenantExpensesController : TenantBaseController
                     ? await Detail(id)
                     : Conflict(new { message = "تم اتخاذ قرار بشأن هذا المصروف؛ حدّث السجل لمراجعة القرار." });
 
-            var own = x.CreatedById == userId && dto.Status == (int)MoneyApprovalStatus.Approved;
+            var own = (x.CreatedById == userId || await Db.AuditLogs.AnyAsync(a => a.Action == "expense.update" && a.TargetId == id && a.ActorUserId == userId)) && dto.Status == (int)MoneyApprovalStatus.Approved;
             var owner = User.IsInRole("SuperAdmin") || User.IsInRole("GymOwner");
             if (dto.OwnExpenseOverride && !owner) return Forbid();
             if (own && (!owner || !dto.OwnExpenseOverride || (note?.Length ?? 0) < 5))

@@ -102,6 +102,9 @@ public class BackOfficeTests : IClassFixture<ProgramFixture>
         Assert.Equal(HttpStatusCode.Conflict, (await gym.Owner.PutAsJsonAsync($"{T}/expenses/{request}/approve", new { status = 1 })).StatusCode);
         var own = (await Body(await gym.Accountant.PostAsJsonAsync(T + "/expenses", Expense(50)))).GetProperty("id").GetGuid();
         Assert.Equal(HttpStatusCode.Forbidden, (await gym.Accountant.PutAsJsonAsync($"{T}/expenses/{own}/approve", new { status = 1, note = "my own pens", ownExpenseOverride = true })).StatusCode);
+        var edited = (await Body(await gym.Owner.PostAsJsonAsync(T + "/expenses", Expense(80)))).GetProperty("id").GetGuid();
+        await Body(await gym.Accountant.PutAsJsonAsync($"{T}/expenses/{edited}", Expense(90)));
+        Assert.Equal(HttpStatusCode.Conflict, (await gym.Accountant.PutAsJsonAsync($"{T}/expenses/{edited}/approve", new { status = 1 })).StatusCode);
         await Body(await gym.Owner.PutAsJsonAsync($"{T}/expenses/{request}/approve", new { status = 1, note = "owner's own rent", ownExpenseOverride = true }));
         Assert.Equal(HttpStatusCode.BadRequest, (await gym.Owner.PutAsJsonAsync($"{T}/expenses/{own}/approve", new { status = 2 })).StatusCode);
         Assert.Equal(2, (await Body(await gym.Owner.PutAsJsonAsync($"{T}/expenses/{own}/approve", new { status = 2, note = "duplicate" }))).GetProperty("approvalStatus").GetInt32());
