@@ -186,13 +186,15 @@ public sealed class DesktopReconciliation
             var decisions = await sync.ReconciliationDecisions(cursor, ct);
             if (decisions.Count == 0) return;
             await using var guard2 = await TenantReplicaLock.Acquire(db, gym, ct, true);
-            var decision = decisions[0];
-            state.RequireRecovery();
-            if (await Intent(gym, ct) is null)
+            foreach (var decision in decisions)
             {
-                await PrepareIntent(gym, decision.Approval, await LocalHash(gym, ct), false, ct);
+                state.RequireRecovery();
+                if (await Intent(gym, ct) is null)
+                {
+                    await PrepareIntent(gym, decision.Approval, await LocalHash(gym, ct), false, ct);
+                }
+                await ImportDecision(gym, installation, decision, ct);
             }
-            await ImportDecision(gym, installation, decision, ct);
         }
         throw new OfflineRequestException(409, "استُكملت دفعات تسوية محفوظة. أعد المزامنة لاستكمال بقية تاريخ الاسترداد.");
     }

@@ -261,7 +261,7 @@ public sealed class FinancialReconciliation(CloudDb db, OfflineReplication repli
     {
         if (after < 0) throw new OfflineRequestException(400, "Invalid reconciliation cursor");
         var c = await replica.Connection(ct);
-        await using var q = new Npgsql.NpgsqlCommand("SELECT \"Decision\"::text FROM cloud.\"DesktopReconciliationDecisions\" WHERE \"GymId\"=@gym AND \"InstallationId\"=@installation AND \"Cursor\">@after ORDER BY \"Cursor\",\"CreatedAt\" LIMIT 1", c);
+        await using var q = new Npgsql.NpgsqlCommand("SELECT \"Decision\"::text FROM cloud.\"DesktopReconciliationDecisions\" WHERE \"GymId\"=@gym AND \"InstallationId\"=@installation AND \"Cursor\"=(SELECT min(\"Cursor\") FROM cloud.\"DesktopReconciliationDecisions\" WHERE \"GymId\"=@gym AND \"InstallationId\"=@installation AND \"Cursor\">@after) ORDER BY \"Cursor\",\"CreatedAt\"", c);
         q.Parameters.AddWithValue("gym", gym); q.Parameters.AddWithValue("installation", installation); q.Parameters.AddWithValue("after", after);
         var result = new List<ReconciliationDecision>();
         await using var reader = await q.ExecuteReaderAsync(ct);
