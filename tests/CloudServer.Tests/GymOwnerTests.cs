@@ -229,6 +229,7 @@ public class GymOwnerTests : IClassFixture<GymOwnerFixture>
         var second = await Create("second@staff.test", "GymOwner");
         await (await gym.Owner.DeleteAsync($"{Owner}/users/{second}")).ReadData();
         Assert.Equal(HttpStatusCode.Conflict, await Status(gym.Owner.DeleteAsync($"{Owner}/users/{second}")));
+        Assert.Equal(HttpStatusCode.Conflict, await Status(gym.Owner.PutAsJsonAsync($"{Owner}/users/{gym.OwnerId}", new { fullName = "Owner", role = "Accountant", isActive = true })));
     }
 
     [Fact]

@@ -122,6 +122,15 @@ public class GymOwnerExtras : IGymOwnerExtras
                 b.Id == dto.BranchId && b.GymId == user.GymId && b.IsActive && !b.IsDeleted))
             return ApiResponse<bool>.Fail("اختر فرعًا فعالًا تابعًا للنادي", 400);
 
+        // Prevent demoting or deactivating the last active GymOwner of the gym.
+        var existingRoles = await _users.GetRolesAsync(user);
+        if (user.IsActive && existingRoles.Contains("GymOwner") && (dto.Role != "GymOwner" || !dto.IsActive))
+        {
+            var gymOwners = await _users.GetUsersInRoleAsync("GymOwner");
+            if (gymOwners.Count(u => u.GymId == user.GymId && u.IsActive) <= 1)
+                return ApiResponse<bool>.Fail("Cannot deactivate the last GymOwner. The gym must always have at least one active owner.", 409);
+        }
+
         user.FullName = dto.FullName;
         user.PhoneNumber = dto.PhoneNumber;
         user.BranchId = dto.BranchId;
