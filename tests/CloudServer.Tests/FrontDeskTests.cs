@@ -262,18 +262,22 @@ public class FrontDeskTests : IClassFixture<ProgramFixture>
     public async Task ReportsCountTheDeskAndKeepMoneyFromReception()
     {
         var desk = await Gym(_program);
+        var expiringBefore = (await Body(await desk.Owner.GetAsync(T + "/reports/dashboard"))).GetProperty("expiringMembers").GetInt32();
         var week = await Plan(desk.Owner, 7, 15000);
         var name = Id("Soon ");
         var soon = await Member(desk.Owner, name);
         await Assign(desk.Owner, soon, week, 5000, DateTime.UtcNow.Date.AddDays(-4));
         var lapsedName = Id("Lapsed ");
         await Assign(desk.Owner, await Member(desk.Owner, lapsedName), week, null, DateTime.UtcNow.Date.AddDays(-10));
+        var longName = Id("Long "); // started long ago, ends in two days
+        await Assign(desk.Owner, await Member(desk.Owner, longName), await Plan(desk.Owner, 35, 15000), null, DateTime.UtcNow.Date.AddDays(-33));
         await Body(await desk.Owner.PostAsJsonAsync(T + "/attendance", new { memberId = soon }));
 
         var dashboard = await Body(await desk.Owner.GetAsync(T + "/reports/dashboard"));
         Assert.True(dashboard.GetProperty("totalMembers").GetInt32() >= 2);
         Assert.True(dashboard.GetProperty("receiptsRevenue").GetDecimal() >= 5000);
         Assert.True(dashboard.GetProperty("todayAttendance").GetInt32() >= 1);
+        Assert.Equal(expiringBefore + 2, dashboard.GetProperty("expiringMembers").GetInt32()); // the two ending within a week, not the lapsed one
         Assert.Equal(JsonValueKind.Null, (await Body(await desk.North.GetAsync(T + "/reports/dashboard"))).GetProperty("monthRevenue").ValueKind);
         var revenue = await Body(await desk.Owner.GetAsync(T + "/reports/revenue"));
         Assert.True(revenue.EnumerateArray().Sum(d => d.GetProperty("total").GetDecimal()) >= 5000);
@@ -286,6 +290,7 @@ public class FrontDeskTests : IClassFixture<ProgramFixture>
         var row = Assert.Single(expiring.GetProperty("items").EnumerateArray());
         Assert.Equal((soon, 10000m), (row.GetProperty("memberId").GetGuid(), row.GetProperty("amountDue").GetDecimal()));
         Assert.True((await Body(await desk.Owner.GetAsync(T + "/reports/expiring-memberships"))).GetProperty("total").GetInt32() >= 1);
+        Assert.Single((await Body(await desk.Owner.GetAsync(T + "/reports/expiring-memberships/search?search=" + Uri.EscapeDataString(longName)))).GetProperty("items").EnumerateArray());
         var expired = await Body(await desk.Owner.GetAsync(T + "/reports/expired-memberships/search?search=" + Uri.EscapeDataString(lapsedName)));
         Assert.Equal(3, Assert.Single(expired.GetProperty("items").EnumerateArray()).GetProperty("daysOverdue").GetInt32());
         Assert.Empty((await Body(await desk.Owner.GetAsync(T + "/reports/expired-memberships/search?search=" + Uri.EscapeDataString(name)))).GetProperty("items").EnumerateArray());
