@@ -12,7 +12,8 @@ public sealed partial class OfflineReplication
 {
     public async Task<ReplicaSnapshot> Snapshot(Guid gym, CancellationToken ct, NpgsqlTransaction? existingTransaction = null)
     {
-        await using var c = await Connection(ct);
+        var c = existingTransaction?.Connection ?? await Connection(ct);
+        await using var ownedConnection = existingTransaction is null ? c : null;
         await using var tx = existingTransaction is null
             ? await c.BeginTransactionAsync(ct)
             : null;
