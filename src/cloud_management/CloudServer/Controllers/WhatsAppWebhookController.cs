@@ -194,7 +194,7 @@ public sealed class WhatsAppWebhookController(CloudDb db, IConfiguration config)
                     m.Status == "Dispatching" && m.SenderPhoneId == s.SenderPhoneId &&
                     m.PhoneSnapshot == "+" + s.RecipientId, ct))
             {
-                continue;
+                return StatusCode(503);
             }
 
             db.WhatsAppStatusEvents.Add(s);
