@@ -17,6 +17,7 @@ namespace CloudServer.Migrations
         {
             migrationBuilder.CreateTable(
                 name: "TenantMembershipAccessBranches",
+                schema: "cloud",
                 columns: table => new
                 {
                     MembershipId = table.Column<int>(type: "integer", nullable: false),
