@@ -158,6 +158,7 @@ public class CreditsTests : IClassFixture<ProgramFixture>
         Assert.Equal((HttpStatusCode.BadRequest, "ServiceCode is required"), await Refused(admin.PostAsJsonAsync($"{Admin}/service-pricing?gymId={host.Id}", new { creditsPerSession = 5 })));
         Assert.Equal((HttpStatusCode.BadRequest, "gymId is required"), await Refused(admin.PostAsJsonAsync($"{Admin}/service-pricing", new { serviceCode = "spa", creditsPerSession = 5 })));
         await Data(admin.PutAsJsonAsync($"{Admin}/service-pricing/{sauna.GetProperty("id")}", new { nameEn = "Sauna+", creditsPerSession = 18 }));
+        Assert.Equal((HttpStatusCode.BadRequest, "CreditsPerSession must be positive"), await Refused(admin.PutAsJsonAsync($"{Admin}/service-pricing/{sauna.GetProperty("id")}", new { creditsPerSession = 0 })));
         await Data(admin.DeleteAsync($"{Admin}/service-pricing/{pool.GetProperty("id")}"));
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"{Admin}/service-pricing/{pool.GetProperty("id")}")).StatusCode);
         var prices = await Data(admin.GetAsync($"{Admin}/service-pricing?gymId={host.Id}"));

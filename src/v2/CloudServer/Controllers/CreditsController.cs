@@ -194,6 +194,8 @@ public class CreditsController : ControllerBase
         var entity = await _db.CreditServicePricings.FindAsync(new object[] { id }, ct);
         if (entity is null)
             return NotFound(ApiResponse<object>.Fail("Not found", 404));
+        if (dto.CreditsPerSession <= 0)
+            return BadRequest(ApiResponse<object>.Fail("CreditsPerSession must be positive", 400));
 
         if (!string.IsNullOrWhiteSpace(dto.ServiceCode))
             entity.ServiceCode = dto.ServiceCode.Trim().ToUpperInvariant();
