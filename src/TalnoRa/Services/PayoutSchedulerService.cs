@@ -126,7 +126,7 @@ public sealed class PayoutSchedulerService : BackgroundService
                 CreditsConsumed     = gym.Credits,
                 EntryCount          = gym.Entries,
                 HostPayoutPercent   = hostPercent,
-                GrossCredits        = grossCredits,
+                GrossCredits        = gym.Credits,
                 CommissionCredits   = commissionCredits,
                 NetCredits          = grossCredits,
                 Status              = PayoutStatus.Pending
