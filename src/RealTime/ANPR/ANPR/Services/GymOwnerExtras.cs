@@ -182,7 +182,9 @@ public class GymOwnerExtras : IGymOwnerExtras
 
         // Soft delete: mark inactive.
         user.IsActive = false;
-        await _users.UpdateAsync(user);
+        var update = await _users.UpdateAsync(user);
+        if (!update.Succeeded)
+            return ApiResponse<bool>.Fail(string.Join("; ", update.Errors.Select(e => e.Description)), 400);
         await _audit.Log("owner_user.delete", "user", id);
         return ApiResponse<bool>.Success(true, null, 200);
     }
