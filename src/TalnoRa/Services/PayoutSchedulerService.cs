@@ -115,8 +115,8 @@ public sealed class PayoutSchedulerService : BackgroundService
         foreach (var gym in gymCreditTotals)
         {
             var hostPercent = pricingMap.GetValueOrDefault(gym.GymId, 80);
-            var grossCredits = (long)Math.Round(gym.Credits * hostPercent / 100.0);
-            var commissionCredits = gym.Credits - grossCredits;
+            var netCredits = (long)Math.Round(gym.Credits * hostPercent / 100.0);
+            var commissionCredits = gym.Credits - netCredits;
 
             rows.Add(new GymPayout
             {
@@ -128,7 +128,7 @@ public sealed class PayoutSchedulerService : BackgroundService
                 HostPayoutPercent   = hostPercent,
                 GrossCredits        = gym.Credits,
                 CommissionCredits   = commissionCredits,
-                NetCredits          = grossCredits,
+                NetCredits          = netCredits,
                 Status              = PayoutStatus.Pending
             });
         }

@@ -140,8 +140,8 @@ public sealed class DesktopConflictsController : ControllerBase
         try {
             var rows = await _db.Database.SqlQueryRaw<ConflictExport>("SELECT \"Id\",\"BatchId\",\"CreatedAt\",\"ResolvedAt\",\"Detail\"::text AS \"Detail\" FROM cloud.\"DesktopConflicts\" WHERE \"GymId\"={0} ORDER BY \"Id\"", Gym).ToListAsync(ct);
             var reviews = await _db.Database.SqlQueryRaw<ReviewExport>("SELECT \"Id\",\"ConflictId\",\"ActorId\",\"Revision\",\"Note\",\"Snapshot\"::text AS \"Snapshot\",\"CreatedAt\" FROM cloud.\"DesktopConflictReviews\" WHERE \"GymId\"={0} ORDER BY \"CreatedAt\",\"Id\"", Gym).ToListAsync(ct);
-            var unresolved = await _db.Database.SqlQueryRaw<DecisionExport>("SELECT \"Id\",\"InstallationId\",\"Cursor\",\"CreatedAt\",\"Decision\"::text AS \"Decision\" FROM cloud.\"DesktopReconciliationDecisions\" WHERE \"GymId\"={0} ORDER BY \"CreatedAt\",\"Id\"", Gym).ToListAsync(ct);
-            var payload = JsonSerializer.SerializeToUtf8Bytes(new { format="valvovio-conflict-review-v4", exportedAt=DateTime.UtcNow, conflicts=rows, reconciliationDecisions=reviews, unresolvedDecisions=unresolved });
+            var decisions = await _db.Database.SqlQueryRaw<DecisionExport>("SELECT \"Id\",\"InstallationId\",\"Cursor\",\"CreatedAt\",\"Decision\"::text AS \"Decision\" FROM cloud.\"DesktopReconciliationDecisions\" WHERE \"GymId\"={0} ORDER BY \"CreatedAt\",\"Id\"", Gym).ToListAsync(ct);
+            var payload = JsonSerializer.SerializeToUtf8Bytes(new { format="valvovio-conflict-review-v4", exportedAt=DateTime.UtcNow, conflicts=rows, reconciliationDecisions=reviews, unresolvedDecisions=decisions });
             return File(payload, "application/json", "valvoVio-conflict-review.json");
         } catch (OfflineRequestException e) { return StatusCode(e.Status, new{error=e.Message}); }
     }
