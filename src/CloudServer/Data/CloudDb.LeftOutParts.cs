@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace CloudServer.Data;
 
-// The parts of the left-out CloudDb copies (CloudDb.5.cs, CloudDb.6.cs, Data/CloudDb.2.cs) that no built part holds.
+// The parts of the left-out CloudDb copies (CloudDb.AlternateModel.cs, CloudDb.AuditedSave.cs, Data/CloudDb.OlderCopy.cs) that no built part holds.
 public partial class CloudDb
 {
     public DbSet<CloudMemberSubscription> CloudMemberSubscriptions => Set<CloudMemberSubscription>();
