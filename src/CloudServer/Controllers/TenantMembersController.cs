@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CloudServer.Controllers;
 
-/// <summary>#207 — طاقم الجيم (جدول الأعضاء) لحساب المالك أو موظف الاستقبال.</summary>
+/// <summary>طاقم الجيم (جدول الأعضاء) لحساب المالك أو موظف الاستقبال.</summary>
 [ApiController]
 [Route("cloud-api/tenant/members")]
 [Authorize(Roles = "SuperAdmin,GymOwner,BranchManager,Reception,Accountant,Viewer")]
@@ -253,7 +253,7 @@ public class TenantMembersController : TenantBaseController
                     && x.Id != id);
             if (dup) return Conflict(new { error = "رقم الهاتف مسجّل مسبقاً في هذا الجيم" });
         }
-        // #199: تدقيق before/after
+        // تدقيق before/after
         var before = new { m.FullName, m.PhoneNumber, m.Email, m.Gender, m.BirthDate, m.Notes };
         m.BranchId = dto.BranchId;
         m.FullName = dto.FullName;

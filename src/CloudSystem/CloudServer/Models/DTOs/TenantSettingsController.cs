@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CloudServer.Controllers;
 
-// Phase 12 — การตั้งค่ายิม (TenantSettings) ระดับคลาวด์
+// การตั้งค่ายิม (TenantSettings) ระดับคลาวด์
 [ApiController]
 [Route("cloud-api/tenant/settings")]
 [SwaggerGroup("tenant")]
