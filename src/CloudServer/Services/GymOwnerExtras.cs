@@ -31,6 +31,12 @@ public class GymOwnerExtras : IGymOwnerExtras
 
     private Guid GymId => CurrentUser.GetGymId() ?? throw new InvalidOperationException("Missing gym scope");
 
+    // The gym's last active GymOwner may be neither demoted nor deactivated.
+    private async Task<ApiResponse<bool>?> LastActiveOwnerRefusal(Guid? gymId) =>
+        (await _users.GetUsersInRoleAsync("GymOwner")).Count(u => u.GymId == gymId && u.IsActive) <= 1
+            ? ApiResponse<bool>.Fail("Cannot deactivate the last GymOwner. The gym must always have at least one active owner.", 409)
+            : null;
+
     public async Task<ApiResponse<List<AttendanceLogDto>>> ListAttendance(DateTime? since, int? take)
     {
         var cutoff = since ?? DateTime.UtcNow.AddDays(-30);
@@ -124,12 +130,9 @@ public class GymOwnerExtras : IGymOwnerExtras
 
         // Prevent demoting or deactivating the last active GymOwner of the gym.
         var existingRoles = await _users.GetRolesAsync(user);
-        if (user.IsActive && existingRoles.Contains("GymOwner") && (dto.Role != "GymOwner" || !dto.IsActive))
-        {
-            var gymOwners = await _users.GetUsersInRoleAsync("GymOwner");
-            if (gymOwners.Count(u => u.GymId == user.GymId && u.IsActive) <= 1)
-                return ApiResponse<bool>.Fail("Cannot deactivate the last GymOwner. The gym must always have at least one active owner.", 409);
-        }
+        if (user.IsActive && existingRoles.Contains("GymOwner") && (dto.Role != "GymOwner" || !dto.IsActive)
+            && await LastActiveOwnerRefusal(user.GymId) is { } lastOwner)
+            return lastOwner;
 
         user.FullName = dto.FullName;
         user.PhoneNumber = dto.PhoneNumber;
@@ -168,17 +171,8 @@ public class GymOwnerExtras : IGymOwnerExtras
 
         // Prevent deactivating the last active GymOwner of the gym.
         var roles = await _users.GetRolesAsync(user);
-        if (roles.Contains("GymOwner"))
-        {
-            var gymOwners = await _users.GetUsersInRoleAsync("GymOwner");
-            var activeOwners = gymOwners
-                .Where(u => u.GymId == GymId && u.IsActive)
-                .ToList();
-            if (activeOwners.Count <= 1)
-            {
-                return ApiResponse<bool>.Fail("Cannot deactivate the last GymOwner. The gym must always have at least one active owner.", 409);
-            }
-        }
+        if (roles.Contains("GymOwner") && await LastActiveOwnerRefusal(GymId) is { } lastOwner)
+            return lastOwner;
 
         // Soft delete: mark inactive.
         user.IsActive = false;
