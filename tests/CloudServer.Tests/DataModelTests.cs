@@ -3,6 +3,8 @@ using CloudServer.Helpers;
 using CloudServer.Models.Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql;
 using Xunit;
 
@@ -23,6 +25,26 @@ public class DataModelTests : IClassFixture<Database>
     public void EveryMigrationGivesExactlyTheModel()
     {
         using var db = _database.Context();
+        // Every migration rolls back to an empty schema, and an upgrade keeps the filled tables' rows: a gym's access
+        // pricing, and two memberships with access to one branch.
+        var migrator = db.GetService<IMigrator>();
+        migrator.Migrate("0");
+        migrator.Migrate("20261107000000_TenantMemberStablePaging");
+        db.Database.ExecuteSqlRaw("""
+            SET search_path = cloud;
+            INSERT INTO "Gyms" ("Id", "Name", "GymType", "IsActive", "IsDeleted", "CreatedAt") VALUES ('00000000-0000-0000-0000-000000000001', 'Old', 0, true, false, now());
+            INSERT INTO "GymBranches" ("Id", "GymId", "Name", "IsActive", "IsDeleted", "CreatedAt") VALUES ('00000000-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000001', 'Main', true, false, now());
+            INSERT INTO "GymAccessPricings" ("Id", "GymId") VALUES (gen_random_uuid(), '00000000-0000-0000-0000-000000000001');
+            INSERT INTO "TenantGymMembers" ("Id", "GymId", "FullName") VALUES ('00000000-0000-0000-0000-000000000003', '00000000-0000-0000-0000-000000000001', 'Member');
+            INSERT INTO "TenantMemberships" ("Id", "GymId", "MemberId", "PlanId", "StartDate", "EndDate")
+                SELECT id, '00000000-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000003', gen_random_uuid(), now(), now() + interval '30 days'
+                FROM unnest(ARRAY['00000000-0000-0000-0000-000000000004', '00000000-0000-0000-0000-000000000005']::uuid[]) AS id;
+            INSERT INTO "TenantMembershipAccessBranches" ("MembershipId", "GymId", "BranchId")
+                SELECT "Id", "GymId", '00000000-0000-0000-0000-000000000002' FROM "TenantMemberships";
+            """);
+        db.Database.Migrate();
+        Assert.Equal((24, true), db.GymAccessPricings.Select(p => new { p.DayPassValidHours, p.IsActive }).AsEnumerable().Select(p => (p.DayPassValidHours, p.IsActive)).Single());
+        Assert.Equal(2, db.TenantMembershipAccessBranches.Count());
         Assert.Empty(db.Database.GetPendingMigrations());
         Assert.False(db.Database.HasPendingModelChanges());
 

@@ -15,7 +15,6 @@ namespace CloudServer.Migrations
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
                     GymId = table.Column<Guid>(type: "uuid", nullable: false),
-                    BranchId = table.Column<Guid>(type: "uuid", nullable: true),
                     SaleNumber = table.Column<string>(type: "text", nullable: false),
                     IdempotencyKey = table.Column<string>(type: "text", nullable: true),
                     CashierName = table.Column<string>(type: "text", nullable: true),
@@ -69,10 +68,8 @@ namespace CloudServer.Migrations
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
                     GymId = table.Column<Guid>(type: "uuid", nullable: false),
-                    BranchId = table.Column<Guid>(type: "uuid", nullable: true),
                     SaleId = table.Column<Guid>(type: "uuid", nullable: false),
                     Amount = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
-                    PaymentMethod = table.Column<int>(type: "integer", nullable: false),
                     CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     UpdatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
                     DeletedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),

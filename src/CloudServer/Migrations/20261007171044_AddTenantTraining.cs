@@ -88,6 +88,45 @@ namespace CloudServer.Migrations
                 {
                     table.PrimaryKey("PK_TenantTrainingSessions", x => x.Id);
                 });
+
+            migrationBuilder.AddColumn<Guid>(
+                name: "TrainingPackageId",
+                schema: "cloud",
+                table: "TenantPayments",
+                type: "uuid",
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "TrainingIdempotencyKey",
+                schema: "cloud",
+                table: "TenantPayments",
+                type: "character varying(96)",
+                maxLength: 96,
+                nullable: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantPayments_GymId_TrainingIdempotencyKey",
+                schema: "cloud",
+                table: "TenantPayments",
+                columns: new[] { "GymId", "TrainingIdempotencyKey" },
+                unique: true,
+                filter: "\"TrainingIdempotencyKey\" IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantPayments_TrainingPackageId",
+                schema: "cloud",
+                table: "TenantPayments",
+                column: "TrainingPackageId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_TenantPayments_TenantTrainingPackages_TrainingPackageId",
+                schema: "cloud",
+                table: "TenantPayments",
+                column: "TrainingPackageId",
+                principalSchema: "cloud",
+                principalTable: "TenantTrainingPackages",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)

@@ -66,6 +66,138 @@ namespace CloudServer.Migrations
                 {
                     table.PrimaryKey("PK_TenantCashMovements", x => x.Id);
                 });
+
+            migrationBuilder.AddColumn<bool>(
+                name: "CashControlEnabled",
+                schema: "cloud",
+                table: "TenantSettings",
+                type: "boolean",
+                nullable: false,
+                defaultValue: false);
+
+            migrationBuilder.AddColumn<Guid>(
+                name: "BranchId",
+                schema: "cloud",
+                table: "TenantSales",
+                type: "uuid",
+                nullable: true);
+
+            migrationBuilder.AddColumn<Guid>(
+                name: "BranchId",
+                schema: "cloud",
+                table: "TenantSaleRefunds",
+                type: "uuid",
+                nullable: true);
+
+            migrationBuilder.AddColumn<int>(
+                name: "PaymentMethod",
+                schema: "cloud",
+                table: "TenantSaleRefunds",
+                type: "integer",
+                nullable: false,
+                defaultValue: 0);
+
+            migrationBuilder.AddColumn<Guid>(
+                name: "BranchId",
+                schema: "cloud",
+                table: "TenantPayments",
+                type: "uuid",
+                nullable: true);
+
+            migrationBuilder.AddColumn<Guid>(
+                name: "BranchId",
+                schema: "cloud",
+                table: "TenantExpenses",
+                type: "uuid",
+                nullable: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantSales_BranchId",
+                schema: "cloud",
+                table: "TenantSales",
+                column: "BranchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantSales_GymId_BranchId",
+                schema: "cloud",
+                table: "TenantSales",
+                columns: new[] { "GymId", "BranchId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantSaleRefunds_BranchId",
+                schema: "cloud",
+                table: "TenantSaleRefunds",
+                column: "BranchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantSaleRefunds_GymId_BranchId",
+                schema: "cloud",
+                table: "TenantSaleRefunds",
+                columns: new[] { "GymId", "BranchId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantPayments_BranchId",
+                schema: "cloud",
+                table: "TenantPayments",
+                column: "BranchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantPayments_GymId_BranchId",
+                schema: "cloud",
+                table: "TenantPayments",
+                columns: new[] { "GymId", "BranchId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantExpenses_BranchId",
+                schema: "cloud",
+                table: "TenantExpenses",
+                column: "BranchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantExpenses_GymId_BranchId",
+                schema: "cloud",
+                table: "TenantExpenses",
+                columns: new[] { "GymId", "BranchId" });
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_TenantExpenses_GymBranches_BranchId",
+                schema: "cloud",
+                table: "TenantExpenses",
+                column: "BranchId",
+                principalSchema: "cloud",
+                principalTable: "GymBranches",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_TenantPayments_GymBranches_BranchId",
+                schema: "cloud",
+                table: "TenantPayments",
+                column: "BranchId",
+                principalSchema: "cloud",
+                principalTable: "GymBranches",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_TenantSaleRefunds_GymBranches_BranchId",
+                schema: "cloud",
+                table: "TenantSaleRefunds",
+                column: "BranchId",
+                principalSchema: "cloud",
+                principalTable: "GymBranches",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_TenantSales_GymBranches_BranchId",
+                schema: "cloud",
+                table: "TenantSales",
+                column: "BranchId",
+                principalSchema: "cloud",
+                principalTable: "GymBranches",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)

@@ -25,16 +25,11 @@ ALTER TABLE ""GymPhotos""
 ALTER TABLE ""GymWeeklyHours""
 	DROP CONSTRAINT ""GymWeeklyHours_pkey"";
 
-ALTER TABLE ""TenantMembershipAccessBranches""
-	DROP CONSTRAINT ""PK_TenantMembershipAccessBranches"";
-
 ALTER TABLE ""ChallengeParticipants""
 	DROP CONSTRAINT ""ChallengeParticipants_ChallengeId_fkey"";
 
 ALTER TABLE ""TenantMembershipAccessBranches""
 	DROP CONSTRAINT ""FK_TenantMembershipAccessBranches_GymBranches_BranchId"";
-
-DROP INDEX ""IX_TenantGymMembers_GymId_CanonicalPhone"";
 
 CREATE TABLE ""AutoPeakPricingConfigs"" (
 	""Id"" uuid NOT NULL,
@@ -221,14 +216,19 @@ ALTER TABLE ""DayPasses""
 
 ALTER TABLE ""GymAccessPricings""
 	ADD COLUMN ""Timezone"" text,
-	ADD COLUMN ""DayPassValidHours"" integer NOT NULL,
-	ADD COLUMN ""DayPassEntryCount"" integer NOT NULL,
-	ADD COLUMN ""IsActive"" boolean NOT NULL,
+	ADD COLUMN ""DayPassValidHours"" integer NOT NULL DEFAULT 24,
+	ADD COLUMN ""DayPassEntryCount"" integer NOT NULL DEFAULT 0,
+	ADD COLUMN ""IsActive"" boolean NOT NULL DEFAULT true,
 	ALTER COLUMN ""CreditsPerEntry"" DROP DEFAULT,
 	ALTER COLUMN ""AllowsNetworkAccess"" DROP DEFAULT,
 	ALTER COLUMN ""HostPayoutPercent"" DROP DEFAULT,
 	ALTER COLUMN ""CreatedAt"" DROP DEFAULT,
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
+
+ALTER TABLE ""GymAccessPricings""
+	ALTER COLUMN ""DayPassValidHours"" DROP DEFAULT,
+	ALTER COLUMN ""DayPassEntryCount"" DROP DEFAULT,
+	ALTER COLUMN ""IsActive"" DROP DEFAULT;
 
 ALTER TABLE ""GymPhotos""
 	ALTER COLUMN ""SortOrder"" DROP DEFAULT,
@@ -296,7 +296,6 @@ ALTER TABLE ""TenantAttendanceLogs""
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
 
 ALTER TABLE ""TenantClassBookings""
-	ADD COLUMN ""MembershipId"" uuid,
 	ADD COLUMN ""AttendedAtUtc"" timestamp with time zone,
 	ALTER COLUMN ""Id"" DROP DEFAULT,
 	ALTER COLUMN ""Status"" DROP DEFAULT,
@@ -318,12 +317,7 @@ ALTER TABLE ""TenantGymMembers""
 	ALTER COLUMN ""CreatedAt"" DROP DEFAULT,
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
 
-ALTER TABLE ""TenantMembershipAccessBranches""
-	DROP COLUMN ""Id"",
-	ADD COLUMN ""MembershipId"" uuid NOT NULL;
-
 ALTER TABLE ""TenantMemberships""
-	ADD COLUMN ""ClassCreditLimit"" integer,
 	ALTER COLUMN ""Id"" DROP DEFAULT,
 	ALTER COLUMN ""TotalAmount"" DROP DEFAULT,
 	ALTER COLUMN ""AmountPaid"" DROP DEFAULT,
@@ -333,9 +327,6 @@ ALTER TABLE ""TenantMemberships""
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
 
 ALTER TABLE ""TenantPayments""
-	ADD COLUMN ""BranchId"" uuid,
-	ADD COLUMN ""TrainingPackageId"" uuid,
-	ADD COLUMN ""TrainingIdempotencyKey"" character varying(96),
 	ALTER COLUMN ""Id"" DROP DEFAULT,
 	ALTER COLUMN ""Amount"" DROP DEFAULT,
 	ALTER COLUMN ""Currency"" DROP DEFAULT,
@@ -355,13 +346,9 @@ ALTER TABLE ""TenantPlans""
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
 
 ALTER TABLE ""TenantSettings""
-	ADD COLUMN ""CashControlEnabled"" boolean NOT NULL DEFAULT false,
 	ALTER COLUMN ""Id"" DROP DEFAULT,
 	ALTER COLUMN ""CreatedAt"" DROP DEFAULT,
 	ALTER COLUMN ""IsDeleted"" DROP DEFAULT;
-
-ALTER TABLE ""TenantSettings""
-	ALTER COLUMN ""CashControlEnabled"" DROP DEFAULT;
 
 ALTER TABLE ""UserFeaturePermissions""
 	ALTER COLUMN ""Id"" DROP DEFAULT,
@@ -423,9 +410,6 @@ ALTER TABLE ""StockCountItems""
 
 ALTER TABLE ""StockCounts""
 	ADD CONSTRAINT ""PK_StockCounts"" PRIMARY KEY (""Id"");
-
-ALTER TABLE ""TenantMembershipAccessBranches""
-	ADD CONSTRAINT ""PK_TenantMembershipAccessBranches"" PRIMARY KEY (""MembershipId"", ""BranchId"");
 
 ALTER TABLE ""TenantScanIntents""
 	ADD CONSTRAINT ""PK_TenantScanIntents"" PRIMARY KEY (""Id"");
@@ -556,9 +540,6 @@ ALTER TABLE ""TenantCashShifts""
 ALTER TABLE ""TenantCashShifts""
 	ADD CONSTRAINT ""FK_TenantCashShifts_Gyms_GymId"" FOREIGN KEY (""GymId"") REFERENCES cloud.""Gyms""(""Id"") ON DELETE CASCADE;
 
-ALTER TABLE ""TenantClassBookings""
-	ADD CONSTRAINT ""FK_TenantClassBookings_TenantMemberships_MembershipId"" FOREIGN KEY (""MembershipId"") REFERENCES cloud.""TenantMemberships""(""Id"") ON DELETE RESTRICT;
-
 ALTER TABLE ""TenantCommissionClaims""
 	ADD CONSTRAINT ""FK_TenantCommissionClaims_TenantCommissionEntries_EntryId"" FOREIGN KEY (""EntryId"") REFERENCES cloud.""TenantCommissionEntries""(""Id"") ON DELETE RESTRICT;
 
@@ -600,9 +581,6 @@ ALTER TABLE ""TenantCommunicationConsents""
 
 ALTER TABLE ""TenantExpenseCategories""
 	ADD CONSTRAINT ""FK_TenantExpenseCategories_Gyms_GymId"" FOREIGN KEY (""GymId"") REFERENCES cloud.""Gyms""(""Id"") ON DELETE CASCADE;
-
-ALTER TABLE ""TenantExpenses""
-	ADD CONSTRAINT ""FK_TenantExpenses_GymBranches_BranchId"" FOREIGN KEY (""BranchId"") REFERENCES cloud.""GymBranches""(""Id"") ON DELETE RESTRICT;
 
 ALTER TABLE ""TenantExpenses""
 	ADD CONSTRAINT ""FK_TenantExpenses_Gyms_GymId"" FOREIGN KEY (""GymId"") REFERENCES cloud.""Gyms""(""Id"") ON DELETE CASCADE;
@@ -653,16 +631,10 @@ ALTER TABLE ""TenantOutboundMessages""
 	ADD CONSTRAINT ""FK_TenantOutboundMessages_TenantMessageTemplates_TemplateId"" FOREIGN KEY (""TemplateId"") REFERENCES cloud.""TenantMessageTemplates""(""Id"") ON DELETE SET NULL;
 
 ALTER TABLE ""TenantPayments""
-	ADD CONSTRAINT ""FK_TenantPayments_GymBranches_BranchId"" FOREIGN KEY (""BranchId"") REFERENCES cloud.""GymBranches""(""Id"") ON DELETE RESTRICT;
-
-ALTER TABLE ""TenantPayments""
 	ADD CONSTRAINT ""FK_TenantPayments_Gyms_GymId"" FOREIGN KEY (""GymId"") REFERENCES cloud.""Gyms""(""Id"") ON DELETE CASCADE;
 
 ALTER TABLE ""TenantPayments""
 	ADD CONSTRAINT ""FK_TenantPayments_TenantGymMembers_MemberId"" FOREIGN KEY (""MemberId"") REFERENCES cloud.""TenantGymMembers""(""Id"") ON DELETE CASCADE;
-
-ALTER TABLE ""TenantPayments""
-	ADD CONSTRAINT ""FK_TenantPayments_TenantTrainingPackages_TrainingPackageId"" FOREIGN KEY (""TrainingPackageId"") REFERENCES cloud.""TenantTrainingPackages""(""Id"") ON DELETE RESTRICT;
 
 ALTER TABLE ""TenantProductCategories""
 	ADD CONSTRAINT ""FK_TenantProductCategories_Gyms_GymId"" FOREIGN KEY (""GymId"") REFERENCES cloud.""Gyms""(""Id"") ON DELETE CASCADE;
@@ -686,16 +658,10 @@ ALTER TABLE ""TenantRecurringExpenseOccurrences""
 	ADD CONSTRAINT ""FK_TenantRecurringExpenseOccurrences_TenantRecurringExpenses_R~"" FOREIGN KEY (""RuleId"") REFERENCES cloud.""TenantRecurringExpenses""(""Id"") ON DELETE CASCADE;
 
 ALTER TABLE ""TenantSaleRefunds""
-	ADD CONSTRAINT ""FK_TenantSaleRefunds_GymBranches_BranchId"" FOREIGN KEY (""BranchId"") REFERENCES cloud.""GymBranches""(""Id"") ON DELETE RESTRICT;
-
-ALTER TABLE ""TenantSaleRefunds""
 	ADD CONSTRAINT ""FK_TenantSaleRefunds_Gyms_GymId"" FOREIGN KEY (""GymId"") REFERENCES cloud.""Gyms""(""Id"") ON DELETE CASCADE;
 
 ALTER TABLE ""TenantSaleRefunds""
 	ADD CONSTRAINT ""FK_TenantSaleRefunds_TenantSales_SaleId"" FOREIGN KEY (""SaleId"") REFERENCES cloud.""TenantSales""(""Id"") ON DELETE CASCADE;
-
-ALTER TABLE ""TenantSales""
-	ADD CONSTRAINT ""FK_TenantSales_GymBranches_BranchId"" FOREIGN KEY (""BranchId"") REFERENCES cloud.""GymBranches""(""Id"") ON DELETE RESTRICT;
 
 ALTER TABLE ""TenantSales""
 	ADD CONSTRAINT ""FK_TenantSales_GymBranches_StockBranchId"" FOREIGN KEY (""StockBranchId"") REFERENCES cloud.""GymBranches""(""Id"") ON DELETE RESTRICT;
@@ -897,8 +863,6 @@ CREATE UNIQUE INDEX ""IX_TenantCashShifts_GymId_IdempotencyKey"" ON ""TenantCash
 
 CREATE UNIQUE INDEX ""IX_TenantCashShifts_GymId_OperatorId_Currency"" ON ""TenantCashShifts"" USING btree (""GymId"", ""OperatorId"", ""Currency"") WHERE (""Status"" = 'Open'::text);
 
-CREATE INDEX ""IX_TenantClassBookings_MembershipId"" ON ""TenantClassBookings"" USING btree (""MembershipId"");
-
 CREATE INDEX ""IX_TenantCommissionClaims_EntryId"" ON ""TenantCommissionClaims"" USING btree (""EntryId"");
 
 CREATE INDEX ""IX_TenantCommissionClaims_GymId_CreatedAt"" ON ""TenantCommissionClaims"" USING btree (""GymId"", ""CreatedAt"");
@@ -935,11 +899,7 @@ CREATE UNIQUE INDEX ""IX_TenantEquipment_GymId_SerialNumber"" ON ""TenantEquipme
 
 CREATE INDEX ""IX_TenantExpenseCategories_GymId_IsDeleted"" ON ""TenantExpenseCategories"" USING btree (""GymId"", ""IsDeleted"");
 
-CREATE INDEX ""IX_TenantExpenses_BranchId"" ON ""TenantExpenses"" USING btree (""BranchId"");
-
 CREATE INDEX ""IX_TenantExpenses_CategoryId"" ON ""TenantExpenses"" USING btree (""CategoryId"");
-
-CREATE INDEX ""IX_TenantExpenses_GymId_BranchId"" ON ""TenantExpenses"" USING btree (""GymId"", ""BranchId"");
 
 CREATE INDEX ""IX_TenantExpenses_GymId_Date_ApprovalStatus"" ON ""TenantExpenses"" USING btree (""GymId"", ""Date"", ""ApprovalStatus"");
 
@@ -991,15 +951,7 @@ CREATE INDEX ""IX_TenantOutboundMessages_Status_CreatedAt"" ON ""TenantOutboundM
 
 CREATE INDEX ""IX_TenantOutboundMessages_TemplateId"" ON ""TenantOutboundMessages"" USING btree (""TemplateId"");
 
-CREATE INDEX ""IX_TenantPayments_BranchId"" ON ""TenantPayments"" USING btree (""BranchId"");
-
-CREATE INDEX ""IX_TenantPayments_GymId_BranchId"" ON ""TenantPayments"" USING btree (""GymId"", ""BranchId"");
-
-CREATE UNIQUE INDEX ""IX_TenantPayments_GymId_TrainingIdempotencyKey"" ON ""TenantPayments"" USING btree (""GymId"", ""TrainingIdempotencyKey"") WHERE (""TrainingIdempotencyKey"" IS NOT NULL);
-
 CREATE INDEX ""IX_TenantPayments_MemberId"" ON ""TenantPayments"" USING btree (""MemberId"");
-
-CREATE INDEX ""IX_TenantPayments_TrainingPackageId"" ON ""TenantPayments"" USING btree (""TrainingPackageId"");
 
 CREATE INDEX ""IX_TenantProductCategories_GymId_IsDeleted"" ON ""TenantProductCategories"" USING btree (""GymId"", ""IsDeleted"");
 
@@ -1025,17 +977,9 @@ CREATE INDEX ""IX_TenantRecurringExpenseOccurrences_RuleId"" ON ""TenantRecurrin
 
 CREATE INDEX ""IX_TenantRecurringExpenses_GymId_NextDueAt"" ON ""TenantRecurringExpenses"" USING btree (""GymId"", ""NextDueAt"");
 
-CREATE INDEX ""IX_TenantSaleRefunds_BranchId"" ON ""TenantSaleRefunds"" USING btree (""BranchId"");
-
-CREATE INDEX ""IX_TenantSaleRefunds_GymId_BranchId"" ON ""TenantSaleRefunds"" USING btree (""GymId"", ""BranchId"");
-
 CREATE INDEX ""IX_TenantSaleRefunds_GymId_CreatedAt"" ON ""TenantSaleRefunds"" USING btree (""GymId"", ""CreatedAt"");
 
 CREATE INDEX ""IX_TenantSaleRefunds_SaleId"" ON ""TenantSaleRefunds"" USING btree (""SaleId"");
-
-CREATE INDEX ""IX_TenantSales_BranchId"" ON ""TenantSales"" USING btree (""BranchId"");
-
-CREATE INDEX ""IX_TenantSales_GymId_BranchId"" ON ""TenantSales"" USING btree (""GymId"", ""BranchId"");
 
 CREATE INDEX ""IX_TenantSales_GymId_CreatedAt"" ON ""TenantSales"" USING btree (""GymId"", ""CreatedAt"");
 
@@ -1133,9 +1077,6 @@ ALTER TABLE ""GymPhotos""
 
 ALTER TABLE ""GymWeeklyHours""
 	DROP CONSTRAINT ""PK_GymWeeklyHours"";
-
-ALTER TABLE ""TenantMembershipAccessBranches""
-	DROP CONSTRAINT ""PK_TenantMembershipAccessBranches"";
 
 ALTER TABLE ""ActivationCodes""
 	DROP CONSTRAINT ""FK_ActivationCodes_GymBranches_BranchId"";
@@ -1257,9 +1198,6 @@ ALTER TABLE ""TenantCashShifts""
 ALTER TABLE ""TenantCashShifts""
 	DROP CONSTRAINT ""FK_TenantCashShifts_Gyms_GymId"";
 
-ALTER TABLE ""TenantClassBookings""
-	DROP CONSTRAINT ""FK_TenantClassBookings_TenantMemberships_MembershipId"";
-
 ALTER TABLE ""TenantCommissionClaims""
 	DROP CONSTRAINT ""FK_TenantCommissionClaims_TenantCommissionEntries_EntryId"";
 
@@ -1301,9 +1239,6 @@ ALTER TABLE ""TenantCommunicationConsents""
 
 ALTER TABLE ""TenantExpenseCategories""
 	DROP CONSTRAINT ""FK_TenantExpenseCategories_Gyms_GymId"";
-
-ALTER TABLE ""TenantExpenses""
-	DROP CONSTRAINT ""FK_TenantExpenses_GymBranches_BranchId"";
 
 ALTER TABLE ""TenantExpenses""
 	DROP CONSTRAINT ""FK_TenantExpenses_Gyms_GymId"";
@@ -1354,16 +1289,10 @@ ALTER TABLE ""TenantOutboundMessages""
 	DROP CONSTRAINT ""FK_TenantOutboundMessages_TenantMessageTemplates_TemplateId"";
 
 ALTER TABLE ""TenantPayments""
-	DROP CONSTRAINT ""FK_TenantPayments_GymBranches_BranchId"";
-
-ALTER TABLE ""TenantPayments""
 	DROP CONSTRAINT ""FK_TenantPayments_Gyms_GymId"";
 
 ALTER TABLE ""TenantPayments""
 	DROP CONSTRAINT ""FK_TenantPayments_TenantGymMembers_MemberId"";
-
-ALTER TABLE ""TenantPayments""
-	DROP CONSTRAINT ""FK_TenantPayments_TenantTrainingPackages_TrainingPackageId"";
 
 ALTER TABLE ""TenantProductCategories""
 	DROP CONSTRAINT ""FK_TenantProductCategories_Gyms_GymId"";
@@ -1387,16 +1316,10 @@ ALTER TABLE ""TenantRecurringExpenseOccurrences""
 	DROP CONSTRAINT ""FK_TenantRecurringExpenseOccurrences_TenantRecurringExpenses_R~"";
 
 ALTER TABLE ""TenantSaleRefunds""
-	DROP CONSTRAINT ""FK_TenantSaleRefunds_GymBranches_BranchId"";
-
-ALTER TABLE ""TenantSaleRefunds""
 	DROP CONSTRAINT ""FK_TenantSaleRefunds_Gyms_GymId"";
 
 ALTER TABLE ""TenantSaleRefunds""
 	DROP CONSTRAINT ""FK_TenantSaleRefunds_TenantSales_SaleId"";
-
-ALTER TABLE ""TenantSales""
-	DROP CONSTRAINT ""FK_TenantSales_GymBranches_BranchId"";
 
 ALTER TABLE ""TenantSales""
 	DROP CONSTRAINT ""FK_TenantSales_GymBranches_StockBranchId"";
@@ -1588,8 +1511,6 @@ DROP INDEX ""IX_TenantCashShifts_GymId_IdempotencyKey"";
 
 DROP INDEX ""IX_TenantCashShifts_GymId_OperatorId_Currency"";
 
-DROP INDEX ""IX_TenantClassBookings_MembershipId"";
-
 DROP INDEX ""IX_TenantCommissionClaims_EntryId"";
 
 DROP INDEX ""IX_TenantCommissionClaims_GymId_CreatedAt"";
@@ -1626,11 +1547,7 @@ DROP INDEX ""IX_TenantEquipment_GymId_SerialNumber"";
 
 DROP INDEX ""IX_TenantExpenseCategories_GymId_IsDeleted"";
 
-DROP INDEX ""IX_TenantExpenses_BranchId"";
-
 DROP INDEX ""IX_TenantExpenses_CategoryId"";
-
-DROP INDEX ""IX_TenantExpenses_GymId_BranchId"";
 
 DROP INDEX ""IX_TenantExpenses_GymId_Date_ApprovalStatus"";
 
@@ -1682,15 +1599,7 @@ DROP INDEX ""IX_TenantOutboundMessages_Status_CreatedAt"";
 
 DROP INDEX ""IX_TenantOutboundMessages_TemplateId"";
 
-DROP INDEX ""IX_TenantPayments_BranchId"";
-
-DROP INDEX ""IX_TenantPayments_GymId_BranchId"";
-
-DROP INDEX ""IX_TenantPayments_GymId_TrainingIdempotencyKey"";
-
 DROP INDEX ""IX_TenantPayments_MemberId"";
-
-DROP INDEX ""IX_TenantPayments_TrainingPackageId"";
 
 DROP INDEX ""IX_TenantProductCategories_GymId_IsDeleted"";
 
@@ -1716,17 +1625,9 @@ DROP INDEX ""IX_TenantRecurringExpenseOccurrences_RuleId"";
 
 DROP INDEX ""IX_TenantRecurringExpenses_GymId_NextDueAt"";
 
-DROP INDEX ""IX_TenantSaleRefunds_BranchId"";
-
-DROP INDEX ""IX_TenantSaleRefunds_GymId_BranchId"";
-
 DROP INDEX ""IX_TenantSaleRefunds_GymId_CreatedAt"";
 
 DROP INDEX ""IX_TenantSaleRefunds_SaleId"";
-
-DROP INDEX ""IX_TenantSales_BranchId"";
-
-DROP INDEX ""IX_TenantSales_GymId_BranchId"";
 
 DROP INDEX ""IX_TenantSales_GymId_CreatedAt"";
 
@@ -1948,7 +1849,6 @@ ALTER TABLE ""TenantAttendanceLogs""
 	ALTER COLUMN ""IsDeleted"" SET DEFAULT false;
 
 ALTER TABLE ""TenantClassBookings""
-	DROP COLUMN ""MembershipId"",
 	DROP COLUMN ""AttendedAtUtc"",
 	ALTER COLUMN ""Id"" SET DEFAULT gen_random_uuid(),
 	ALTER COLUMN ""Status"" SET DEFAULT 'Confirmed'::character varying,
@@ -1970,12 +1870,7 @@ ALTER TABLE ""TenantGymMembers""
 	ALTER COLUMN ""CreatedAt"" SET DEFAULT now(),
 	ALTER COLUMN ""IsDeleted"" SET DEFAULT false;
 
-ALTER TABLE ""TenantMembershipAccessBranches""
-	DROP COLUMN ""MembershipId"",
-	ADD COLUMN ""Id"" uuid NOT NULL DEFAULT gen_random_uuid();
-
 ALTER TABLE ""TenantMemberships""
-	DROP COLUMN ""ClassCreditLimit"",
 	ALTER COLUMN ""Id"" SET DEFAULT gen_random_uuid(),
 	ALTER COLUMN ""AmountPaid"" SET DEFAULT 0,
 	ALTER COLUMN ""Currency"" SET DEFAULT 'IQD'::character varying,
@@ -1985,9 +1880,6 @@ ALTER TABLE ""TenantMemberships""
 	ALTER COLUMN ""TotalAmount"" SET DEFAULT 0.0;
 
 ALTER TABLE ""TenantPayments""
-	DROP COLUMN ""BranchId"",
-	DROP COLUMN ""TrainingPackageId"",
-	DROP COLUMN ""TrainingIdempotencyKey"",
 	ALTER COLUMN ""Id"" SET DEFAULT gen_random_uuid(),
 	ALTER COLUMN ""Amount"" SET DEFAULT 0,
 	ALTER COLUMN ""Currency"" SET DEFAULT 'IQD'::character varying,
@@ -2007,7 +1899,6 @@ ALTER TABLE ""TenantPlans""
 	ALTER COLUMN ""IsDeleted"" SET DEFAULT false;
 
 ALTER TABLE ""TenantSettings""
-	DROP COLUMN ""CashControlEnabled"",
 	ALTER COLUMN ""Id"" SET DEFAULT gen_random_uuid(),
 	ALTER COLUMN ""CreatedAt"" SET DEFAULT now(),
 	ALTER COLUMN ""IsDeleted"" SET DEFAULT false;
@@ -2038,9 +1929,6 @@ ALTER TABLE ""GymPhotos""
 
 ALTER TABLE ""GymWeeklyHours""
 	ADD CONSTRAINT ""GymWeeklyHours_pkey"" PRIMARY KEY (""Id"");
-
-ALTER TABLE ""TenantMembershipAccessBranches""
-	ADD CONSTRAINT ""PK_TenantMembershipAccessBranches"" PRIMARY KEY (""GymId"", ""BranchId"");
 
 ALTER TABLE ""ChallengeParticipants""
 	ADD CONSTRAINT ""ChallengeParticipants_ChallengeId_fkey"" FOREIGN KEY (""ChallengeId"") REFERENCES cloud.""Challenges""(""Id"") ON DELETE CASCADE;

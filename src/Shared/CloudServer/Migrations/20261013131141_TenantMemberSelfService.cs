@@ -64,6 +64,36 @@ namespace CloudServer.Migrations
                 {
                     table.PrimaryKey("PK_TenantMemberSessions", x => x.Id);
                 });
+
+            migrationBuilder.AddColumn<int>(
+                name: "ClassCreditLimit",
+                schema: "cloud",
+                table: "TenantMemberships",
+                type: "integer",
+                nullable: true);
+
+            migrationBuilder.AddColumn<Guid>(
+                name: "MembershipId",
+                schema: "cloud",
+                table: "TenantClassBookings",
+                type: "uuid",
+                nullable: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TenantClassBookings_MembershipId",
+                schema: "cloud",
+                table: "TenantClassBookings",
+                column: "MembershipId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_TenantClassBookings_TenantMemberships_MembershipId",
+                schema: "cloud",
+                table: "TenantClassBookings",
+                column: "MembershipId",
+                principalSchema: "cloud",
+                principalTable: "TenantMemberships",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)

@@ -58,13 +58,13 @@ namespace CloudServer.Migrations
                 schema: "cloud",
                 columns: table => new
                 {
-                    Id = table.Column<Guid>(type: "uuid", nullable: false),
+                    MembershipId = table.Column<Guid>(type: "uuid", nullable: false),
                     GymId = table.Column<Guid>(type: "uuid", nullable: false),
                     BranchId = table.Column<Guid>(type: "uuid", nullable: false)
                 },
                 constraints: table =>
                 {
-                    table.PrimaryKey("PK_TenantMembershipAccessBranches", x => new { x.GymId, x.BranchId });
+                    table.PrimaryKey("PK_TenantMembershipAccessBranches", x => new { x.MembershipId, x.BranchId });
                     table.ForeignKey(
                         name: "FK_TenantMembershipAccessBranches_GymBranches_BranchId",
                         column: x => x.BranchId,
