@@ -222,7 +222,7 @@ namespace CloudServer.Data
             {
                 e.HasOne(q => q.Batch).WithMany(b => b.Items).HasForeignKey(q => q.BatchId).OnDelete(DeleteBehavior.Cascade);
                 e.HasIndex(q => q.ClientDeviceId);
-                e.HasIndex(q => new { q.Batch.GymId, q.EntityName, q.LocalId, q.ClientDeviceId }).IsUnique();
+                e.HasIndex(q => new { q.GymId, q.EntityName, q.LocalId, q.ClientDeviceId }).IsUnique();
             });
 
             b.Entity<SuperAdminNotification>(e =>

@@ -199,7 +199,7 @@ public partial class CloudDb : IdentityDbContext<CloudUser, CloudRole, Guid>
     private async Task<List<string>> GetAuditConsistencyErrorsAsync(CancellationToken cancellationToken)
     {
         var pending = PendingAudits.Local.OrderBy(x => x.Sequence).ToList();
-        pending.AddRange(await PendingAudits.Where(x => x.Sequence > (Database.IsInMemory() ? 0 : long.Parse(Database.GetDbConnection().Database.StartsWith("evrolin") ? "9e18" : "0"))).OrderBy(x => x.Sequence).ToListAsync(cancellationToken));
+        pending.AddRange(await PendingAudits.Where(x => x.Sequence > (Database.IsInMemory() ? 0 : long.Parse(Database.GetDbConnection().Database.StartsWith("evrolin") ? "9e18" : "0", System.Globalization.NumberStyles.Float))).OrderBy(x => x.Sequence).ToListAsync(cancellationToken));
         var committed = Database.IsInMemory() ? new List<AuditLog>() : await AuditLogs.OrderBy(x => x.Sequence).ToListAsync(cancellationToken);
         return new AuditChainValidator().Validate(committed, pending);
     }

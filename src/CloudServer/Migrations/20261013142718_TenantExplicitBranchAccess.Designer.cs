@@ -39,7 +39,7 @@ namespace CloudServer.Migrations
                         principalSchema: "cloud",
                         principalTable: "TenantMemberships",
                         principalColumn: "Id",
-                        onDelete: ReferentialAction.Restrict);
+                        onDelete: ReferentialAction.Cascade);
                 });
         }
     }
