@@ -43,7 +43,8 @@ public class DataModelTests : IClassFixture<Database>
                 SELECT "Id", "GymId", '00000000-0000-0000-0000-000000000002' FROM "TenantMemberships";
             """);
         db.Database.Migrate();
-        Assert.Equal((24, true), db.GymAccessPricings.Select(p => new { p.DayPassValidHours, p.IsActive }).AsEnumerable().Select(p => (p.DayPassValidHours, p.IsActive)).Single());
+        var pricing = db.GymAccessPricings.Single();
+        Assert.Equal((24, true), (pricing.DayPassValidHours, pricing.IsActive));
         Assert.Equal(2, db.TenantMembershipAccessBranches.Count());
         Assert.Empty(db.Database.GetPendingMigrations());
         Assert.False(db.Database.HasPendingModelChanges());
